@@ -12,7 +12,7 @@ namespace DraraTo.Core.Carving;
 /// <param name="Exact">Derived from the format's own length field rather than measured by walking to a trailer.</param>
 /// <param name="Extension">Some formats name their own file type; the extension is part of the definition.</param>
 /// <param name="Notes">Where lengths are approximate, this says so.</param>
-public sealed record MeasureResult(long Length, bool Exact, string? Extension = null, string? Notes = null)
+public sealed record MeasureResult(long Length, bool Exact = true, string? Extension = null, string? Notes = null)
 {
     /// <summary>
     /// Null for a contiguous file. Set where one signature match is really several

@@ -63,15 +63,15 @@ public static class VolumeEnumerator
 
             targets.Add(new ScanTarget(
                 DevicePath: devicePath,
-                Offset: 0,
+                StartOffset: 0,
                 Length: size,
                 FileSystem: fileSystem,
                 DisplayName: $"{letter} {label} · {format} · {sizeText}",
                 Kind: kind,
                 DriveLetter: letter,
-                DiskIndex: disk?.Index ?? -1,
+                PhysicalDiskNumber: disk?.Index ?? -1,
                 FreeBytes: ready ? drive.TotalFreeSpace : -1,
-                VolumeLabel: label));
+                Label: label));
         }
 
         // Physical disks come after all lettered volumes, so the picker lists drive letters first.
@@ -108,15 +108,15 @@ public static class VolumeEnumerator
             var model = string.IsNullOrWhiteSpace(disk.Model) ? "Physical disk" : disk.Model.Trim();
             yield return new ScanTarget(
                 DevicePath: devicePath,
-                Offset: 0,
+                StartOffset: 0,
                 Length: totalLength,
                 FileSystem: FileSystemKind.Unknown,
                 DisplayName: $"Disk {disk.Index}: {model} · whole disk · {FormatSize(totalLength)}",
                 Kind: TargetKind.PhysicalDisk,
                 DriveLetter: null,
-                DiskIndex: disk.Index,
+                PhysicalDiskNumber: disk.Index,
                 FreeBytes: -1,
-                VolumeLabel: null);
+                Label: null);
 
             // Partitions that already have a drive letter are listed above as volumes, so they are
             // skipped here to avoid duplicates.
@@ -143,15 +143,15 @@ public static class VolumeEnumerator
                 var tag = part.Name == null ? part.TypeName : $"{part.Name} ({part.TypeName})";
                 yield return new ScanTarget(
                     DevicePath: devicePath,
-                    Offset: part.StartOffset,
+                    StartOffset: part.StartOffset,
                     Length: part.Length,
                     FileSystem: fileSystem,
                     DisplayName: $"Disk {disk.Index}, partition {part.Index + 1}: {tag} · no drive letter · {FileSystemDetector.DisplayName(fileSystem)} · {FormatSize(part.Length)}",
                     Kind: TargetKind.Partition,
                     DriveLetter: null,
-                    DiskIndex: disk.Index,
+                    PhysicalDiskNumber: disk.Index,
                     FreeBytes: -1,
-                    VolumeLabel: null);
+                    Label: null);
             }
         }
     }

@@ -4,7 +4,6 @@ using DraraTo.Core.Recovery;
 namespace DraraTo.Core.Preview;
 
 /// <summary>What a file preview shows in the GUI.</summary>
-public enum PreviewKind { Empty, Image, Text, Hex, Unavailable }
 
 /// <summary>A decoded preview; the GUI maps this onto pixels and a text box.</summary>
 public sealed record PreviewResult(PreviewKind Kind, byte[] Bytes, string? Text)

@@ -128,6 +128,56 @@ public static partial class DocumentSalvage
     }
 
     /// <summary>
+    /// Every part found by walking the local file headers in order, so a package whose central
+    /// directory is lost or damaged still gives up its parts. A part is intact when it inflated
+    /// completely and its CRC matches the one stored in its header.
+    /// </summary>
+    private static List<Part> ReadParts(byte[] zipBytes)
+    {
+        var parts = new List<Part>();
+        var bytes = zipBytes.AsSpan();
+        int position = bytes.IndexOf("PK\x03\x04"u8);
+        while (position >= 0 && position + 30 <= bytes.Length)
+        {
+            var header = bytes.Slice(position, 30);
+            int flags = BitConverter.ToUInt16(header[6..]);
+            int method = BitConverter.ToUInt16(header[8..]);
+            uint crc = BitConverter.ToUInt32(header[14..]);
+            long stored = BitConverter.ToUInt32(header[18..]);
+            int nameLength = BitConverter.ToUInt16(header[26..]);
+            int extraLength = BitConverter.ToUInt16(header[28..]);
+            int dataStart = position + 30 + nameLength + extraLength;
+            if (dataStart > bytes.Length) break;
+            var name = System.Text.Encoding.UTF8.GetString(bytes.Slice(position + 30, nameLength));
+
+            // With a data descriptor (flag bit 3) the sizes follow the data, so the data runs to
+            // the next header; a damaged size field is treated the same way.
+            int next = bytes[dataStart..].IndexOf("PK\x03\x04"u8);
+            int dataEnd = next < 0 ? bytes.Length : dataStart + next;
+            if ((flags & 8) == 0 && dataStart + stored <= dataEnd) dataEnd = (int)(dataStart + stored);
+            var data = new ArraySegment<byte>(zipBytes, dataStart, dataEnd - dataStart);
+
+            (byte[] Data, bool Complete) content = method switch
+            {
+                0 => (data.ToArray(), true),
+                8 => Inflate(data),
+                _ => (Array.Empty<byte>(), false),
+            };
+            // The data descriptor that ends such data is CRC and both sizes (after an optional
+            // signature), so the CRC lies twelve bytes before the next header.
+            if ((flags & 8) != 0 && dataEnd - dataStart >= 12)
+                crc = BitConverter.ToUInt32(bytes[(dataEnd - 12)..]);
+            bool intact = content.Complete && ~ZipReassembly.Crc32Update(0xFFFFFFFF, content.Data) == crc;
+            if (!name.EndsWith('/') && (content.Data.Length > 0 || intact))
+                parts.Add(new Part(name, content.Data, intact));
+
+            if (next < 0) break;
+            position = dataStart + next;
+        }
+        return parts;
+    }
+
+    /// <summary>
     /// The healthy prefix of a deflate stream, and whether the stream ended cleanly. Damaged and truncated
     /// entries stop the managed inflater partway; what was produced before that is still good text.
     /// </summary>

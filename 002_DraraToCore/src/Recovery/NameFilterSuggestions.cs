@@ -1,5 +1,3 @@
-using DraraTo.Core.Files;
-
 namespace DraraTo.Core.Recovery;
 
 /// <summary>

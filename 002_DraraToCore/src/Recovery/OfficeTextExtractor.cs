@@ -1,7 +1,7 @@
 using System.IO.Compression;
 using System.Text;
 using System.Text.RegularExpressions;
-using DocumentSalvage;
+using static DraraTo.Core.Recovery.DocumentSalvage;
 
 namespace DraraTo.Core.Recovery;
 

@@ -234,7 +234,7 @@ public sealed class RecoveryEngine
                 FolderPath = "\\Deep scan\\" + FileCategories.DisplayName(FileCategories.Classify(name)),
                 SizeBytes = c.Length,
                 Source = RecoverySource.SignatureCarving,
-                Confidence = c.Exact ? RecoveryConfidence.High : RecoveryConfidence.Medium,
+                Confidence = c.Exact ? RecoveryConfidence.Good : RecoveryConfidence.Partial,
                 CarvedStartOffset = c.StartOffset,
                 CarvedLength = c.Length,
                 CarvedExtents = c.Extents,

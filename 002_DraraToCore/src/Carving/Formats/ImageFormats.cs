@@ -47,7 +47,7 @@ internal static class ImageFormats
         long end = r.IndexOf(position, JpegCap - (position - start), [0xFF, 0xD9]);
         // When no end marker is found, the full cap is returned and flagged as unconfirmed.
         return end < 0
-            ? new MeasureResult(JpegCap, false, Reason: "End-of-image marker not found.")
+            ? new MeasureResult(JpegCap, false, Notes: "End-of-image marker not found.")
             : new MeasureResult(end + 2 - start, true);
     }
 
@@ -118,7 +118,7 @@ internal static class ImageFormats
             {
                 // An unknown block after at least one valid one ends the file as unconfirmed at
                 // the current position.
-                return guard == 0 ? null : new MeasureResult(position - start, false, Reason: "GIF trailer not found.");
+                return guard == 0 ? null : new MeasureResult(position - start, false, Notes: "GIF trailer not found.");
             }
             if (position < 0 || position - start > 64 * MB) { return null; }
         }

@@ -180,7 +180,7 @@ public sealed class ExtScanner : IFileSystemScanner
             Name = name?.Text ?? $"inode_{number}",
             SizeBytes = inode.Size,
             Source = RecoverySource.ExtInode,
-            Confidence = use switch { ClusterAllocation.Free => RecoveryConfidence.Excellent, ClusterAllocation.Unknown => RecoveryConfidence.Good, _ => RecoveryConfidence.Poor },
+            Confidence = use switch { ClusterAllocation.Free => RecoveryConfidence.Good, ClusterAllocation.Unknown => RecoveryConfidence.Good, _ => RecoveryConfidence.Poor },
             FolderPath = name is null ? "\\<lost>" : FolderOf(name.Parent),
             ClusterSize = volume.BlockSize,
             ClusterBaseOffset = 0,          // block numbers are absolute

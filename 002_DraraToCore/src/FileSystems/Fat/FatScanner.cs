@@ -42,7 +42,7 @@ public sealed class FatScanner : IFileSystemScanner
     {
         _boot = FatBootSector.Parse(device.ReadExact(0, 512));
         _fat = new FatTable(device, _boot);
-        var source = _boot.Kind == FatKind.ExFat ? RecoverySource.FileSystemExFat : RecoverySource.FileSystemFat;
+        var source = _boot.Kind == FatKind.ExFat ? RecoverySource.ExFatDirectoryEntry : RecoverySource.FatDirectoryEntry;
 
         var work = new Queue<(DirectoryImage Data, string Path, int Depth, bool InDeleted)>();
         var visited = new HashSet<long>();
