@@ -40,7 +40,9 @@ namespace DraraTo.Service
             Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
             "DraraTo");
 
-        private static readonly Uri UpdateEndpoint = new("https://vendor.example/updates/data-recovery/latest.json");
+        // DRARATO_UPDATE_ENDPOINT points the check at another server (a local one for testing).
+        private static readonly Uri UpdateEndpoint = new(Environment.GetEnvironmentVariable("DRARATO_UPDATE_ENDPOINT")
+            ?? "https://vendor.example/updates/data-recovery/latest.json");
         private static readonly TimeSpan CheckInterval = TimeSpan.FromHours(24);
 
         private readonly ILogger<ServiceAgent> _log;
@@ -105,11 +107,11 @@ namespace DraraTo.Service
                 _log.LogWarning("Update check failed: {Message}", ex.Message);
             }
 
-            // The file is rewritten after every check, failures included, so CheckedAtUtc and
-            // Status always reflect the latest attempt.
+            // The file is rewritten after every check, failures included, so checkedUtc and
+            // status always reflect the latest attempt.
             var update = new
             {
-                CheckedAtUtc = DateTime.UtcNow,
+                CheckedUtc = DateTime.UtcNow,
                 Status = status,
                 LatestVersion = latest?.Version,
                 DownloadUrl = latest?.Url ?? "https://vendor.example/product/data-recovery-pro/",
@@ -120,7 +122,8 @@ namespace DraraTo.Service
             // Writing to a temporary file and then moving it over update.json means a reader never
             // sees a half-written file.
             await File.WriteAllTextAsync(temp,
-                JsonSerializer.Serialize(update, new JsonSerializerOptions { WriteIndented = true }), ct);
+                // camelCase names: the App's ReadUpdateStatus looks them up case-sensitively.
+                JsonSerializer.Serialize(update, new JsonSerializerOptions { WriteIndented = true, PropertyNamingPolicy = JsonNamingPolicy.CamelCase }), ct);
             File.Move(temp, path, overwrite: true);
             _log.LogInformation("Update check: {Status} latest={Latest}", status, latest?.Version ?? "-");
         }
