@@ -85,7 +85,7 @@ namespace DraraTo.App.Views
             var (badge, topColor, bottomColor) = d.Level switch
             {
                 HealthLevel.Good => ("Good", Rgb(59, 155, 255), Rgb(20, 98, 224)),
-                HealthLevel.Warning => ("Caution", Rgb(245, 179, 24), Rgb(194, 124, 14)),
+                HealthLevel.Caution => ("Caution", Rgb(245, 179, 24), Rgb(194, 124, 14)),
                 HealthLevel.Bad => ("Bad", Rgb(239, 68, 68), Rgb(185, 28, 28)),
                 _ => ("Unknown", Rgb(100, 116, 139), Rgb(71, 85, 105))
             };
@@ -140,7 +140,7 @@ namespace DraraTo.App.Views
             // Good and Unknown levels get no advice, so no InfoBar is added for them.
             string? advice = d.Level switch
             {
-                HealthLevel.Warning => "This drive needs attention. Recover important files soon, and back it up to an image before long scans.",
+                HealthLevel.Caution => "This drive needs attention. Recover important files soon, and back it up to an image before long scans.",
                 HealthLevel.Bad => "This drive reports errors it could not correct. Back it up to an image first (More tools › Back up a failing drive) and recover from the image.",
                 _ => null
             };
