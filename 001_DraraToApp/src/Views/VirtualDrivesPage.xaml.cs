@@ -20,15 +20,15 @@ public sealed class DriveCardViewModel : INotifyPropertyChanged
 	public ScanTarget Target { get; }
 
 	/// <summary>
-	/// WholeDisk takes the text before the first '·'; a name without one is used whole, trimmed.
+	/// PhysicalDisk takes the text before the first '·'; a name without one is used whole, trimmed.
 	/// </summary>
 	public string Title =>
 		Target.Kind switch
 		{
 			TargetKind.DiskImage => Path.GetFileName(Target.DevicePath),
-			// WholeDisk: the model is the first part of the display name.
-			TargetKind.WholeDisk => Target.DisplayName.Split(new[] { '·' })[0].Trim(),
-			TargetKind.LostPartition => $"Lost Partition - disk {Target.PhysicalDiskNumber}",
+			// PhysicalDisk: the model is the first part of the display name.
+			TargetKind.PhysicalDisk => Target.DisplayName.Split(new[] { '·' })[0].Trim(),
+			TargetKind.Partition => $"Lost Partition - disk {Target.PhysicalDiskNumber}",
 			_ => (Target.Label ?? "Local Disk") + " (" + Target.DriveLetter + ")"
 		};
 
@@ -36,34 +36,34 @@ public sealed class DriveCardViewModel : INotifyPropertyChanged
 		Target.Kind switch
 		{
 			TargetKind.DiskImage => "Disk image · " + Target.FileSystemName,
-			TargetKind.WholeDisk => "Whole disk · all partitions",
-			TargetKind.LostPartition => "No drive letter · " + Target.FileSystemName,
+			TargetKind.PhysicalDisk => "Whole disk · all partitions",
+			TargetKind.Partition => "No drive letter · " + Target.FileSystemName,
 			_ => Target.FileSystemName + " · " + KindName
 		};
 
 	public string KindName => Target.Kind switch
 	{
-		TargetKind.HardDrive => "Internal drive",
-		TargetKind.UsbDrive => "USB drive",
-		TargetKind.MemoryCard => "Memory card",
-		TargetKind.WholeDisk => "Physical disk",
-		TargetKind.LostPartition => "Lost partition",
+		TargetKind.FixedDisk => "Internal drive",
+		TargetKind.RemovableUsb => "USB drive",
+		TargetKind.SdCard => "Memory card",
+		TargetKind.PhysicalDisk => "Physical disk",
+		TargetKind.Partition => "Lost partition",
 		_ => "Disk image",
 	};
 
-	// TargetKind enum order (ScanTarget.cs): HardDrive, UsbDrive, MemoryCard, WholeDisk, LostPartition, DiskImage.
+	// TargetKind enum order (TargetKind.cs): FixedDisk, RemovableUsb, SdCard, PhysicalDisk, Partition, DiskImage.
 	public Microsoft.UI.Xaml.Media.ImageSource? DriveIcon => Target.Kind switch
 	{
 		// A drive with a letter gets its own Shell icon; without a letter a stock Shell icon is used
 		// instead (7 for removable media, 8 otherwise).
-		TargetKind.HardDrive => Target.DriveLetter != null
+		TargetKind.FixedDisk => Target.DriveLetter != null
 			? Services.ShellIcons.ForPath(Target.DriveLetter + "\\", Services.ShellIcons.Size.Large)
 			: Services.ShellIcons.Stock(8, Services.ShellIcons.Size.Large),
-		TargetKind.UsbDrive or TargetKind.MemoryCard => Target.DriveLetter != null
+		TargetKind.RemovableUsb or TargetKind.SdCard => Target.DriveLetter != null
 			? Services.ShellIcons.ForPath(Target.DriveLetter + "\\", Services.ShellIcons.Size.Large)
 			: Services.ShellIcons.Stock(7, Services.ShellIcons.Size.Large),
 		TargetKind.DiskImage => Services.ShellIcons.Stock(11, Services.ShellIcons.Size.Large),
-		_ => Services.ShellIcons.Stock(8, Services.ShellIcons.Size.Large),   // WholeDisk / LostPartition
+		_ => Services.ShellIcons.Stock(8, Services.ShellIcons.Size.Large),   // PhysicalDisk / Partition
 	};
 
 	/// <summary>
@@ -72,7 +72,7 @@ public sealed class DriveCardViewModel : INotifyPropertyChanged
 	public Microsoft.UI.Xaml.Visibility DriveGlyphVisibility =>
 		DriveIcon is not null ? Microsoft.UI.Xaml.Visibility.Collapsed : Microsoft.UI.Xaml.Visibility.Visible;
 
-	public string SystemText => Services.Strings["card.system"];
+	public string SystemText => App.Services.Strings["card.system"];
 	public Microsoft.UI.Xaml.Visibility SystemVisibility => IsSystemDrive ? Microsoft.UI.Xaml.Visibility.Visible : Microsoft.UI.Xaml.Visibility.Collapsed;
 
 	/// <summary>
@@ -80,32 +80,32 @@ public sealed class DriveCardViewModel : INotifyPropertyChanged
 	/// instead.
 	/// </summary>
 	public string InfoLine =>
-		Target.Kind == TargetKind.WholeDisk
+		Target.Kind == TargetKind.PhysicalDisk
 			? Services.AppServices.FormatBytes(Target.Length) + " · whole disk"
 			// TRIM on an SSD skews recovery. Only checked for internal and USB drives.
-			: Target.Kind is TargetKind.HardDrive or TargetKind.UsbDrive
+			: Target.Kind is TargetKind.FixedDisk or TargetKind.RemovableUsb
 			  && TrimDetector.IsTrimActive(Target.DevicePath)
 				? Target.FileSystemName + " · SSD · TRIM on"
 				: Target.FileSystemName + " · " + KindName;
 
 	// WholeDisk has no meaningful capacity value, so its row is collapsed rather than shown blank.
 	public Microsoft.UI.Xaml.Visibility CapacityRowVisibility =>
-		Target.Kind == TargetKind.WholeDisk ? Microsoft.UI.Xaml.Visibility.Collapsed : Microsoft.UI.Xaml.Visibility.Visible;
+		Target.Kind == TargetKind.PhysicalDisk ? Microsoft.UI.Xaml.Visibility.Collapsed : Microsoft.UI.Xaml.Visibility.Visible;
 
 	// The "used"/"free" words come from the localised strings.
-	public string UsedText => HasCapacity ? Services.AppServices.FormatBytes(Target.Length - Target.FreeBytes) + " " + Services.Strings["card.used"] : CapacityText;
+	public string UsedText => HasCapacity ? Services.AppServices.FormatBytes(Target.Length - Target.FreeBytes) + " " + App.Services.Strings["card.used"] : CapacityText;
 	/// <summary>
 	/// Empty when capacity is unknown, since UsedText then carries the whole capacity text.
 	/// </summary>
-	public string FreeText => HasCapacity ? Services.AppServices.FormatBytes(Target.FreeBytes) + " " + Services.Strings["card.free"] : "";
+	public string FreeText => HasCapacity ? Services.AppServices.FormatBytes(Target.FreeBytes) + " " + App.Services.Strings["card.free"] : "";
 
 	public string Glyph => Target.Kind switch
 	{
-		TargetKind.WholeDisk => "\uE950",
-		TargetKind.UsbDrive => "\uE88E",       // USB
-		TargetKind.MemoryCard => "\uE7F1",     // SD/memory card
+		TargetKind.PhysicalDisk => "\uE950",
+		TargetKind.RemovableUsb => "\uE88E",       // USB
+		TargetKind.SdCard => "\uE7F1",     // SD/memory card
 		TargetKind.DiskImage => "\uE8B7",
-		TargetKind.LostPartition => "\uE7BA", // Warning
+		TargetKind.Partition => "\uE7BA", // Warning
 		_ => "\uEDA2",                           // internal drive
 	};
 
@@ -124,11 +124,11 @@ public sealed class DriveCardViewModel : INotifyPropertyChanged
 	/// </summary>
 	public Microsoft.UI.Xaml.Media.SolidColorBrush IconBrush => Target.Kind switch
 	{
-		TargetKind.UsbDrive => UsbBrush,
-		TargetKind.MemoryCard => CardBrush,
+		TargetKind.RemovableUsb => UsbBrush,
+		TargetKind.SdCard => CardBrush,
 		TargetKind.DiskImage => ImageBrush,
-		TargetKind.LostPartition => LostBrush,
-		TargetKind.WholeDisk => DiskBrush,
+		TargetKind.Partition => LostBrush,
+		TargetKind.PhysicalDisk => DiskBrush,
 		_ => HddBrush,
 	};
 
@@ -168,7 +168,7 @@ public sealed class DriveCardViewModel : INotifyPropertyChanged
 	/// Disk-like kinds draw the platter art, and all other kinds draw the glyph; the two
 	/// visibilities are always opposite.
 	/// </summary>
-	private bool IsDiskLike => Target.Kind is TargetKind.HardDrive or TargetKind.WholeDisk or TargetKind.LostPartition;
+	private bool IsDiskLike => Target.Kind is TargetKind.FixedDisk or TargetKind.PhysicalDisk or TargetKind.Partition;
 
 	public Microsoft.UI.Xaml.Visibility PlatterVisibility =>
 		IsDiskLike ? Microsoft.UI.Xaml.Visibility.Visible : Microsoft.UI.Xaml.Visibility.Collapsed;
@@ -177,8 +177,8 @@ public sealed class DriveCardViewModel : INotifyPropertyChanged
 		IsDiskLike ? Microsoft.UI.Xaml.Visibility.Collapsed : Microsoft.UI.Xaml.Visibility.Visible;
 
 	// ── Lost-partition / RAW treatment ─────────────────────────────────────────
-	private bool IsLost => Target.Kind == TargetKind.LostPartition
-		|| (Target.FileSystem == FileSystemKind.RAW && Target.Kind != TargetKind.WholeDisk);
+	private bool IsLost => Target.Kind == TargetKind.Partition
+		|| (Target.FileSystem == FileSystemKind.Unknown && Target.Kind != TargetKind.PhysicalDisk);
 
 	private bool IsLocked => Target.FileSystem == FileSystemKind.BitLocker;
 
@@ -188,7 +188,7 @@ public sealed class DriveCardViewModel : INotifyPropertyChanged
 
 	/// <summary>Signals an encrypted volume — otherwise indistinguishable from an ordinary recognized filesystem on every other part of the card.</summary>
 	public Microsoft.UI.Xaml.Visibility LockBadgeVisibility =>
-		IsLocked && Target.Kind != TargetKind.WholeDisk ? Microsoft.UI.Xaml.Visibility.Visible : Microsoft.UI.Xaml.Visibility.Collapsed;
+		IsLocked && Target.Kind != TargetKind.PhysicalDisk ? Microsoft.UI.Xaml.Visibility.Visible : Microsoft.UI.Xaml.Visibility.Collapsed;
 
 	/// <summary>
 	/// A lost target with no capacity shows a full bar so the warning colour stays visible.
@@ -210,12 +210,12 @@ public sealed class DriveCardViewModel : INotifyPropertyChanged
 	public string Details => Title + "\n" + Subtitle;
 
 	/// <summary>Short corner badge — filesystem name or treatment kind.</summary>
-	public string Badge => Target.Kind == TargetKind.WholeDisk ? ""
-		: Target.FileSystem == FileSystemKind.RAW ? "RAW"
-		: Target.FileSystem is FileSystemKind.Ext2_3_4 or FileSystemKind.Btrfs or FileSystemKind.Xfs ? "Linux"
-		: Target.FileSystem is FileSystemKind.HFS or FileSystemKind.HFSPlus ? "Mac"
+	public string Badge => Target.Kind == TargetKind.PhysicalDisk ? ""
+		: Target.FileSystem == FileSystemKind.Unknown ? "RAW"
+		: Target.FileSystem is FileSystemKind.Ext or FileSystemKind.Btrfs or FileSystemKind.Xfs ? "Linux"
+		: Target.FileSystem is FileSystemKind.HfsPlus ? "Mac"
 		: Target.FileSystem == FileSystemKind.ReFS ? "ReFS"
-		: Target.Kind == TargetKind.LostPartition ? "Hidden" : "";
+		: Target.Kind == TargetKind.Partition ? "Hidden" : "";
 
 	/// <summary>
 	/// Collapsed for empty badges so whole disks and plain volumes show no corner chip.
@@ -227,7 +227,7 @@ public sealed class DriveCardViewModel : INotifyPropertyChanged
 	private bool _isSelected;
 
 	// A per-card scan button.
-	public string ScanText => Services.Strings["card.scan"];
+	public string ScanText => App.Services.Strings["card.scan"];
 
 	public bool IsSelected
 	{
