@@ -22,6 +22,9 @@ public sealed partial class LeaveScanDialog : ContentDialog
         Closed += (_, _) => root.Changed -= OnRootChanged;
     }
 
+    /// <summary>True once the user chose to stop the scan and leave, and the stop went through.</summary>
+    public bool StopConfirmed { get; private set; }
+
     private void OnRootChanged(XamlRoot sender, XamlRootChangedEventArgs args) => Resize();
 
     private void Resize()
@@ -78,7 +81,7 @@ public sealed partial class LeaveScanDialog : ContentDialog
         DismissButton.IsEnabled = false;
         Phase.Text = "Stopping safely…";
         Detail.Text = "Keeping the results found so far. Waiting for the source to close.";
-        try { await _stop(); }
+        try { await _stop(); StopConfirmed = true; }
         catch (Exception error)
         {
             args.Cancel = true;

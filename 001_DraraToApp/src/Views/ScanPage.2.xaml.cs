@@ -13,14 +13,7 @@ namespace DraraTo.App.Views;
 
 public sealed partial class ScanPage : Page
 {
-    /// <summary>Window handle used to parent the native Select Folder dialog.</summary>
-    private static IntPtr OwnerHandle => WindowNative.GetWindowHandle(AppServices.Window);
-
     private ScanTarget? _currentTarget;
-
-    private readonly LicenseManager _license = AppServices.License;
-    private readonly Localizer _s = AppServices.Strings;
-    private readonly HashSet<RecoveredFileViewModel> _checked = new();
 
     private async void OnRecoverSelectedClick(object sender, RoutedEventArgs e)
     {
@@ -46,7 +39,7 @@ public sealed partial class ScanPage : Page
             return;
         }
 
-        var overwritten = selected.Count(f => f.Confidence == RecoveryConfidence.Low);
+        var overwritten = selected.Count(f => f.Confidence == RecoveryConfidence.Poor);
         if (overwritten > 0)
         {
             var choice = await new ContentDialog
@@ -64,8 +57,8 @@ public sealed partial class ScanPage : Page
             // way, so both count as cancel.
             if (choice == ContentDialogResult.None) return;         // cancelled
             if (choice == ContentDialogResult.Secondary)
-                selected = selected.Where(f => f.Confidence != RecoveryConfidence.Low).ToList();
-            // Skipping the damaged ones can empty the selection when every chosen file was Low
+                selected = selected.Where(f => f.Confidence != RecoveryConfidence.Poor).ToList();
+            // Skipping the damaged ones can empty the selection when every chosen file was Poor
             // confidence.
             if (selected.Count == 0) return;
         }
@@ -114,8 +107,8 @@ public sealed partial class ScanPage : Page
             panel.Children.Add(box);
         }
 
-        var overwrittenCount = files.Count(f => f.Confidence == RecoveryConfidence.Low);
-        var namedCount = files.Count(f => f.Source == RecoverySource.CarverNamed);
+        var overwrittenCount = files.Count(f => f.Confidence == RecoveryConfidence.Poor);
+        var namedCount = files.Count(f => f.Source == RecoverySource.SignatureCarving);
         var intactOnly = new CheckBox { IsChecked = false, Content = $"Only files likely to be intact (skips {overwrittenCount:N0} probably overwritten)" };
         var namedOnly = new CheckBox { IsChecked = false, Content = $"Skip unnamed deep-scan files ({namedCount:N0} files like TXT_000123.txt)" };
         if (overwrittenCount > 0 || namedCount > 0) panel.Children.Add(new TextBlock
@@ -178,4 +171,14 @@ public sealed partial class ScanPage : Page
 
         return Selection();
     }
+
+    /// <summary>
+    /// Whether the recover dialog keeps <paramref name="file"/>: its file type is ticked, and the
+    /// two filters, when ticked, drop probably overwritten and unnamed deep-scan files.
+    /// </summary>
+    private static bool IsChecked(RecoveredFile file, List<(CheckBox box, FileCategory cat)> boxes,
+        CheckBox intactOnly, CheckBox namedOnly) =>
+        boxes.Any(b => b.cat == file.Category && b.box.IsChecked == true)
+        && (intactOnly.IsChecked != true || file.Confidence != RecoveryConfidence.Poor)
+        && (namedOnly.IsChecked != true || file.Source != RecoverySource.SignatureCarving);
 }

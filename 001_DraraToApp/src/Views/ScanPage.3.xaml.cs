@@ -10,6 +10,7 @@ using DraraTo.App.Services;
 using DraraTo.Core.Carving;
 using DraraTo.Core.Disk;
 using DraraTo.Core.Licensing;
+using DraraTo.Core.Preview;
 using DraraTo.Core.Recovery;
 using Windows.Storage.Pickers;
 
@@ -33,6 +34,65 @@ public sealed partial class ScanPage : Page
     private readonly HashSet<RecoveredFileViewModel> _checked = new();
     private bool _shownTreeIsPath = true;
     private readonly object _previewGate = new();
+
+    // Page state the other pieces share.
+    private bool _componentsReady;
+    private bool _contentBound;
+    private bool _scanning;
+    private bool _paused;
+    private bool _finishing;
+    private bool _memoryPaused;
+    private bool _memoryPromptPending;
+    private bool _recoveryFinished;
+    private bool _scanDialogOpen;
+    private bool _sessionSaved;
+    private bool _suppressTreeSelection;
+    private long _checkedBytes;
+    private int _driveLoad;
+    /// <summary>0 tiles, 1 list, 2 details (the Tag of the view buttons).</summary>
+    private int _viewMode;
+    private DateTime _scanStarted;
+    private RecoveryEngine? _engine;
+    private ScanRequest? _pendingRequest;
+    private TaskCompletionSource? _scanStopped;
+    private CancellationTokenSource? _scanCts;
+    private CancellationTokenSource? _tagCts;
+    private CancellationTokenSource? _previewCts;
+    private IBlockDevice? _previewDevice;
+    private ResultTreeNode? _currentNode;
+    /// <summary>The folder node or file the details card shows.</summary>
+    private object? _detailsTarget;
+    // Scope of the results: the folder the scan was asked for, the folder or category picked in
+    // the tree, and the extension under that category.
+    private string? _folderFilter;
+    private string? _treeFolderFilter;
+    private FileCategory? _categoryFilter;
+    private string? _extensionFilter;
+    // WinUI timers (Windows.System has a DispatcherQueueTimer too).
+    private readonly Microsoft.UI.Dispatching.DispatcherQueueTimer _flushTimer;
+    private readonly Microsoft.UI.Dispatching.DispatcherQueueTimer _filterTimer;
+    private readonly Microsoft.UI.Dispatching.DispatcherQueueTimer _treeTimer;
+    private Microsoft.UI.Dispatching.DispatcherQueueTimer? _memoryTimer;
+
+    /// <summary>Most bytes of a found file the preview reads.</summary>
+    private const int PreviewBytes = PreviewService.DefaultMaxBytes;
+
+    /// <summary>Extensions FileTagReader reads a tag from (camera maker, document author).</summary>
+    private static readonly HashSet<string> TaggedExtensions = new(StringComparer.OrdinalIgnoreCase)
+    {
+        "jpg", "jpe", "jpeg", "jfif", "heic", "tif", "tiff", "dng", "cr2", "nef", "arw", "orf", "rw2",
+        "raf", "pef", "srw", "docx", "docm", "xlsx", "xlsm", "pptx", "pptm", "pdf",
+    };
+
+    /// <summary>Column header text blocks, their string keys and the sort option each one picks.</summary>
+    private static readonly (string TextName, string Key, int OptionIndex)[] HeaderSorts =
+    {
+        ("ColName", "scan.col.name", 1),
+        ("ColFolder", "scan.col.folder", 2),
+        ("ColSize", "scan.col.size", 3),
+        ("ColModified", "scan.col.modified", 4),
+        ("ColChance", "scan.col.chance", 5),
+    };
 
     public ScanPage()
     {
@@ -98,7 +158,7 @@ public sealed partial class ScanPage : Page
                 // Targets are matched by device path and start offset together, because several
                 // partitions on one disk share a device path and differ only by offset.
                 if (!all.Any(t => t.DevicePath == extra.DevicePath && t.StartOffset == extra.StartOffset)
-                    && (extra.IsImage || extra.Kind == TargetKind.UnmountedPartition))
+                    && (extra.IsImage || extra.Kind == TargetKind.Partition))
                 {
                     all.Add(extra);
                 }
@@ -107,7 +167,7 @@ public sealed partial class ScanPage : Page
             ScanTarget? selected = keep == null ? null : all.FirstOrDefault(t => t.DevicePath == keep.DevicePath && t.StartOffset == keep.StartOffset);
             // Falls back to the first mounted volume or slice, then to anything at all, so a fresh
             // list never ends up with nothing selected while entries exist.
-            DriveComboBox.SelectedItem = selected ?? all.FirstOrDefault(t => t.Kind is TargetKind.Volume or TargetKind.VolumeSlice) ?? all.FirstOrDefault();
+            DriveComboBox.SelectedItem = selected ?? all.FirstOrDefault(t => t.Kind is TargetKind.FixedDisk or TargetKind.RemovableUsb or TargetKind.SdCard) ?? all.FirstOrDefault();
             if (all.Count == 0)
             {
                 SourceDetailText.Text = "No drives found.";
@@ -170,14 +230,14 @@ public sealed partial class ScanPage : Page
         string safety = target.Kind switch
         {
             TargetKind.DiskImage => "Disk image: safe to scan as often as you like.",
-            TargetKind.WholeDrive => "Whole disk: use Deep scan to carve files regardless of partitions.",
-            TargetKind.UnmountedPartition => "Unmounted partition: Windows shows no drive letter, but its filesystem can still be scanned.",
+            TargetKind.PhysicalDisk => "Whole disk: use Deep scan to carve files regardless of partitions.",
+            TargetKind.Partition => "Unmounted partition: Windows shows no drive letter, but its filesystem can still be scanned.",
             _ => "Stop saving anything to this drive until recovery is done; new writes overwrite deleted data."
         };
         SourceDetailText.Text = $"{target.FileSystemName} · {AppServices.FormatBytes(target.Length)}\n{safety}";
         // Images and whole disks keep the chosen mode even with no recognised filesystem; only a
         // volume or partition without one is pushed to deep scan.
-        if (target.FileSystem == FileSystemKind.Unknown && !target.IsImage && target.Kind != TargetKind.WholeDrive)
+        if (target.FileSystem == FileSystemKind.Unknown && !target.IsImage && target.Kind != TargetKind.PhysicalDisk)
         {
             ScanModeRadios.SelectedIndex = 1; // no filesystem to read, so deep scan is the only option that means anything
         }
@@ -231,7 +291,7 @@ public sealed partial class ScanPage : Page
         {
             // With zero files in total the bar shows empty instead of dividing by zero.
             progressBar.Value = progress.FilesTotal == 0 ? 0 : (double)progress.FilesDone / progress.FilesTotal;
-            statusText.Text = $"{progress.FilesDone:N0} of {progress.FilesTotal:N0} files · {AppServices.FormatBytes(progress.BytesDone)} of {AppServices.FormatBytes(progress.BytesTotal)}\n{FolderPath.ShortFromMiddle(progress.Current, 110)}";
+            statusText.Text = $"{progress.FilesDone:N0} of {progress.FilesTotal:N0} files · {AppServices.FormatBytes(progress.BytesDone)} of {AppServices.FormatBytes(progress.BytesTotal)}\n{FolderPath.ShortFromMiddle(progress.CurrentFile, 110)}";
         });
 
         IReadOnlyList<FileRecoveryOutcome>? outcomes = null;
@@ -279,7 +339,7 @@ public sealed partial class ScanPage : Page
         // below takes every outcome marked as succeeded, whatever its kind.
         int recovered = outcomes?.Count(o => o.Kind == RecoveryOutcomeKind.Complete) ?? 0;
         int partial = outcomes?.Count(o => o.Kind == RecoveryOutcomeKind.Partial) ?? 0;
-        int unverified = outcomes?.Count(o => o.Kind == RecoveryOutcomeKind.Unverified) ?? 0;
+        int unverified = outcomes?.Count(o => o.Kind == RecoveryOutcomeKind.VerificationFailed) ?? 0;
         long bytes = outcomes?.Where(o => o.Succeeded).Sum(o => o.BytesWritten) ?? 0; // usage counts what is on disk, not recovery count
         string? accountingError = null;
         // Usage is recorded only when bytes actually reached the destination, so a cancel before

@@ -25,8 +25,8 @@ public sealed partial class ScanPage : Page {
         // false instead of stacking another dialog.
         _scanDialogOpen = true;
         var dialog = new LeaveScanDialog(
-            xamlRoot: XamlRoot!,
-            stopScanAsync: StopScanSafelyAsync);
+            root: XamlRoot!,
+            stop: StopScanSafelyAsync);
 
         // Once the user confirms "stop and leave", close the dialog
         // without waiting for the scan to finish winding down —
@@ -47,9 +47,11 @@ public sealed partial class ScanPage : Page {
             // hides the dialog without waiting 500 ms.
             HideIfStopConfirmed();
             timer.Start();
-            var result = await DialogTheme.ShowThemedAsync(dialog);
-            // "Continue scan" or dismissal keeps this page open.
-            return result == ContentDialogResult.Primary;
+            // Shown with the live scan figures.
+            var result = await ShowLeaveScanDialogAsync(dialog);
+            // "Continue scan" or dismissal keeps this page open; a stop that went through leaves
+            // even when the poll above hid the dialog.
+            return result == ContentDialogResult.Primary || dialog.StopConfirmed;
         }
         finally {
             // Runs even if showing the dialog throws, so the timer never keeps polling a dead
@@ -106,15 +108,15 @@ public sealed partial class ScanPage : Page {
     (CheckBox Box, FileCategory Category)[] FileTypeItems => new (CheckBox, FileCategory)[] {
         (FilterPhotos, FileCategory.Photos),
         (FilterDocs, FileCategory.Documents),
-        (FilterVideo, FileCategory.Videos),
+        (FilterVideo, FileCategory.Video),
         (FilterAudio, FileCategory.Audio),
         (FilterEmail, FileCategory.Email),
         (FilterArchives, FileCategory.Archives),
-        (FilterDatabase, FileCategory.Databases),
-        (FilterWeb, FileCategory.WebAndApp),
+        (FilterDatabase, FileCategory.Database),
+        (FilterWeb, FileCategory.WebFiles),
         (FilterBookmarks, FileCategory.Bookmarks),
         (FilterUnsaved, FileCategory.Unsaved),
-        (FilterGames, FileCategory.GamesApps),
+        (FilterGames, FileCategory.Games),
         (FilterOther, FileCategory.Other),
     };
 

@@ -6,7 +6,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using DraraTo.App.Services;
 using DraraTo.Core.Disk;
-using DraraTo.Core.Imaging;
 using DraraTo.Core.Recovery;
 using Microsoft.UI;
 using Microsoft.UI.Dispatching;
@@ -97,13 +96,13 @@ public sealed partial class ScanPage : Page
         // BuildCategoryFilter is called again, not reused from above, so the engine gets its own
         // list rather than the one checked for emptiness.
         var options = new ScanOptions(
-            Deep: deep,
+            DeepScan: deep,
             Categories: BuildCategoryFilter(),
             Keyword: string.IsNullOrWhiteSpace(KeywordBox.Text) ? null : KeywordBox.Text.Trim(),
-            UnallocatedOnly: UnallocatedOnlyCheckBox.IsChecked == true,
-            SourceLikelyErases: target.Kind == TargetKind.DiskImage || TrimDetector.IsTrimActive(target.DevicePath),
+            CarveUnallocatedOnly: UnallocatedOnlyCheckBox.IsChecked == true,
+            VerifyContent: target.Kind == TargetKind.DiskImage || TrimDetector.IsTrimActive(target.DevicePath),
             FilterSystemPaths: true,
-            ContentFolder: _folderFilter);
+            FolderScope: _folderFilter);
         var progress = new Progress<ScanProgress>(OnScanProgress);
         _engine = new RecoveryEngine();
         // A fresh engine is resumed explicitly, so the scan never starts in a paused state.
@@ -309,8 +308,8 @@ public sealed partial class ScanPage : Page
     private async Task ShowScanCompletedDialogAsync()
     {
         var bytes = _all.Sum(v => v.SizeBytes);
-        var intact = _all.Count(v => v.Confidence == RecoveryConfidence.Excellent);
-        // Only Excellent counts as intact. For example, 7 Excellent out of 10 gives 0.7, which
+        var intact = _all.Count(v => v.Confidence == RecoveryConfidence.Good);
+        // Only Good counts as intact. For example, 7 Good out of 10 gives 0.7, which
         // produces the "Great news" wording; 2 out of 10 gives 0.2, which produces the cautious
         // wording. An empty list gives 0, which avoids a division by zero.
         var fraction = _all.Count == 0 ? 0 : (double)intact / _all.Count;
@@ -378,6 +377,27 @@ public sealed partial class ScanPage : Page
             _log.Error("Scan-completed dialog", ex);
         }
     }
+
+    /// <summary>One figure of the completion dialog: the value large, its label small beneath.</summary>
+    private static StackPanel Stat(string value, string label) => new()
+    {
+        HorizontalAlignment = HorizontalAlignment.Center,
+        Children =
+        {
+            new TextBlock
+            {
+                Text = value,
+                Style = (Style)Application.Current.Resources["SubtitleTextBlockStyle"],
+                HorizontalAlignment = HorizontalAlignment.Center,
+            },
+            new TextBlock
+            {
+                Text = label,
+                Style = (Style)Application.Current.Resources["ModernistCaption"],
+                HorizontalAlignment = HorizontalAlignment.Center,
+            },
+        },
+    };
 
     // Reflects an opened scan session in the UI without rebuilding its target.
     public void LoadSession(ScanSession session, string path)
@@ -447,14 +467,14 @@ public sealed partial class ScanPage : Page
             return;
         }
         // Ignore late reports once the scan is finishing or over.
-        if (p.Phase == ScanPhase.Recovered || !_scanning || _finishing)
+        if (p.Phase == ScanPhase.Completed || !_scanning || _finishing)
         {
             return;
         }
 
         // The organizing pass gets its own overlay so the window never looks
         // idle while the found files are being arranged.
-        if (p.Phase == ScanPhase.Organizing && p.Total > 0 && !AppServices.DiagnosticSkip("organize"))
+        if (p.Phase == ScanPhase.ResolvingPaths && p.Total > 0 && !AppServices.DiagnosticSkip("organize"))
         {
             var organized = (double)p.Current / p.Total;
             OrganizingOverlay.Visibility = Visibility.Visible;
@@ -467,9 +487,9 @@ public sealed partial class ScanPage : Page
             return;
         }
 
-        ScanStatusText.Text = p.Fraction is double done && p.Phase is ScanPhase.Filesystem or ScanPhase.IndexingDisk
+        ScanStatusText.Text = p.Fraction is double done && p.Phase is ScanPhase.FileSystem or ScanPhase.DeepScan
             ? $"{p.Message} ({done:P0}){RemainingText(done)} — {p.FilesFound:N0} found" +
-              (p.Phase == ScanPhase.Filesystem && p.Total > 0
+              (p.Phase == ScanPhase.FileSystem && p.Total > 0
                   ? $" · Reading sectors: {p.Current / 512:N0} / {p.Total / 512:N0}"
                   : "")
             : p.Message;

@@ -1,9 +1,6 @@
-using DraraTo.App.Diagnostics;
 using DraraTo.App.Services;
 using DraraTo.Core.Disk;
 using DraraTo.Core.Recovery;
-using DraraTo.Storage;
-using DraraTo.Win32;
 using Windows.ApplicationModel.DataTransfer;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;

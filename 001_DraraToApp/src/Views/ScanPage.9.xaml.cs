@@ -1,13 +1,12 @@
 using DraraTo.App.Services;
+using DraraTo.Core.Disk;
 using DraraTo.Core.Preview;
 using DraraTo.Core.Recovery;
-using DraraTo.Core.Scanning;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Windows.Storage.Streams;
-using Windows.System;
 
 namespace DraraTo.App.Views;
 
@@ -16,201 +15,6 @@ namespace DraraTo.App.Views;
 /// </summary>
 public sealed partial class ScanPage : Page
 {
-    private async void OnRecoverSelectedClick(object sender, RoutedEventArgs e)
-    {
-        if (_selected.Count == 0)
-        {
-            return;
-        }
-        List<RecoveredFile> files = _selected.Select(v => v.File).ToList();
-        await RunRecoveryAsync(files);
-    }
-
-    private async Task RunRecoveryAsync(List<RecoveredFile> files)
-    {
-        // The setting reads inverted: when asking each time, the default destination is passed;
-        // otherwise the last folder is resolved. The workflow receives the XamlRoot, so any prompt
-        // is left to it.
-        string destination = AppServices.Instance.Settings.Current.AskForDestinationEachTime
-            ? RecoveryDefaults.DefaultDestination
-            : RecoveryDefaults.ResolveDestination(AppServices.Instance.Settings.Current.LastDestinationFolder);
-        using CancellationTokenSource cts = new();
-        TextBlock statusText = new() { Text = $"0 of {files.Count} files · 0 B of 0 B\n…", TextWrapping = TextWrapping.Wrap };
-        ProgressBar progressBar = new() { Minimum = 0, Maximum = 1 };
-        Button openFolder = new() { Content = "Open folder", Visibility = Visibility.Collapsed };
-        openFolder.Click += async (_, _) => await Launcher.LaunchFolderPathAsync(destination);
-        ContentDialog dialog = new()
-        {
-            Title = "Recovering files",
-            Content = new StackPanel
-            {
-                Spacing = 10,
-                Children =
-                {
-                    new TextBlock { Text = RecoveryDefaults.PreviewWarning, TextWrapping = TextWrapping.Wrap },
-                    statusText,
-                    progressBar,
-                    openFolder,
-                },
-            },
-            CloseButtonText = "Cancel",
-            DefaultButton = ContentDialogButton.Close,
-        };
-        dialog.Closing += (_, args) =>
-        {
-            // While recovery runs, any close (Cancel button or Escape) is turned into a
-            // cancellation request and the dialog stays open; only after the task sets
-            // _recoveryFinished can it close normally.
-            if (!_recoveryFinished)
-            {
-                cts.Cancel();
-                args.Cancel = true; // stay open until the task observes the cancellation
-                statusText.Text = "Cancelling…";
-            }
-        };
-        Progress<RecoveryProgress> progress = new(p =>
-        {
-            // Byte progress is preferred; with no known total it falls back to file count, and
-            // Math.Max guards an empty list from dividing by zero. For example 3 of 4 files with
-            // BytesTotal 0 gives 0.75.
-            progressBar.Value = p.BytesTotal > 0 ? Math.Clamp((double)p.BytesDone / p.BytesTotal, 0, 1)
-                : (double)p.FilesDone / Math.Max(1, p.FilesTotal);
-            statusText.Text = $"{p.FilesDone:N0} of {p.FilesTotal:N0} files · {AppServices.FormatBytes(p.BytesDone)} of {AppServices.FormatBytes(p.BytesTotal)}\n{p.CurrentFile}";
-        });
-        _recoveryFinished = false;
-        _recoveryInProgress = true;
-        // Not awaited: the dialog stays up while recovery runs, and the workflow below closes it
-        // on cancel or failure through Hide.
-        _ = DialogTheme.ShowThemedAsync(dialog);
-        try
-        {
-            await RecoveryWorkflow.RecoverAsync(this.XamlRoot, files, destination, progress, cts.Token);
-            // Set before the dialog can be dismissed, so the Closing handler no longer cancels and
-            // the user can close the finished dialog to read the result.
-            _recoveryFinished = true;
-            openFolder.Visibility = Visibility.Visible;
-            ShowInfo(InfoBarSeverity.Success, "Recovery complete", $"Recovered files to {destination}.");
-            // The destination is only remembered after a full success, not after cancellation or
-            // failure.
-            AppServices.Instance.Settings.Current.LastDestinationFolder = destination;
-            AppServices.Instance.Settings.Current.Save();
-        }
-        catch (OperationCanceledException)
-        {
-            // Must be set before Hide, otherwise the Closing handler would veto the hide and the
-            // dialog would stay open.
-            _recoveryFinished = true;
-            dialog.Hide();
-            ShowInfo(InfoBarSeverity.Informational, "Recovery cancelled", "Any files already copied were left in place.");
-        }
-        catch (Exception ex)
-        {
-            _recoveryFinished = true;
-            dialog.Hide();
-            _log.Error("Recovery failed", ex);
-            ShowInfo(InfoBarSeverity.Error, "Recovery failed", ex.Message);
-        }
-        finally
-        {
-            _recoveryInProgress = false;
-        }
-    }
-
-    private async void OnRecoverAllClick(object sender, RoutedEventArgs e)
-    {
-        List<(CheckBox box, FileCategory category)> boxes = [];
-        List<RecoveredFile> files = _all.Select(v => v.File).ToList();
-        CheckBox intactOnly = new() { Content = "Recover only files whose content checked out (exclude uncertain results)" };
-        CheckBox namedOnly = new() { Content = "Recover only files whose original name was recovered" };
-        TextBlock summary = new() { Margin = new(0, 0, 0, 6), TextWrapping = TextWrapping.Wrap };
-        ContentDialog dialog = new()
-        {
-            Title = "Advanced recovery",
-            CloseButtonText = "Cancel",
-            PrimaryButtonText = "Recover",
-            DefaultButton = ContentDialogButton.Primary,
-        };
-        // Recomputed from the live checkbox states each time, so the summary and the final pick
-        // always agree. A file needs its category checked, and each refinement option that is on
-        // excludes uncertain or carved files.
-        List<RecoveredFile> Selected()
-        {
-            return files.Where(f =>
-                boxes.Any(b => b.box.IsChecked == true && b.category == f.Category) &&
-                (intactOnly.IsChecked != true || f.Confidence != RecoveryConfidence.Uncertain) &&
-                (namedOnly.IsChecked != true || f.Source != RecoverySource.Carved)).ToList();
-        }
-
-        void Refresh()
-        {
-            List<RecoveredFile> picked = Selected();
-            // Negative sizes count as zero so an unknown size cannot shrink the total.
-            summary.Text = $"{picked.Count:N0} of {files.Count:N0} files will be recovered ({AppServices.FormatBytes(picked.Sum(f => Math.Max(0L, f.SizeBytes)))}).";
-            // Recover stays disabled while nothing would be picked, such as when every category is
-            // unchecked.
-            dialog.IsPrimaryButtonEnabled = picked.Count > 0;
-        }
-        StackPanel categoryPanel = new() { Spacing = 2, Margin = new(8, 0, 0, 0) };
-        IEnumerable<FileCategory> categoriesPresent = files.Select(f => f.Category).Distinct();
-        bool useGroups = AppServices.Instance.Settings.Current.GroupFilesByType;
-        // Groups are sorted by name, except the Other group, which always goes last.
-        foreach (IGrouping<string, FileCategory> group in categoriesPresent
-            .GroupBy(c => FileCategoryMap.GroupOf(c))
-            .OrderBy(g => g.Key == FileCategoryMap.OtherGroup ? 1 : 0)
-            .ThenBy(g => g.Key))
-        {
-            Expander expander = new()
-            {
-                Header = $"{group.Key}  ({files.Count(f => group.Contains(f.Category)):N0})",
-                IsExpanded = true,
-                Padding = new(4),
-                HorizontalContentAlignment = HorizontalAlignment.Left,
-                HorizontalAlignment = HorizontalAlignment.Stretch,
-            };
-            StackPanel groupPanel = new() { Spacing = 2, Margin = new(4, 0, 0, 0) };
-            foreach (FileCategory category in group.OrderBy(c => FileCategoryMap.DisplayName(c)))
-            {
-                CheckBox box = new() { IsChecked = true, Content = $"{FileCategoryMap.DisplayName(category)}  ({files.Count(f => f.Category == category):N0})" };
-                box.Checked += (_, _) => Refresh();
-                box.Unchecked += (_, _) => Refresh();
-                boxes.Add((box, category));
-                // Without grouping, the boxes go straight into the flat panel and the expander
-                // built above is discarded.
-                if (useGroups)
-                {
-                    groupPanel.Children.Add(box);
-                }
-                else
-                {
-                    categoryPanel.Children.Add(box);
-                }
-            }
-            if (useGroups)
-            {
-                expander.Content = groupPanel;
-                categoryPanel.Children.Add(expander);
-            }
-        }
-        foreach (CheckBox option in new[] { intactOnly, namedOnly })
-        {
-            option.Checked += (_, _) => Refresh();
-            option.Unchecked += (_, _) => Refresh();
-        }
-        dialog.Content = new StackPanel { Spacing = 6, Children = { categoryPanel, new TextBlock { Text = "Refine further" }, intactOnly, namedOnly, summary } };
-        Refresh();
-        if (await DialogTheme.ShowThemedAsync(dialog) != ContentDialogResult.Primary)
-        {
-            return;
-        }
-        // Read again after the dialog closes, using the final checkbox states.
-        List<RecoveredFile> picked = Selected();
-        if (picked.Count == 0)
-        {
-            return;
-        }
-        await RunRecoveryAsync(picked);
-    }
-
     private async Task ShowPreviewAsync(RecoveredFileViewModel vm)
     {
         // Any earlier preview still loading is cancelled, so a slower, older result cannot
@@ -228,14 +32,14 @@ public sealed partial class ScanPage : Page
         {
             // Checked after the spinner starts; the finally block still stops it when returning
             // early.
-            CarvedFile? target = _currentTarget;
+            ScanTarget? target = _currentTarget;
             if (target is null)
             {
                 return;
             }
             // The bytes are read off the UI thread; the bitmap source is created on the UI thread
             // (it belongs to it).
-            PreviewResult result = await Task.Run(() => PreviewService.Load(target, vm.File.Checkpoints), cts.Token);
+            PreviewResult result = await Task.Run(() => ReadPreview(vm, target, cts.Token), cts.Token);
             // Task.Run only observes the token before it starts, so cancellation is checked again
             // after the load returns.
             if (cts.Token.IsCancellationRequested)
@@ -312,9 +116,8 @@ public sealed partial class ScanPage : Page
         }
     }
 
-    private async Task<ContentDialogResult> ShowLeaveScanDialogAsync()
+    private async Task<ContentDialogResult> ShowLeaveScanDialogAsync(LeaveScanDialog dialog)
     {
-        LeaveScanDialog dialog = new(XamlRoot);
         void Update()
         {
             // Progress reads 1 once the scan is done and null while the bar is indeterminate.
@@ -343,6 +146,9 @@ public sealed partial class ScanPage : Page
             timer.Stop();
         }
     }
+
+    /// <summary>The memory watchdog: the scan's memory timer checks once a second.</summary>
+    private void OnMemoryTick(DispatcherQueueTimer sender, object args) => CheckMemory();
 
     private async void CheckMemory()
     {
@@ -376,13 +182,7 @@ public sealed partial class ScanPage : Page
         dialog.Update(reading, _all.Count + _incoming.Count);
         DispatcherQueueTimer timer = DispatcherQueue.CreateTimer();
         timer.Interval = TimeSpan.FromSeconds(1);
-        timer.Tick += (_, _) =>
-        {
-            if (SystemMemory.TryRead(out MemoryReading current))
-            {
-                dialog.Update(current, _all.Count + _incoming.Count);
-            }
-        };
+        timer.Tick += (_, _) => RefreshLowMemoryDialog(dialog);
         try
         {
             timer.Start();

@@ -338,12 +338,13 @@ public sealed partial class ScanPage : Page
         }
 
         RecoverySource source = vm.Model.Source;
-        // Index 1 keeps every source except Orphaned and Carved.
+        // Index 1 keeps every source except shadow copies and carving. The indexes follow the
+        // labels: 2 is "carved", 3 is "vss".
         return SourceFilterCombo.SelectedIndex switch
         {
-            1 => source is not (RecoverySource.Orphaned or RecoverySource.Carved),
-            2 => source == RecoverySource.Orphaned,
-            3 => source == RecoverySource.Carved,
+            1 => source is not (RecoverySource.ShadowCopy or RecoverySource.SignatureCarving),
+            2 => source == RecoverySource.SignatureCarving,
+            3 => source == RecoverySource.ShadowCopy,
             _ => true,
         };
     }
