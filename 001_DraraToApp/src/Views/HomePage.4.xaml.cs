@@ -15,17 +15,17 @@ public sealed partial class HomePage
     /// <summary>File type rows, matching xaml order.</summary>
     private (CheckBox Box, FileCategory Category)[] FileTypeItems =>
     [
-        (FilterPhotos, FileCategory.Image),
-        (FilterDocs, FileCategory.Document),
+        (FilterPhotos, FileCategory.Photos),
+        (FilterDocs, FileCategory.Documents),
         (FilterVideo, FileCategory.Video),
         (FilterAudio, FileCategory.Audio),
         (FilterEmail, FileCategory.Email),
-        (FilterArchives, FileCategory.Archive),
+        (FilterArchives, FileCategory.Archives),
         (FilterDatabase, FileCategory.Database),
-        (FilterWeb, FileCategory.Web),
-        (FilterBookmarks, FileCategory.Bookmark),
+        (FilterWeb, FileCategory.WebFiles),
+        (FilterBookmarks, FileCategory.Bookmarks),
         (FilterUnsaved, FileCategory.Unsaved),
-        (FilterGames, FileCategory.Game),
+        (FilterGames, FileCategory.Games),
         (FilterOther, FileCategory.Other),
     ];
 
@@ -373,9 +373,9 @@ public sealed partial class HomePage
         var request = new ScanRequest(
             _selected,
             DeepScan: ScanModeCombo.SelectedIndex == 1,
-            UnallocatedOnly: UnallocatedOnlyCheckBox.IsChecked == true,
+            CarveUnallocatedOnly: UnallocatedOnlyCheckBox.IsChecked == true,
             Categories: categories,
-            NameContains: string.IsNullOrWhiteSpace(KeywordBox.Text) ? null : KeywordBox.Text.Trim(),
+            Keyword: string.IsNullOrWhiteSpace(KeywordBox.Text) ? null : KeywordBox.Text.Trim(),
             FolderFilter: _folderFilter);
 
         // The chosen mode is saved as the default before handing off, even if the main window
