@@ -39,15 +39,15 @@ public sealed partial class HomePage : Page
         {
             case HomeCategory.HardDrives:
                 groups.Add((_s["home.group.internal"],
-                    devices.Where(t => t.Kind == TargetKind.Partition).ToList()));
+                    devices.Where(t => t.Kind == TargetKind.FixedDisk).ToList()));
                 groups.Add((_s["home.group.whole"],
-                    devices.Where(t => t.Kind == TargetKind.PhysicalDrive).ToList()));
+                    devices.Where(t => t.Kind == TargetKind.PhysicalDisk).ToList()));
                 break;
             case HomeCategory.Removable:
                 groups.Add((_s["home.group.usb"],
-                    devices.Where(t => t.Kind == TargetKind.RemovableVolume).ToList()));
+                    devices.Where(t => t.Kind == TargetKind.RemovableUsb).ToList()));
                 groups.Add((_s["home.group.cards"],
-                    devices.Where(t => t.Kind == TargetKind.MemoryCard).ToList()));
+                    devices.Where(t => t.Kind == TargetKind.SdCard).ToList()));
                 break;
             case HomeCategory.Images:
                 groups.Add((_s["home.group.images"], _catalog.Images.ToList()));
@@ -55,7 +55,7 @@ public sealed partial class HomePage : Page
             case HomeCategory.LostPartitions:
                 groups.Add((_s["home.group.found"], _catalog.Found.ToList()));
                 groups.Add((_s["home.group.lost"],
-                    devices.Where(t => t.Kind == TargetKind.UnallocatedRegion).ToList()));
+                    devices.Where(t => t.Kind == TargetKind.Partition).ToList()));
                 break;
         }
 
@@ -81,7 +81,7 @@ public sealed partial class HomePage : Page
 
             // Every item in a group has the same Kind in the device-filtered groups, so the first
             // item decides whether the whole-disk hint applies.
-            var hint = items[0].Kind == TargetKind.PhysicalDrive
+            var hint = items[0].Kind == TargetKind.PhysicalDisk
                 ? _s["home.group.whole.hint"] : null;
             // The count pill is used only for lost partitions. GroupHeader still falls back to
             // plain text whenever a hint is given.
@@ -278,7 +278,6 @@ public sealed partial class HomePage : Page
         "<TextBlock Text='{Binding Line2}' FontSize='12' TextTrimming='CharacterEllipsis' Foreground='{StaticResource ModernistMutedBrush}'/>" +
         "</StackPanel></Grid></DataTemplate>");
 
-    private DataTemplate? SessionTemplate;
 
     private static DataTemplate BuildActionTemplate() => (DataTemplate)XamlReader.Load(
         "<DataTemplate xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation'>" +
@@ -336,6 +335,117 @@ public sealed partial class HomePage : Page
             });
         }
         return row;
+    }
+
+    /// <summary>
+    /// Memory cards from cameras and phones: a note that a deep scan finds their photos and
+    /// videos by content, with the formats as chips. The chip row's direction follows the page
+    /// width (see OnPageSizeChangedCompact), so it is kept in _cameraFormats.
+    /// </summary>
+    private FrameworkElement BuildCameraCardPanel()
+    {
+        var res = Application.Current.Resources;
+        _cameraFormats = new StackPanel
+        {
+            Orientation = ActualWidth > 0 && ActualWidth < 900 ? Orientation.Vertical : Orientation.Horizontal,
+            Spacing = 8,
+        };
+        foreach (var format in new[] { "JPEG / HEIC", "RAW (CR2, CR3, NEF, ARW, DNG)", "MP4 / MOV" })
+        {
+            _cameraFormats.Children.Add(new Border
+            {
+                CornerRadius = new CornerRadius(5),
+                Padding = new Thickness(10, 4, 10, 4),
+                Background = (Brush)res["ModernistSurfaceHoverBrush"],
+                Child = new TextBlock { Text = format, FontSize = 13, Foreground = (Brush)res["ModernistMutedBrush"] },
+            });
+        }
+
+        var panel = new StackPanel { Spacing = 8 };
+        panel.Children.Add(new TextBlock
+        {
+            Text = "Memory card from a camera or phone?",
+            FontWeight = FontWeights.SemiBold,
+            Foreground = (Brush)res["ModernistTextBrush"],
+        });
+        panel.Children.Add(new TextBlock
+        {
+            Text = "Put the card in a card reader (the camera's own cable does not show the card as a drive), then run a Deep scan: it finds photos and videos by their content, even after the card was formatted.",
+            TextWrapping = TextWrapping.Wrap,
+            Foreground = (Brush)res["ModernistMutedBrush"],
+        });
+        panel.Children.Add(_cameraFormats);
+        return new Border
+        {
+            CornerRadius = new CornerRadius(8),
+            Padding = new Thickness(16, 12, 16, 12),
+            BorderThickness = new Thickness(1),
+            BorderBrush = (Brush)res["ModernistBorderBrush"],
+            Background = (Brush)res["ModernistSurfaceBrush"],
+            Child = panel,
+        };
+    }
+
+    /// <summary>
+    /// A drive card was picked in one of the group grids: only one card is selected across all
+    /// groups, it becomes the scan source, and a quick location stops being the scope.
+    /// </summary>
+    private void OnCardSelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        if (sender is not GridView grid) return;
+        foreach (var removed in e.RemovedItems)
+        {
+            if (grid.ContainerFromItem(removed) is GridViewItem old) StyleDriveContainer(old, false);
+            else if (removed is DriveCardViewModel card) card.IsSelected = false;
+        }
+        if (grid.SelectedItem is not DriveCardViewModel picked) return;
+
+        foreach (var other in _groupGrids)
+            if (!ReferenceEquals(other, grid)) other.SelectedItem = null;
+        if (grid.ContainerFromItem(picked) is GridViewItem container) StyleDriveContainer(container, true);
+        else picked.IsSelected = true;
+
+        // A picked card means the whole drive, so any folder scope from a location card goes.
+        if (_folderFilter is not null || _activeLocationKey is not null)
+        {
+            _folderFilter = null;
+            _folderFilterLabel = null;
+            HighlightLocation(null);
+        }
+        SetSelection(picked.Target);
+    }
+
+    /// <summary>
+    /// Paints a drive card's container like a location card, and ties the template's selection
+    /// mark and lock badge to the card shown in it (containers are recycled between cards).
+    /// </summary>
+    private static void StyleDriveContainer(GridViewItem container, bool selected)
+    {
+        StyleLocationContainer(container, selected);
+        if (container.Content is not DriveCardViewModel card) return;
+        card.IsSelected = selected;
+        if (container.ContentTemplateRoot is FrameworkElement root
+            && root.FindName("SelectionMark") is FrameworkElement mark
+            && root.FindName("LockBadge") is FontIcon lockBadge)
+            BindDriveCardBadges(card, mark, lockBadge);
+    }
+
+    /// <summary>Unselects every drive card, for when a quick location becomes the scope.</summary>
+    private void ClearDriveCardSelection()
+    {
+        foreach (var grid in _groupGrids)
+            grid.SelectedItem = null;
+    }
+
+    /// <summary>Marks the quick-location card with <paramref name="key"/> as active; null marks none.</summary>
+    private void HighlightLocation(string? key)
+    {
+        _activeLocationKey = key;
+        // Only realised containers are repainted here; the rest are painted as they appear
+        // (ContainerContentChanging in RenderGroups).
+        foreach (var item in ActionsGrid.Items)
+            if (item is ActionCard card && ActionsGrid.ContainerFromItem(item) is GridViewItem container)
+                StyleLocationContainer(container, card.Key == key);
     }
 
     private static void StyleLocationContainer(GridViewItem container, bool selected)

@@ -23,15 +23,42 @@ public sealed partial class HomePage : Page
     {
         var viewModel = new DriveCardViewModel(t);
         var size = t.Length > 0 ? " · " + AppServices.FormatBytes(t.Length) : "";
-        return t.Kind == TargetKind.Image
+        return t.Kind == TargetKind.DiskImage
             ? viewModel.Title + size
             : viewModel.Title + " · " + t.FileSystemName + size;
     }
 
+    /// <summary>Title of the warning <see cref="SetSelection"/> shows for a disk with BitLocker on it.</summary>
+    private const string BitLockerWarningTitle = "This disk holds a BitLocker drive";
+
+    /// <summary>
+    /// Makes <paramref name="target"/> the source the scan buttons start (null: none) and shows
+    /// it, with the quick location it is scoped to, in the scan bar.
+    /// </summary>
+    private void SetSelection(ScanTarget? target)
+    {
+        _selected = target;
+        SelectionText.Text = target is null ? _s["home.noselection"]
+            : _folderFilterLabel is null ? TargetLine(target)
+            : _folderFilterLabel + " · " + TargetLine(target);
+        // Whether Quick is possible depends on the source, so the mode buttons are repainted.
+        UpdateOptionsSummary();
+
+        // Read without a drive letter, a BitLocker volume is only ciphertext; through its letter
+        // Windows decrypts it, so only whole disks and unlettered partitions are warned about.
+        if (target is { DriveLetter: null, Kind: TargetKind.PhysicalDisk or TargetKind.Partition }
+            && IsBitLockerDisk(target))
+            ShowWarning(BitLockerWarningTitle,
+                "Files on its BitLocker drive are encrypted on the disk itself and cannot be found this way. Unlock that drive and scan it through its drive letter instead.",
+                true);
+        else if (WarningBar.Title == BitLockerWarningTitle)
+            ShowWarning("", "", false);
+    }
+
     private bool IsBitLockerDisk(ScanTarget disk) =>
         _catalog.Devices.Any(t => t.PhysicalDiskNumber == disk.PhysicalDiskNumber
-                               && t.Kind != TargetKind.Image
-                               && (t.FileSystem == FileSystemKind.Bitlocker || IsBitLockerVolume(t)));
+                               && t.Kind != TargetKind.DiskImage
+                               && (t.FileSystem == FileSystemKind.BitLocker || IsBitLockerVolume(t)));
 
     /// <summary>True when the volume is currently BitLocker-protected. <c>Win32_EncryptableVolume</c> needs admin; on any failure we report false.</summary>
     private static bool IsBitLockerVolume(ScanTarget volume)
@@ -196,7 +223,7 @@ public sealed partial class HomePage : Page
         _folderFilter = FolderScope(folderPath);
         _folderFilterLabel = label;
         HighlightLocation(locationKey);
-        if (_category != HomeCategory.AllDrives && drive.Kind == TargetKind.HardDrive
+        if (_category != HomeCategory.HardDrives && drive.Kind == TargetKind.FixedDisk
             && App.MainAppWindow is MainWindow win)
             win.SelectCategory(HomeCategory.HardDrives);
         ClearDriveCardSelection();
@@ -272,8 +299,8 @@ public sealed partial class HomePage : Page
             var phase = p.Phase switch
             {
                 ImagingPhase.Copying => "Copying readable areas",
-                ImagingPhase.Grouping => "Going back for skipped areas",
-                ImagingPhase.Retrying => "Reading damaged areas sector by sector",
+                ImagingPhase.RetryingSkipped => "Going back for skipped areas",
+                ImagingPhase.ScrapingBadAreas => "Reading damaged areas sector by sector",
                 _ => "Finished",
             };
             status.Text = $"{phase}\n{VolumeEnumerator.FormatSize(p.RescuedBytes)} of {VolumeEnumerator.FormatSize(p.Total)} saved{(p.BadBytes > 0 ? ", " + VolumeEnumerator.FormatSize(p.BadBytes) + " unreadable" : "")}";

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using DraraTo.App.Services;
-using DraraTo.Core.Models;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
@@ -114,6 +113,31 @@ public sealed partial class HomePage : Page
         HomeInfoBar.Title = title;
         HomeInfoBar.Message = message;
         HomeInfoBar.IsOpen = true;
+    }
+
+    /// <summary>
+    /// The page's warning bar (drives hidden without Administrator rights, BitLocker disks);
+    /// its Restart as Administrator button shows only while the app is not elevated.
+    /// </summary>
+    private void ShowWarning(string title, string message, bool open)
+    {
+        WarningBar.Title = title;
+        WarningBar.Message = message;
+        WarningAction.Visibility = AppServices.IsElevated ? Visibility.Collapsed : Visibility.Visible;
+        WarningBar.IsOpen = open;
+    }
+
+    /// <summary>"Can't find your drive?": says why drives can be missing.</summary>
+    private void OnHelpElevateClick(object sender, RoutedEventArgs e) =>
+        ShowWarning(_s["home.cantfind"],
+            "Without Administrator rights Windows does not let the app open whole disks or partitions without a drive letter, so they are not listed. Restart the app as Administrator to see them.",
+            true);
+
+    private void OnWarningActionClick(object sender, RoutedEventArgs e)
+    {
+        // On success the elevated copy starts and this process exits; false means it did not start.
+        if (!AppServices.RestartElevated())
+            ShowInfo(InfoBarSeverity.Warning, "Could not restart", "Windows did not start the elevated copy, or the prompt was declined.");
     }
 
     /// <summary>Native handle of the main window.</summary>

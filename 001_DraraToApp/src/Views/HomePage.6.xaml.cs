@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -35,29 +36,59 @@ public sealed partial class HomePage : Page
         });
     }
 
-    /// <summary>Right-click menu on a recent scan: open it or delete it.</summary>
-    void AttachRecentScanMenu(GridView grid)
+    /// <summary>The recent-scan card under a right-tap, if the tap was on one.</summary>
+    static bool GetItemHit(GridView grid, object originalSource, [NotNullWhen(true)] out SessionCard? card)
     {
-        grid.RightTapped += (_, e) =>
-        {
-            // Right-clicks on anything whose DataContext is not a SessionCard are left unhandled.
-            if ((e.OriginalSource as FrameworkElement)?.DataContext is not SessionCard card)
-                return;
+        // Right-clicks on anything whose DataContext is not a SessionCard are left unhandled.
+        card = (originalSource as FrameworkElement)?.DataContext as SessionCard;
+        return card is not null;
+    }
 
-            var menu = new MenuFlyout();
-            var open = new MenuFlyoutItem { Text = "Open", Icon = new FontIcon { Glyph = "\uE8E5" } };
-            open.Click += async (_, _) =>
-            {
-                if (App.MainAppWindow is MainWindow window)
-                    await window.OpenSessionAsync(card.Info.SessionPath);
-            };
-            var delete = new MenuFlyoutItem { Text = "Delete this scan", Icon = new FontIcon { Glyph = "\uE74D" } };
-            delete.Click += (_, _) => App.Services.Sessions.Delete(card.Info);
-            menu.Items.Add(open);
-            menu.Items.Add(delete);
-            menu.ShowAt(grid, e.GetPosition(grid));
-            e.Handled = true;
+    /// <summary>Right-click menu on a recent scan: open it or delete it.</summary>
+    void ShowSessionMenu(GridView grid, SessionCard card, Windows.Foundation.Point position)
+    {
+        var menu = new MenuFlyout();
+        var open = new MenuFlyoutItem { Text = "Open", Icon = new FontIcon { Glyph = "\uE8E5" } };
+        open.Click += async (_, _) =>
+        {
+            if (App.MainAppWindow is MainWindow window)
+                await window.OpenSessionAsync(card.Info.SessionPath);
         };
+        // Deleting raises Sessions.Changed, which redraws the list without this card.
+        var delete = new MenuFlyoutItem { Text = "Delete this scan", Icon = new FontIcon { Glyph = "\uE74D" } };
+        delete.Click += (_, _) => App.Services.Sessions.Delete(card.Info);
+        menu.Items.Add(open);
+        menu.Items.Add(delete);
+        menu.ShowAt(grid, position);
+    }
+
+    /// <summary>
+    /// The Lost partitions view's search bar: the start/stop button, the last outcome and a
+    /// progress bar. It is rebuilt on every render, so the outcome comes back from
+    /// _partitionStatus and the button and bar from whether a search is still running.
+    /// </summary>
+    FrameworkElement BuildPartitionSearchPanel()
+    {
+        var running = _partitionSearch is not null;
+        var label = new TextBlock { Text = running ? _s["parts.stop"] : _s["parts.start"] };
+        var button = new Button { Content = label, Style = (Style)Application.Current.Resources["ModernistPrimaryButton"] };
+        var status = new TextBlock
+        {
+            Text = _partitionStatus,
+            TextWrapping = TextWrapping.Wrap,
+            VerticalAlignment = VerticalAlignment.Center,
+            Style = (Style)Application.Current.Resources["ModernistCaption"],
+        };
+        var bar = new ProgressBar { Maximum = 1, Visibility = running ? Visibility.Visible : Visibility.Collapsed };
+        AttachPartitionSearch(button, status, label, bar);
+
+        var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 12 };
+        row.Children.Add(button);
+        row.Children.Add(status);
+        var panel = new StackPanel { Spacing = 8 };
+        panel.Children.Add(row);
+        panel.Children.Add(bar);
+        return panel;
     }
 
     /// <summary>Starts or stops the search for deleted partitions on all physical disks.</summary>
@@ -115,7 +146,7 @@ public sealed partial class HomePage : Page
                             + (partition.Label == null ? "" : " \"" + partition.Label + "\"");
                         found.Add(new ScanTarget(disk.DevicePath, partition.StartOffset, partition.Length, partition.FileSystem,
                             $"Disk {disk.PhysicalDiskNumber}: {_s["parts.deleted"]} · {name} · {VolumeEnumerator.FormatSize(partition.Length)} at {VolumeEnumerator.FormatSize(partition.StartOffset)}",
-                            TargetKind.DeletedPartition, null, disk.PhysicalDiskNumber, -1L, partition.Label));
+                            TargetKind.Partition, null, disk.PhysicalDiskNumber, -1L, partition.Label));
                     }
                 }
 
