@@ -278,7 +278,6 @@ public sealed partial class HomePage : Page
         "<TextBlock Text='{Binding Line2}' FontSize='12' TextTrimming='CharacterEllipsis' Foreground='{StaticResource ModernistMutedBrush}'/>" +
         "</StackPanel></Grid></DataTemplate>");
 
-
     private static DataTemplate BuildActionTemplate() => (DataTemplate)XamlReader.Load(
         "<DataTemplate xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation'>" +
         "<Grid Padding='12,7' ColumnSpacing='14' Background='Transparent' ToolTipService.ToolTip='{Binding Subtitle}'>" +
