@@ -15,14 +15,14 @@ namespace DraraTo.Core.Carving
         long Length,
         bool Exact,            // length was measured by walking the format, not just a max size
         string Extension,      // corrected extension, e.g. .mts instead of .ts
-        string Notes)
+        string? Notes)
     {
         /// <summary>
         /// The intact pieces of this file when it isn't one stretch. Null
         /// when it's a single run. SourceOffset on these is absolute on the device;
         /// StartOffset is the first of them.
         /// </summary>
-        public IReadOnlyList<CarvedExtent> Extents { get; init; }
+        public IReadOnlyList<CarvedExtent>? Extents { get; init; }
 
         /// <summary>
         /// The length was measured by walking the file, not clipped by a size limit or

@@ -46,7 +46,7 @@ namespace DraraTo.Core.Carving.Formats
                 // with offsets relative to the archive start.
                 if (start + cdOffset + cdSize == candidate)
                 {
-                    string kind = ZipKinds.Guess(r, start, end - start, candidate, nameLength, out string why);
+                    string kind = ZipKinds.Guess(r, start, end - start, candidate, nameLength, out string? why);
                     return new MeasureResult(end - start, true, kind, why);
                 }
                 var reassembled = ZipReassembly.TryReassemble(r, start, candidate);
@@ -54,7 +54,7 @@ namespace DraraTo.Core.Carving.Formats
                 {
                     long total = 0;
                     foreach (var e in reassembled) total += e.Length;
-                    string kind = ZipKinds.Guess(r, start, end - start, candidate, nameLength, out string why);
+                    string kind = ZipKinds.Guess(r, start, end - start, candidate, nameLength, out string? why);
                     return new MeasureResult(total, true, kind,
                         $"Reassembled from {reassembled.Count} fragments." + (why == null ? "" : " " + why))
                     { Extents = reassembled };
@@ -66,7 +66,7 @@ namespace DraraTo.Core.Carving.Formats
             // Nothing consistent - report the first match and let the user judge by
             // opening the extracted file.
             long fallbackEnd = cdPos + 22 + r.ReadUInt16LE(cdPos + 20);
-            string fallbackKind = ZipKinds.Guess(r, start, fallbackEnd - start, cdPos, nameLength, out string fallbackWhy);
+            string fallbackKind = ZipKinds.Guess(r, start, fallbackEnd - start, cdPos, nameLength, out string? fallbackWhy);
             return new MeasureResult(fallbackEnd - start, false, fallbackKind,
                 "Directory offsets don't match: the file may be fragmented or damaged." +
                 (fallbackWhy == null ? "" : " " + fallbackWhy));
