@@ -28,7 +28,8 @@ public static class ZipReassembly
     /// <paramref name="start"/> and a tail that ends with that directory, otherwise null. Like
     /// <see cref="Mp4Reassembly"/> every verdict comes from the container: each part's local
     /// header and CRC-32 must check out where the split puts it, and a cut that cannot be
-    /// established is refused rather than guessed.
+    /// established is refused rather than guessed. Scope: two pieces, the tail after the head on
+    /// the device and holding the whole central directory.
     /// </summary>
     public static IReadOnlyList<CarvedExtent>? TryReassemble(CarveReader r, long start, long eocdOffset)
     {
