@@ -255,7 +255,7 @@ internal static class Mp4Reassembly
     }
 
     /// <summary>Sibling boxes of the given type as (payload start, box end) pairs (ISO 14496-12 box headers).</summary>
-    private static IEnumerable<(int Start, int End)> Children(byte[] data, int from, int to, string type)
+    internal static IEnumerable<(int Start, int End)> Children(byte[] data, int from, int to, string type)
     {
         int pos = from;
         // Stops at a truncated header, a size below 8, or a box overrunning its parent, so damaged
