@@ -149,9 +149,10 @@ public static partial class VideoRepair
                         outStream.Position = ownMoov.Offset + 4;
                         outStream.Write("free"u8);
                     }
-                    // A 32-bit 'mdat' size of zero meant "to end of file"; now that the index
+                    // A 32-bit 'mdat' size of zero meant "to end of file", and one running past a
+                    // file that was cut short would hide the index behind it; now that the index
                     // follows it, give it its real size.
-                    if (mdat.Size == 0 && mdat.Offset > 0 && mdat.HeaderSize == 8)
+                    if ((mdat.Size == 0 || mdat.Offset + mdat.Size > dataEnd) && mdat.Offset > 0 && mdat.HeaderSize == 8)
                     {
                         outStream.Position = mdat.Offset;
                         Span<byte> sz = stackalloc byte[4];
