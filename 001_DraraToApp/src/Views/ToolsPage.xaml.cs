@@ -201,9 +201,10 @@ public sealed partial class ToolsPage : Page
                     if (App.MainAppWindow is MainWindow w)
                         w.SelectCategory(card.Key switch
                         {
-                            "partitions" => HomeCategory.Partitions,
-                            "image" => HomeCategory.Image,
-                            _ => HomeCategory.BackupRestore,
+                            "partitions" => HomeCategory.LostPartitions,
+                            "image" => HomeCategory.Images,
+                            // Backing up a drive is an action card of the hard-drive list.
+                            _ => HomeCategory.HardDrives,
                         });
                     break;
                 case "rescue":
