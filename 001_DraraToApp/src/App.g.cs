@@ -2,9 +2,10 @@ using System.Linq;
 
 namespace DraraTo.App
 {
+    // IXamlMetadataProvider comes with its members from the XAML compiler's XamlTypeInfo.g.cs,
+    // which only its second pass writes; naming it here as well broke the first pass's compile.
     public partial class App : 
-        global::Microsoft.UI.Xaml.Application, 
-        global::Microsoft.UI.Xaml.Markup.IXamlMetadataProvider
+        global::Microsoft.UI.Xaml.Application
     {
         private static readonly global::System.Threading.Mutex RunningMutex;
 
