@@ -3,7 +3,7 @@ using System.Linq;
 namespace DraraTo.App
 {
     // IXamlMetadataProvider comes with its members from the XAML compiler's XamlTypeInfo.g.cs,
-    // which only its second pass writes; naming it here as well broke the first pass's compile.
+    // which only its second pass writes; naming it here too fails the first pass's compile.
     public partial class App : 
         global::Microsoft.UI.Xaml.Application
     {
