@@ -15,10 +15,10 @@ public interface IFileSystemScanner
     /// including deleted ones it can still describe (NTFS MFT records with the
     /// in-use flag cleared, FAT directory entries starting with 0xE5, etc).
     /// </summary>
-    IEnumerable<RecoveredFile> Scan(IBlockDevice device, IProgress<ScanProgress> progress, CancellationToken ct);
+    IEnumerable<RecoveredFile> Scan(IBlockDevice device, IProgress<ScanProgress>? progress, CancellationToken ct);
 
     /// <summary>Which clusters of the scanned volume are allocated or free.</summary>
-    IAllocationMap AllocationMap { get; }
+    IAllocationMap? AllocationMap { get; }
 
     /// <summary>The folder path a file this scanner produced lives in.</summary>
     string ResolveFolderPath(RecoveredFile file);

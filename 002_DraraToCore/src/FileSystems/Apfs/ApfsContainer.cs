@@ -127,7 +127,7 @@ internal sealed class ApfsContainer
                 RootTreeOid: BinaryPrimitives.ReadUInt64LittleEndian(vsb.AsSpan(136)),
                 RootIsPhysical: (rootTreeType & 0x4000_0000) != 0,
                 Encrypted: (BinaryPrimitives.ReadUInt64LittleEndian(vsb.AsSpan(264)) & 0x1) == 0,
-                VolumeOid: (long)BinaryPrimitives.ReadUInt64LittleEndian(vsb.AsSpan(184)));
+                FileCount: (long)BinaryPrimitives.ReadUInt64LittleEndian(vsb.AsSpan(184)));
         }
     }
 

@@ -45,6 +45,58 @@ public sealed class ExtVolume
     readonly ushort[] _groupFlags;
     readonly uint[] _unusedInodes;
 
+    /// <summary>Reads the superblock (byte 1024) and the group descriptor table after it.</summary>
+    public ExtVolume(IBlockDevice device)
+    {
+        _device = device;
+        var sb = device.ReadExact(1024, 1024);
+        if (BinaryPrimitives.ReadUInt16LittleEndian(sb.AsSpan(0x38)) != 0xEF53)
+            throw new InvalidDataException("No ext superblock at byte 1024: the volume is not ext2/3/4 or its superblock is damaged.");
+
+        uint compat = BinaryPrimitives.ReadUInt32LittleEndian(sb.AsSpan(0x5C));
+        uint incompat = BinaryPrimitives.ReadUInt32LittleEndian(sb.AsSpan(0x60));
+        uint roCompat = BinaryPrimitives.ReadUInt32LittleEndian(sb.AsSpan(0x64));
+        // INCOMPAT_64BIT: block counts and descriptor fields gain a high half.
+        bool is64 = (incompat & 0x80) != 0;
+
+        InodesCount = BinaryPrimitives.ReadUInt32LittleEndian(sb);
+        BlocksCount = BinaryPrimitives.ReadUInt32LittleEndian(sb.AsSpan(0x04))
+                      | (is64 ? (long)BinaryPrimitives.ReadUInt32LittleEndian(sb.AsSpan(0x150)) << 32 : 0);
+        FirstDataBlock = BinaryPrimitives.ReadUInt32LittleEndian(sb.AsSpan(0x14));
+        BlockSize = 1024 << (int)BinaryPrimitives.ReadUInt32LittleEndian(sb.AsSpan(0x18));
+        BlocksPerGroup = BinaryPrimitives.ReadUInt32LittleEndian(sb.AsSpan(0x20));
+        InodesPerGroup = BinaryPrimitives.ReadUInt32LittleEndian(sb.AsSpan(0x28));
+        // Revision 0 has fixed 128-byte inodes and no inode size field.
+        InodeSize = BinaryPrimitives.ReadUInt32LittleEndian(sb.AsSpan(0x4C)) == 0 ? 128 : BinaryPrimitives.ReadUInt16LittleEndian(sb.AsSpan(0x58));
+        HasJournal = (compat & 0x4) != 0;
+        JournalInode = BinaryPrimitives.ReadUInt32LittleEndian(sb.AsSpan(0xE0));
+        // RO_COMPAT_METADATA_CSUM replaces RO_COMPAT_GDT_CSUM; either one keeps bg_itable_unused.
+        HasMetadataChecksums = (roCompat & 0x400) != 0;
+        HasGroupChecksums = (roCompat & 0x10) != 0 || HasMetadataChecksums;
+        Label = Encoding.UTF8.GetString(sb, 0x78, 16).TrimEnd('\0');
+
+        // The descriptor table starts in the block after the superblock's: block 2 with 1 KiB
+        // blocks, block 1 otherwise. Descriptors are 32 bytes, or s_desc_size on 64-bit volumes.
+        int groups = (int)((BlocksCount - FirstDataBlock + BlocksPerGroup - 1) / BlocksPerGroup);
+        int descSize = is64 ? Math.Max(32, (int)BinaryPrimitives.ReadUInt16LittleEndian(sb.AsSpan(0xFE))) : 32;
+        var table = device.ReadExact((FirstDataBlock + 1) * BlockSize, groups * descSize);
+        _blockBitmap = new long[groups];
+        _inodeBitmap = new long[groups];
+        _inodeTable = new long[groups];
+        _groupFlags = new ushort[groups];
+        _unusedInodes = new uint[groups];
+        for (int g = 0; g < groups; g++)
+        {
+            var d = table.AsSpan(g * descSize, descSize);
+            bool wide = descSize >= 64;
+            _blockBitmap[g] = BinaryPrimitives.ReadUInt32LittleEndian(d) | (wide ? (long)BinaryPrimitives.ReadUInt32LittleEndian(d[0x20..]) << 32 : 0);
+            _inodeBitmap[g] = BinaryPrimitives.ReadUInt32LittleEndian(d[0x04..]) | (wide ? (long)BinaryPrimitives.ReadUInt32LittleEndian(d[0x24..]) << 32 : 0);
+            _inodeTable[g] = BinaryPrimitives.ReadUInt32LittleEndian(d[0x08..]) | (wide ? (long)BinaryPrimitives.ReadUInt32LittleEndian(d[0x28..]) << 32 : 0);
+            _groupFlags[g] = BinaryPrimitives.ReadUInt16LittleEndian(d[0x12..]);
+            _unusedInodes[g] = BinaryPrimitives.ReadUInt16LittleEndian(d[0x1C..]) | (wide ? (uint)BinaryPrimitives.ReadUInt16LittleEndian(d[0x32..]) << 16 : 0);
+        }
+    }
+
     public byte[] ReadBlock(long block)
     {
         // A read past the end of the device comes back short, so the block is padded with zeros to

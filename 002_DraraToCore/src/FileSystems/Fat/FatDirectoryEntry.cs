@@ -1,3 +1,4 @@
+using System.Buffers.Binary;
 using System.Text;
 
 namespace DraraTo.Core.FileSystems.Fat;
@@ -147,6 +148,21 @@ public static class FatDirectoryEntryParser
             return (baseName + ext).Trim();
 
         return ext.Length > 0 ? $"{baseName}.{ext}" : baseName;
+    }
+
+    /// <summary>The characters one long-name part holds: 13 UTF-16 units at bytes 1-10, 14-25 and
+    /// 28-31, up to the 0x0000 terminator (the rest of the last part is 0xFFFF padding).</summary>
+    private static string ExtractLongNamePart(ReadOnlySpan<byte> entry)
+    {
+        var sb = new StringBuilder(13);
+        foreach (var (start, count) in new[] { (1, 5), (14, 6), (28, 2) })
+            for (int i = 0; i < count; i++)
+            {
+                char c = (char)BinaryPrimitives.ReadUInt16LittleEndian(entry.Slice(start + i * 2, 2));
+                if (c == '\0' || c == '\uFFFF') return sb.ToString();
+                sb.Append(c);
+            }
+        return sb.ToString();
     }
 
     /// <summary>The 8-bit checksum Windows stores in every LFN part of a name, over the

@@ -381,7 +381,7 @@ public sealed class FatScanner : IFileSystemScanner
         if (!boot.IsValidDataCluster(location.FirstCluster) || bitmapBytes > 512L << 20)
             return;
 
-        long length = Math.Min(location.Length, bitmapBytes);
+        long length = (long)Math.Min(location.Length, (ulong)bitmapBytes);
         var data = new byte[bitmapBytes];
         var clusters = fat.FollowChain(location.FirstCluster, (length + boot.BytesPerCluster - 1) / boot.BytesPerCluster);
         // The bitmap may be stored contiguously without FAT entries, so reading starts at its

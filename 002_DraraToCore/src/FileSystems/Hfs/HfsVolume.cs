@@ -290,8 +290,8 @@ public sealed class HfsVolume
     /// trailing hole up to <see cref="HfsRecord.TotalBlocks"/>).</summary>
     public static List<Recovery.ClusterRun> ToRuns(HfsRecord file)
     {
-        var runs = file.Extents.Select(e => new Recovery.ClusterRun(e.Start, e.Length)).ToList();
-        long mapped = file.Extents.Sum(e => (long)e.Length);
+        var runs = file.Extents.Select(e => new Recovery.ClusterRun(e.StartBlock, e.BlockCount)).ToList();
+        long mapped = file.Extents.Sum(e => (long)e.BlockCount);
         // The blocks beyond the inline extents are unknown here, so they are added as a hole
         // rather than dropped, keeping the run total equal to TotalBlocks.
         if (mapped < file.TotalBlocks)
