@@ -37,11 +37,11 @@ public static class RecycleBinMetadata
     {
         kind = '\0';
         binFileName = null;
-        // "$R" + six letters or digits, then nothing or the extension. The length and dot checks
-        // keep NTFS's own "$R..." names (such as $RmMetadata) out.
+        // "$R" + six capital letters or digits, then nothing or the extension. The case, length
+        // and dot checks keep NTFS's own "$R..." names ($Reparse, $RmMetadata) out.
         if (fileName.Length < 8 || fileName[0] != '$' || (fileName[1] != 'I' && fileName[1] != 'R')) return false;
         for (int i = 2; i < 8; i++)
-            if (!char.IsAsciiLetterOrDigit(fileName[i])) return false;
+            if (!char.IsAsciiLetterUpper(fileName[i]) && !char.IsAsciiDigit(fileName[i])) return false;
         if (fileName.Length > 8 && fileName[8] != '.') return false;
         kind = fileName[1];
         binFileName = fileName.Substring(2);
