@@ -10,8 +10,10 @@ public class QuickScanTests
     public static TheoryData<string, string, string, int> DeletedFiles => new()
     {
         { "ntfs.img", @"\Docs", "report.txt", 1500 },
-        // Deleted to the Recycle Bin, which was then emptied: its $I record names it again.
+        // Deleted to the Recycle Bin, which was then emptied: the $I record names the file again,
+        // in the Windows 10 layout and in the Windows 7 one.
         { "ntfs.img", @"\Users\Ana\Documents", "budget.txt", 1200 },
+        { "ntfs.img", @"\Users\Ana\Desktop", "todo.txt", 900 },
         { "fat32.img", @"\Photos", "Holiday notes from the coast.txt", 3000 },
         { "exfat.img", @"\Travel plans", "Itinerary for the summer trip.txt", 2500 },
         { "ext4.img", @"\letters", "Letter to the council.txt", 4000 },

@@ -12,8 +12,8 @@ trap 'umount "$mnt" 2>/dev/null || true; rm -rf "$work"' EXIT
 keep() { printf 'Kept on the volume.\n' >"$1"; }
 pack() { gzip -9n <"$work/$1" >"$1.gz"; }
 
-# NTFS, 4 MiB: \Docs\report.txt deleted; budget.txt deleted to the Recycle Bin (a $R payload and
-# its $I record in the Windows 10 layout naming C:\Users\Ana\Documents) and the bin then emptied.
+# NTFS, 4 MiB: \Docs\report.txt deleted; budget.txt and todo.txt deleted to the Recycle Bin (each
+# a $R payload and its $I record, in the Windows 10 and the Windows 7 layout), the bin then emptied.
 truncate -s 4M "$work/ntfs.img"
 mkntfs -F -f -q -L DRARATO -c 4096 "$work/ntfs.img" 2>/dev/null
 ntfs-3g "$work/ntfs.img" "$mnt"
@@ -22,11 +22,19 @@ mkdir -p "$mnt/Docs" "$bin"
 keep "$mnt/Docs/keep.txt"
 seq 1 1500 >"$mnt/Docs/report.txt"
 seq 1 1200 >"$bin/\$RQ7W2LX.txt"
-python3 - "$bin/\$IQ7W2LX.txt" "$(stat -c %s "$bin/\$RQ7W2LX.txt")" <<'PY'
-import struct, sys
-path = 'C:\\Users\\Ana\\Documents\\budget.txt\0'
-# version 2, original size, deletion time (FILETIME), path length in characters, path
-open(sys.argv[1], 'wb').write(struct.pack('<qqqi', 2, int(sys.argv[2]), 133500000000000000, len(path)) + path.encode('utf-16-le'))
+seq 1 900 >"$bin/\$R8JD2QA.txt"
+python3 - "$bin" <<'PY'
+import os, struct, sys
+def record(version, name, path):
+    size = os.path.getsize(os.path.join(sys.argv[1], '$R' + name))
+    path = (path + '\0').encode('utf-16-le')
+    # version, original size, deletion time (FILETIME), then the path: version 2 gives its length
+    # in characters, version 1 pads it to 260 characters
+    head = struct.pack('<qqq', version, size, 133500000000000000)
+    body = struct.pack('<i', len(path) // 2) + path if version == 2 else path.ljust(520, b'\0')
+    open(os.path.join(sys.argv[1], '$I' + name), 'wb').write(head + body)
+record(2, 'Q7W2LX.txt', 'C:\\Users\\Ana\\Documents\\budget.txt')
+record(1, '8JD2QA.txt', 'C:\\Users\\Ana\\Desktop\\todo.txt')
 PY
 sync
 rm "$mnt/Docs/report.txt" "$bin"/*
