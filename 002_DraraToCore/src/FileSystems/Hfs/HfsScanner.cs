@@ -56,6 +56,8 @@ public sealed class HfsScanner : IFileSystemScanner
         for (uint node = 0; node < volume.TotalNodes; node++)
         {
             ct.ThrowIfCancellationRequested();
+            if ((node & 1023) == 0)
+                progress?.Report(new ScanProgress(ScanPhase.FileSystem, node, volume.TotalNodes, "Searching HFS+ catalog nodes", deleted.Count));
             foreach (var record in volume.RecordsIn(volume.ReadNode(node))) Take(record);
         }
         int inCatalog = deleted.Count;
