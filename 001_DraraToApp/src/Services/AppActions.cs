@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Diagnostics;
 using Windows.System;
 
@@ -19,7 +20,17 @@ public static class AppActions
         else if (File.Exists(path))
         {
             // The launcher has no "select this item" for plain paths; Explorer's /select does.
-            Process.Start(new ProcessStartInfo("explorer.exe", $"/select,\"{path}\"") { UseShellExecute = true });
+            Reveal(path);
         }
+    }
+
+    /// <summary>Opens Explorer on the folder of <paramref name="file"/> with the file selected.</summary>
+    public static void Reveal(string file)
+    {
+        // The "/select," switch opens Explorer with the file highlighted; the path is quoted so
+        // spaces in it survive. A failure to start Explorer is ignored, because the work that
+        // made the file has already succeeded.
+        try { Process.Start("explorer.exe", "/select,\"" + file + "\""); }
+        catch (Win32Exception) { }
     }
 }

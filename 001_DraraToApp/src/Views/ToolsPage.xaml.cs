@@ -333,7 +333,7 @@ public sealed partial class ToolsPage : Page
         if (success)
         {
             Show(InfoBarSeverity.Success, what + " repaired", message);
-            if (output is not null) Reveal(output);
+            if (output is not null) AppActions.Reveal(output);
         }
         else if (message.Contains("left unchanged", StringComparison.OrdinalIgnoreCase)
                  || message.Contains("structurally complete", StringComparison.OrdinalIgnoreCase))
@@ -413,15 +413,6 @@ public sealed partial class ToolsPage : Page
         Info.Title = title;
         Info.Message = message;
         Info.IsOpen = true;
-    }
-
-    private static void Reveal(string file)
-    {
-        // The "/select," switch opens Explorer with the file highlighted; the path is quoted so
-        // spaces in it survive. A failure to start Explorer is ignored, because the repair itself
-        // has already succeeded.
-        try { Process.Start("explorer.exe", "/select,\"" + file + "\""); }
-        catch (Win32Exception) { }
     }
 
     private void Launch(string target)
