@@ -41,8 +41,6 @@ public sealed class TrayIcon : IDisposable
     private static readonly nuint SubclassId = 0x54524159; // "TRAY"
 
     private readonly nint _hwnd;
-    private readonly string _tooltip;
-    private readonly AppLog _log;
     private readonly nint _icon;
 
     /// <summary>Held in a field so the delegate Windows calls back is not collected.</summary>
@@ -66,8 +64,6 @@ public sealed class TrayIcon : IDisposable
     public TrayIcon(nint hwnd, string tooltip, string iconPath, AppLog log)
     {
         _hwnd = hwnd;
-        _tooltip = tooltip;
-        _log = log;
         int size = GetSystemMetrics(49); // SM_CXSMICON
         _icon = LoadImageW(0, iconPath, 1 /*IMAGE_ICON*/, size, size, 0x10 /*LR_LOADFROMFILE*/);
 
@@ -77,9 +73,9 @@ public sealed class TrayIcon : IDisposable
         NOTIFYICONDATAW data = NewData(NIF_MESSAGE | NIF_ICON | NIF_TIP);
         data.uCallbackMessage = CallbackMessage;
         data.hIcon = _icon;
-        data.szTip = _tooltip;
+        data.szTip = tooltip;
         if (!Shell_NotifyIconW(NIM_ADD, ref data))
-            _log.Warn("Tray icon could not be added.");
+            log.Warn("Tray icon could not be added.");
     }
 
     /// <summary>Restores the window if minimized or hidden and brings it to the front.</summary>
