@@ -2,7 +2,7 @@ using System.IO.Compression;
 
 namespace DraraTo.Tests;
 
-/// <summary>Unpacks a committed, gzipped test image (Data/make-images.sh) to a temp file.</summary>
+/// <summary>Unpacks a committed, gzipped test file (made by the Data/make-*.sh scripts) to a temp file.</summary>
 internal static class TestImages
 {
     public static string Extract(string name)
