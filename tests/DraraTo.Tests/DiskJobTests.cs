@@ -68,7 +68,7 @@ public class DiskJobTests
         Assert.Equal((1L * MiB, 2L * MiB, "FAT"), (kept.StartOffset, kept.Length, kept.TypeName));
         // The unaligned one is left for the deep search.
         var lost = Assert.Single(found);
-        Assert.Equal(new FoundPartition(3L * MiB, 2L * MiB, FileSystemKind.Fat12, "LOST"), lost);
+        Assert.Equal(new FoundPartition(3L * MiB, 2L * MiB, FileSystemKind.Ntfs, null), lost);
     }
 
     [Fact]
@@ -78,8 +78,9 @@ public class DiskJobTests
 
         var found = PartitionFinder.FindDeleted(disk, PartitionTable.Read(disk), deep: true);
 
-        Assert.Equal([3L * MiB, 5L * MiB + 32768], found.Select(p => p.StartOffset));
-        Assert.Equal("ODD", found[1].Label);
+        // Once each, whole: the NTFS backup boot sector in the last sector is no second volume.
+        Assert.Equal([new FoundPartition(3L * MiB, 2L * MiB, FileSystemKind.Ntfs, null),
+            new FoundPartition(5L * MiB + 32768, 2L * MiB, FileSystemKind.Fat12, "ODD")], found);
     }
 
     [Fact]
@@ -141,20 +142,21 @@ public class DiskJobTests
     }
 
     /// <summary>An 8 MiB MBR disk: a FAT volume at 1 MiB still in the table, and two whose
-    /// entries were wiped — one at 3 MiB and one at an odd offset past 5 MiB.</summary>
+    /// entries were wiped — NTFS at 3 MiB and FAT right behind it at an odd offset past 5 MiB.</summary>
     private static byte[] DiskWithWipedPartitions()
     {
         var disk = new byte[8 * MiB];
         disk[510] = 0x55; disk[511] = 0xAA;
         int[] starts = [1 * MiB, 3 * MiB, 5 * MiB + 32768];
-        string[] labels = ["KEEP", "LOST", "ODD"];
+        string[] labels = ["KEEP", "", "ODD"];
         for (int i = 0; i < 3; i++)
         {
             var slot = disk.AsSpan(446 + i * 16, 16);
-            slot[4] = 0x06; // FAT16
+            slot[4] = (byte)(i == 1 ? 0x07 : 0x06); // NTFS, FAT16
             BitConverter.TryWriteBytes(slot[8..], starts[i] / 512);
             BitConverter.TryWriteBytes(slot[12..], 2 * MiB / 512);
-            FatBootSector(disk.AsSpan(starts[i], 512), 2 * MiB / 512, labels[i]);
+            if (i == 1) NtfsBootSectors(disk.AsSpan(starts[i], 2 * MiB));
+            else FatBootSector(disk.AsSpan(starts[i], 512), 2 * MiB / 512, labels[i]);
         }
         // Deleting the partitions leaves their volumes untouched and zeroes their slots.
         disk.AsSpan(446 + 16, 32).Clear();
@@ -176,6 +178,19 @@ public class DiskJobTests
         BitConverter.TryWriteBytes(boot[22..], (ushort)3);      // sectors per FAT
         Encoding.ASCII.GetBytes(label.PadRight(11) + "FAT12   ").CopyTo(boot[43..]);
         boot[510] = 0x55; boot[511] = 0xAA;
+    }
+
+    /// <summary>As mkntfs writes them: Total Sectors one short of the partition, and the backup
+    /// boot sector in that last sector.</summary>
+    private static void NtfsBootSectors(Span<byte> partition)
+    {
+        var boot = partition[..512];
+        boot[0] = 0xEB; boot[1] = 0x52; boot[2] = 0x90;
+        Encoding.ASCII.GetBytes("NTFS    ").CopyTo(boot[3..]);
+        BitConverter.TryWriteBytes(boot[11..], (ushort)512);
+        BitConverter.TryWriteBytes(boot[40..], (long)partition.Length / 512 - 1);
+        boot[510] = 0x55; boot[511] = 0xAA;
+        boot.CopyTo(partition[^512..]);
     }
 
     private static string TempFolder() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), $"drarato-{Guid.NewGuid():N}")).FullName;

@@ -190,7 +190,9 @@ public static class PartitionFinder
             {
                 int bytesPerSector = U16(11);
                 if (bytesPerSector is not (512 or 1024 or 2048 or 4096)) return 0;
-                return (long)U64(40) * bytesPerSector; // Total Sectors field
+                // Total Sectors leaves out the backup boot sector, which follows them as the last
+                // sector of the partition.
+                return ((long)U64(40) + 1) * bytesPerSector;
             }
             case FileSystemKind.Fat12 or FileSystemKind.Fat16 or FileSystemKind.Fat32:
             {
