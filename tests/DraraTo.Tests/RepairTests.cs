@@ -7,9 +7,9 @@ namespace DraraTo.Tests;
 public class RepairTests
 {
     [Theory]
-    [InlineData("h264.mp4")]
-    [InlineData("hevc.mp4")]
-    public void AVideoCutOffBeforeItsIndexIsRebuiltFromAReference(string clip)
+    [InlineData("h264.mp4", 50)]
+    [InlineData("hevc.mp4", 25)]
+    public void AVideoCutOffBeforeItsIndexIsRebuiltFromAReference(string clip, int frames)
     {
         // The clip (Data/make-videos.sh) ends in its 'moov' index; cutting it off leaves a
         // recording that was never closed.
@@ -26,7 +26,7 @@ public class RepairTests
 
         Assert.True(result.Success, result.Message);
         var repaired = File.ReadAllBytes(result.OutputPath!);
-        Assert.Equal(25, result.Frames);
+        Assert.Equal(frames, result.Frames);
         // The same frames with the same sizes, the same sync samples, and the same display order
         // (composition offsets equal up to one shift, which the edit list takes up).
         Assert.Equal(Table(original, "stsz"), Table(repaired, "stsz"));
@@ -62,7 +62,7 @@ public class RepairTests
         Assert.Equal(original, File.ReadAllBytes(result.OutputPath!));
     }
 
-    // The video track's sample table box of this type (the clips hold one track).
+    // The video track's sample table box of this type (the first track in both clips).
     private static byte[] Table(byte[] file, string type)
     {
         (int Start, int End) box = (0, file.Length);

@@ -82,8 +82,8 @@ internal static class FrameScanner
 
         // The next place where a frame opens and is shown not to be chance: by two more NAL units
         // chained behind it, or, for a frame alone between runs of sound (finely interleaved
-        // files), by another frame opening within 4 KB of its end while no chained frame opens
-        // inside it (a length read from sound would reach over real frames).
+        // files), by another frame opening within 4 KB of its end while no frame, chained or
+        // alone, opens inside it (a length read from sound would reach over real frames).
         long Resync(long from)
         {
             for (long p = from; p + LengthSize + 3 <= end; p++)
@@ -95,7 +95,7 @@ internal static class FrameScanner
                     continue;
                 bool inside = false;
                 for (long q = p + 1; !inside && q < next; q++)
-                    inside = Chained(q, true, 2);
+                    inside = Chained(q, true, 2) || Alone(q, out _);
                 if (!inside)
                     return p;
             }
