@@ -3,8 +3,8 @@
 # gzipped results are committed). Each clip is 64x64 test pattern at 25 frames a second (the H.264
 # one 2 seconds with sound, the H.265 one 1 second) with B-frames, so its display order differs
 # from its decode order; ffmpeg writes the 'moov' index last, and the tests cut it off to get a
-# recording that was never closed. The two JPEGs share one header
-# (same size, quality and standard Huffman tables), so one serves as the other's reference.
+# recording that was never closed. The two JPEGs share one header (same size, quality and
+# standard Huffman tables), so one serves as the other's reference.
 # The repaired clips (broken by cutting the 'moov', rebuilt with the intact clip as reference)
 # were checked with ffprobe when this data was made: all frames decode, in display order.
 # Needs: ffmpeg (with libx264 and libx265)
