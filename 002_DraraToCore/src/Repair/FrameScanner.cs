@@ -1,3 +1,5 @@
+using System.Numerics;
+
 namespace DraraTo.Core.Repair;
 
 /// <summary>
@@ -82,8 +84,12 @@ internal static class FrameScanner
 
         // The next place where a frame opens and is shown not to be chance: by two more NAL units
         // chained behind it, or, for a frame alone between runs of sound (finely interleaved
-        // files), by another frame opening within 4 KB of its end while no frame, chained or
-        // alone, opens inside it (a length read from sound would reach over real frames).
+        // files, whose sound may also come first), by Alone while no other frame opens inside it
+        // after the start of its own first slice (a length read from sound would reach over real
+        // frames). A frame inside counts when it passes Alone, with the frame behind it passing
+        // too, and ends within the candidate or opens within 4 KB of its start (a look-alike in
+        // sound running into the next real frame): look-alikes elsewhere in a large frame run out
+        // of it. An emulation prevention byte (00 00 03) read as a length opens no frame inside.
         long Resync(long from)
         {
             for (long p = from; p + LengthSize + 3 <= end; p++)
@@ -91,11 +97,12 @@ internal static class FrameScanner
                 if ((p & 0xFFFF) == 0) ct.ThrowIfCancellationRequested();
                 if (Chained(p, true, 2))
                     return p;
-                if (largest == 0 || !Alone(p, out long next))
+                if (!Alone(p, out long sliceAt, out long next))
                     continue;
                 bool inside = false;
-                for (long q = p + 1; !inside && q < next; q++)
-                    inside = Chained(q, true, 2) || Alone(q, out _);
+                for (long q = sliceAt + 1; !inside && q < next; q++)
+                    inside = !(Byte(q + 1) == 0 && Byte(q + 2) == 3)
+                        && Alone(q, out _, out long after, strict: true) && (after <= next || q < p + 4096);
                 if (!inside)
                     return p;
             }
@@ -103,23 +110,38 @@ internal static class FrameScanner
         }
 
         // A frame opens at p: parameter sets or SEI, if any, lead to the first slice of a
-        // picture; and another frame opens within 4 KB after it (or the data ends).
-        bool Alone(long p, out long next)
+        // picture, and no unit holds a byte pattern that NAL units never hold; and another frame
+        // opens within 4 KB after it (or the data ends), one that passes Alone too when strict.
+        bool Alone(long p, out long sliceAt, out long next, bool strict = false)
         {
-            next = p;
+            sliceAt = next = p;
             for (int units = 0; ; units++)
             {
                 if (units == 4 || !Nal(next, out int length, out int type, out _, out bool first, capped: true)
-                    || !Opens(type, first))
+                    || !Opens(type, first) || !Clean(next + LengthSize, length))
                     return false;
+                sliceAt = next;
                 next += LengthSize + length;
                 if (Vcl(type))
                     break;
             }
             for (long q = next; q < next + 4096; q++)
-                if (q + LengthSize + 3 > end || (Nal(q, out _, out int t, out _, out bool f) && Opens(t, f)))
+                if (q + LengthSize + 3 > end
+                    || (Nal(q, out _, out int t, out _, out bool f) && Opens(t, f) && (!strict || Alone(q, out _, out _))))
                     return true;
             return false;
+        }
+
+        // A NAL unit never holds 00 00 00, 00 00 01, 00 00 02, or 00 00 03 followed by a byte
+        // above 03 (H.264 7.4.1, H.265 7.4.2); sound read as one often does.
+        bool Clean(long from, int length)
+        {
+            long last = from + length;
+            for (long i = from; i + 2 < last; i++)
+                if (Byte(i) == 0 && Byte(i + 1) == 0
+                    && (Byte(i + 2) < 3 || (Byte(i + 2) == 3 && i + 3 < last && Byte(i + 3) > 3)))
+                    return false;
+            return true;
         }
 
         // A NAL unit (one that opens a frame, if asked) starts at p with as many more linked
@@ -177,8 +199,10 @@ internal static class FrameScanner
             {
                 type = (h0 >> 1) & 0x3F;
                 tid = (h1 & 7) - 1;
-                // Types 10-15 and 22-31 are reserved slices, 41-47 reserved, 48-63 unspecified.
-                if (tid < 0 || size < 3 || !(type is <= 9 or (>= 16 and <= 21) or (>= 32 and <= 40)))
+                // Types 10-15 and 22-31 are reserved slices, 41-47 reserved, 48-63 unspecified;
+                // nuh_layer_id is 0 in a single-layer stream.
+                if (tid < 0 || size < 3 || !(type is <= 9 or (>= 16 and <= 21) or (>= 32 and <= 40))
+                    || (h0 & 1) != 0 || (h1 & 0xF8) != 0)
                     return false;
                 // first_slice_segment_in_pic_flag is the first bit after the 2-byte header.
                 firstSlice = (h2 & 0x80) != 0;
@@ -191,7 +215,14 @@ internal static class FrameScanner
             // first_mb_in_slice is ue(v); a leading 1 bit means macroblock 0, the picture's start
             // (data partitions B and C, types 3 and 4, carry no slice header).
             firstSlice = (h1 & 0x80) != 0;
-            return true;
+            if (!firstSlice || type is not (1 or 2 or 5))
+                return true;
+            // slice_type, the ue(v) behind it, is at most 9, and I or SI (2, 4, 7, 9) in an IDR
+            // picture.
+            ulong bits = (ulong)(h1 << 8 | h2) << 49;
+            int zeros = BitOperations.LeadingZeroCount(bits);
+            long sliceType = zeros > 3 ? 99 : (long)(bits >> (63 - 2 * zeros)) - 1;
+            return sliceType <= 9 && (type != 5 || sliceType is 2 or 4 or 7 or 9);
         }
 
         // Reads through a 1 MB window, so byte-by-byte resync costs no system call per byte.
