@@ -9,6 +9,8 @@ public class RepairTests
     [Theory]
     [InlineData("h264.mp4", 50)]
     [InlineData("hevc.mp4", 25)]
+    [InlineData("h264-baseline.mp4", 25)]
+    [InlineData("hevc-stereo.mp4", 25)]
     public void AVideoCutOffBeforeItsIndexIsRebuiltFromAReference(string clip, int frames)
     {
         // The clip (Data/make-videos.sh) ends in its 'moov' index; cutting it off leaves a
@@ -79,9 +81,11 @@ public class RepairTests
         throw new InvalidDataException("no " + type);
     }
 
-    // Each sample's composition offset, from the 'ctts' runs.
+    // Each sample's composition offset, from the 'ctts' runs (none without B-frames).
     private static List<long> Offsets(byte[] file)
     {
+        if (file.AsSpan().IndexOf("ctts"u8) < 0)
+            return [];
         var ctts = Table(file, "ctts");
         var offsets = new List<long>();
         for (int i = 0; i < BinaryPrimitives.ReadInt32BigEndian(ctts.AsSpan(4)); i++)
