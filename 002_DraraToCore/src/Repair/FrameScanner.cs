@@ -1,5 +1,3 @@
-using System.Numerics;
-
 namespace DraraTo.Core.Repair;
 
 /// <summary>
@@ -219,9 +217,9 @@ internal static class FrameScanner
                 return true;
             // slice_type, the ue(v) behind it, is at most 9, and I or SI (2, 4, 7, 9) in an IDR
             // picture.
-            ulong bits = (ulong)(h1 << 8 | h2) << 49;
-            int zeros = BitOperations.LeadingZeroCount(bits);
-            long sliceType = zeros > 3 ? 99 : (long)(bits >> (63 - 2 * zeros)) - 1;
+            var header = new H264Order.Bits([(byte)h1, (byte)h2], 0);
+            header.Ue();   // first_mb_in_slice
+            int sliceType = header.Ue();
             return sliceType <= 9 && (type != 5 || sliceType is 2 or 4 or 7 or 9);
         }
 
