@@ -120,11 +120,19 @@ namespace DraraTo.Service
             var path = Path.Combine(DataDirectory, "update.json");
             var temp = path + ".tmp";
             // Writing to a temporary file and then moving it over update.json means a reader never
-            // sees a half-written file.
-            await File.WriteAllTextAsync(temp,
-                // camelCase names: the App's ReadUpdateStatus looks them up case-sensitively.
-                JsonSerializer.Serialize(update, new JsonSerializerOptions { WriteIndented = true, PropertyNamingPolicy = JsonNamingPolicy.CamelCase }), ct);
-            File.Move(temp, path, overwrite: true);
+            // sees a half-written file. A locked or denied update.json costs only this check's
+            // record; the service and its drive monitoring keep running.
+            try
+            {
+                await File.WriteAllTextAsync(temp,
+                    // camelCase names: the App's ReadUpdateStatus looks them up case-sensitively.
+                    JsonSerializer.Serialize(update, new JsonSerializerOptions { WriteIndented = true, PropertyNamingPolicy = JsonNamingPolicy.CamelCase }), ct);
+                File.Move(temp, path, overwrite: true);
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                _log.LogWarning("Update status not written: {Message}", ex.Message);
+            }
             _log.LogInformation("Update check: {Status} latest={Latest}", status, latest?.Version ?? "-");
         }
 

@@ -8,7 +8,7 @@ using Microsoft.Extensions.Logging;
 namespace DraraTo.Tests;
 
 /// <summary>
-/// The service's update check against a loopback server. Both tests write ServiceAgent.DataDirectory,
+/// The service's update check against a loopback server. The tests write ServiceAgent.DataDirectory,
 /// so they live in this one class, which xunit runs one method at a time; each waits out the
 /// service's one-minute delay before its first check.
 /// </summary>
@@ -44,11 +44,39 @@ public class ServiceAgentTests
         Assert.Equal("unreachable", root.GetProperty("status").GetString());
     }
 
+    [Fact]
+    public async Task AnUpdateJsonThatCannotBeReplacedCostsOnlyThatCheck()
+    {
+        // A folder where update.json belongs makes the move fail, as a file held open elsewhere does.
+        var path = Path.Combine(ServiceAgent.DataDirectory, "update.json");
+        Directory.CreateDirectory(ServiceAgent.DataDirectory);
+        File.Delete(path);
+        Directory.CreateDirectory(path);
+        try
+        {
+            var log = Path.Combine(ServiceAgent.DataDirectory, "service.log");
+            var worker = await RunAgentAsync("""{"version":"9.9.9"}""",
+                () => File.Exists(log) && File.ReadAllText(log).Contains("Update check"));
+            Assert.False(worker!.IsFaulted);
+        }
+        finally
+        {
+            Directory.Delete(path);
+        }
+    }
+
     private static async Task<JsonElement> RunFirstCheckAsync(string reply)
     {
         var path = Path.Combine(ServiceAgent.DataDirectory, "update.json");
         Directory.CreateDirectory(ServiceAgent.DataDirectory);
         File.Delete(path);
+        await RunAgentAsync(reply, () => File.Exists(path));
+        return JsonDocument.Parse(File.ReadAllText(path)).RootElement;
+    }
+
+    /// <summary>Runs the agent until checkedYet() holds or its worker ends; gives back the worker.</summary>
+    private static async Task<Task?> RunAgentAsync(string reply, Func<bool> checkedYet)
+    {
         File.Delete(Path.Combine(ServiceAgent.DataDirectory, "service.log"));
         using var server = new HttpListener();
         server.Prefixes.Add($"http://127.0.0.1:{Port}/");
@@ -59,14 +87,13 @@ public class ServiceAgentTests
         using var agent = new ServiceAgent(logs.CreateLogger<ServiceAgent>());
         await agent.StartAsync(CancellationToken.None);
         var deadline = DateTime.UtcNow.AddMinutes(3);
-        while (!File.Exists(path) && DateTime.UtcNow < deadline)
+        while (!checkedYet() && !agent.ExecuteTask!.IsCompleted && DateTime.UtcNow < deadline)
             await Task.Delay(500);
         // Stopping waits for the worker, so the "Update check" log line is written by then.
         await agent.StopAsync(CancellationToken.None);
         server.Stop();
         await serving;
-
-        return JsonDocument.Parse(File.ReadAllText(path)).RootElement;
+        return agent.ExecuteTask;
     }
 
     private static async Task ServeAsync(HttpListener server, string reply)
