@@ -708,7 +708,8 @@ public sealed partial class MainWindow : Window
             XamlRoot = Content.XamlRoot,
             Title = updateAvailable ? "Update available" : "You're up to date",
             Content = updateAvailable
-                ? $"Version {latest.ToString(3)} is available. You have {AppServices.Version}."
+                // A reported "2.1" has no build part, and ToString(3) throws on it.
+                ? $"Version {latest.ToString(latest.Build < 0 ? 2 : 3)} is available. You have {AppServices.Version}."
                 : $"Version {AppServices.Version} is the latest (checked {status.CheckedUtc.ToLocalTime():g}).",
             PrimaryButtonText = updateAvailable ? "Download" : "Open website",
             CloseButtonText = updateAvailable ? "Later" : "OK",
