@@ -271,7 +271,9 @@ public sealed partial class HomePage : Page
         var safeLetter = string.Concat((source.DriveLetter ?? "").Where(char.IsLetterOrDigit));
         var diskPart = source.PhysicalDiskNumber < 0 ? "" : "disk" + source.PhysicalDiskNumber;
         var tag = string.Join("_", new[] { safeLabel, safeLetter, diskPart }.Where(part => part.Length > 0));
-        var imagePath = Path.Combine(destinationFolder, (tag.Length > 0 ? tag : "drive") + $"_{DateTime.Now:yyyyMMdd}.img");
+        // No date in the name: a paused backup resumes from the image and map of the same name,
+        // even when the user continues on a later day.
+        var imagePath = Path.Combine(destinationFolder, (tag.Length > 0 ? tag : "drive") + ".img");
 
         var freeSpace = new DriveInfo(Path.GetPathRoot(Path.GetFullPath(destinationFolder))!).AvailableFreeSpace;
         var existing = File.Exists(imagePath) ? new FileInfo(imagePath).Length : 0;
