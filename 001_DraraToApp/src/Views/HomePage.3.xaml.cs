@@ -275,12 +275,15 @@ public sealed partial class HomePage : Page
         // even when the user continues on a later day.
         var imagePath = Path.Combine(destinationFolder, (tag.Length > 0 ? tag : "drive") + ".img");
 
-        var freeSpace = new DriveInfo(Path.GetPathRoot(Path.GetFullPath(destinationFolder))!).AvailableFreeSpace;
+        // DriveInfo takes only drive roots and throws on a network share's "\\server\share", whose
+        // free space is then not known here, so the space check is skipped for it.
+        var root = Path.GetPathRoot(Path.GetFullPath(destinationFolder))!;
+        long? freeSpace = root.StartsWith(@"\\", StringComparison.Ordinal) ? null : new DriveInfo(root).AvailableFreeSpace;
         var existing = File.Exists(imagePath) ? new FileInfo(imagePath).Length : 0;
-        if (source.Length > 0 && freeSpace + existing < source.Length)
+        if (source.Length > 0 && freeSpace is long free && free + existing < source.Length)
         {
             ShowInfo(InfoBarSeverity.Error, "Not enough space",
-                $"The image needs {VolumeEnumerator.FormatSize(source.Length)}; {VolumeEnumerator.FormatSize(freeSpace)} is free on that drive.");
+                $"The image needs {VolumeEnumerator.FormatSize(source.Length)}; {VolumeEnumerator.FormatSize(free)} is free on that drive.");
             return;
         }
 
