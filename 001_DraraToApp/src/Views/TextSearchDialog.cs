@@ -220,9 +220,10 @@ public static class TextSearchDialog
             if (target == null) return;
 
             // Maps each selected line back to its hit by position, which relies on list and hits
-            // being in the same order.
-            var chosen = results.SelectedItems
-                .Select(i => hits[results.Items.IndexOf(i)]).ToList();
+            // being in the same order. The positions come from the selected ranges: the items are
+            // preview strings, and looking one up would find the first of two equal previews.
+            var chosen = results.SelectedRanges
+                .SelectMany(r => Enumerable.Range(r.FirstIndex, (int)r.Length)).Select(i => hits[i]).ToList();
 
             // Checked after the user has chosen lines but before a folder is asked for, so
             // searching and preview work without a licence.
