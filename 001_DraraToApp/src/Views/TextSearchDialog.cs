@@ -120,11 +120,20 @@ public static class TextSearchDialog
             // Copied to a local so a new search that replaces target while this read runs does not
             // change which drive is opened.
             var t = target;
-            var text = await Task.Run(() =>
+            string text;
+            try
             {
-                using var device = t.Open();
-                return RawTextSearch.Extract(device, hit, maxBytes: 64 * 1024);
-            });
+                text = await Task.Run(() =>
+                {
+                    using var device = t.Open();
+                    return RawTextSearch.Extract(device, hit, maxBytes: 64 * 1024);
+                });
+            }
+            catch (Exception ex)
+            {
+                status.Text = "Preview failed: " + ex.Message;
+                return;
+            }
             // Only the first 20,000 characters are shown, with an ellipsis line appended, so a 64
             // KB extract doesn't slow the read-only box.
             preview.Text = text.Length > 20_000 ? text[..20_000] + "\n…" : text;
