@@ -253,11 +253,20 @@ public static class TextSearchDialog
             catch (InvalidOperationException ex) { status.Text = ex.Message; return; }
 
             var t = target;
-            var paths = await Task.Run(() =>
+            IReadOnlyList<string> paths;
+            try
             {
-                using var device = t.Open();
-                return RawTextSearch.SaveAll(device, chosen, folder);
-            });
+                paths = await Task.Run(() =>
+                {
+                    using var device = t.Open();
+                    return RawTextSearch.SaveAll(device, chosen, folder);
+                });
+            }
+            catch (Exception ex)
+            {
+                status.Text = "Saving failed: " + ex.Message;
+                return;
+            }
 
             // Records the total size of the files written, read back from disk.
             license.RecordRecovery(paths.Sum(p => new System.IO.FileInfo(p).Length));
