@@ -51,12 +51,14 @@ public sealed partial class HomePage : Page
         NameContainsAutoComplete.AttachInline(KeywordBox, KeywordSuggestions, OnNameContainsChanged, DescribeSuggestion);
         SizeChanged += OnPageSizeChangedCompact;
         ApplyStrings();
-        // Language, catalog and session events can fire off the UI thread, so each redraw is
-        // marshalled through the dispatcher queue.
-        _s.LanguageChanged += () => DispatcherQueue.TryEnqueue(ApplyLanguage);
         ScanModeCombo.SelectedIndex = _settings.DeepScanDefault ? 1 : 0;
-        _catalog.Changed += () => DispatcherQueue.TryEnqueue(RenderGroups);
-        App.Services.Sessions.Changed += () => DispatcherQueue.TryEnqueue(RenderGroups);
+        // Language, catalog and session events can fire off the UI thread, so each redraw is
+        // marshalled through the dispatcher queue. The services outlive the page, so it holds
+        // them only while loaded; a page the frame has left is then free to be collected.
+        Action applyLanguage = () => DispatcherQueue.TryEnqueue(ApplyLanguage);
+        Action render = () => DispatcherQueue.TryEnqueue(RenderGroups);
+        Loaded += (_, _) => { _s.LanguageChanged += applyLanguage; _catalog.Changed += render; App.Services.Sessions.Changed += render; };
+        Unloaded += (_, _) => { _s.LanguageChanged -= applyLanguage; _catalog.Changed -= render; App.Services.Sessions.Changed -= render; };
         // Skipped when the catalog already loaded, so navigating back to the page does not
         // enumerate drives again.
         if (!_catalog.HasLoaded) _ = LoadAsync();
