@@ -23,7 +23,10 @@ namespace DraraTo.App.Views
         {
             InitializeComponent();
             ApplyChrome();
-            App.Services.Strings.LanguageChanged += () => DispatcherQueue.TryEnqueue(ApplyChrome);
+            // The localizer outlives the page, so the page holds its event only while loaded.
+            global::System.Action applyChrome = () => DispatcherQueue.TryEnqueue(ApplyChrome);
+            Loaded += (_, _) => App.Services.Strings.LanguageChanged += applyChrome;
+            Unloaded += (_, _) => App.Services.Strings.LanguageChanged -= applyChrome;
 
             var logoPath = global::System.IO.Path.Combine(global::System.AppContext.BaseDirectory, "Assets", "logo.png");
             if (global::System.IO.File.Exists(logoPath))
