@@ -24,8 +24,11 @@ public sealed partial class LicensePage : Page
         Refresh();
 
         // Rewrite the static XAML text and the status line in the newly
-        // selected language.
-        _s.LanguageChanged += () => DispatcherQueue.TryEnqueue(() => { ApplyStrings(); Refresh(); });
+        // selected language. The localizer outlives the page, so the page
+        // holds its event only while loaded.
+        Action applyLanguage = () => DispatcherQueue.TryEnqueue(() => { ApplyStrings(); Refresh(); });
+        Loaded += (_, _) => _s.LanguageChanged += applyLanguage;
+        Unloaded += (_, _) => _s.LanguageChanged -= applyLanguage;
     }
 
     // ── Responsive tier layout ────────────────────────────────────────────

@@ -53,13 +53,16 @@ public sealed partial class ToolsPage : Page
     public ToolsPage()
     {
         InitializeComponent();
-        _s.LanguageChanged += () =>
+        Action applyLanguage = () =>
         {
             // The event may be raised off the UI thread, so the rebuild is queued to the
             // dispatcher; pages not yet navigated to (_shown false) skip it, since _isRepair would
             // not be set.
             DispatcherQueue.TryEnqueue(() => { if (_shown) ApplyPage(); });
         };
+        // The localizer outlives the page, so the page holds its event only while loaded.
+        Loaded += (_, _) => _s.LanguageChanged += applyLanguage;
+        Unloaded += (_, _) => _s.LanguageChanged -= applyLanguage;
     }
 
     protected override void OnNavigatedTo(NavigationEventArgs e)
