@@ -152,8 +152,10 @@ public sealed partial class ScanPage : Page
             // the saved session.
             FlushIncoming(); // make sure every last file is on screen before the banner
             RebuildView();
+            // Whole minutes, not the "m" part, which would drop the hours of a long deep scan.
+            var took = DateTime.Now - started;
             ScanStatusText.Text = string.Format(_s["scan.status.complete"],
-                    (DateTime.Now - started).ToString(@"m\:ss"), _all.Count.ToString("N0")) +
+                    $"{(int)took.TotalMinutes}:{took:ss}", _all.Count.ToString("N0")) +
                 (_folderFilter is null ? "." : $" · {_view.Count:N0} under {_folderFilter}");
             if (!AppServices.DiagnosticSkip("notify"))
             {
