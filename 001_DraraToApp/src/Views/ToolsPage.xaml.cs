@@ -40,8 +40,8 @@ public sealed partial class ToolsPage : Page
     // The header art only shows when the content is at least 1000px wide.
     private void OnContentSizeChanged(object sender, SizeChangedEventArgs e)
     {
-        // This mirrors the shape set in ApplyPage, but hides the art on narrow content; ApplyPage
-        // alone would show it at any width.
+        // This mirrors the shape set in ApplyPage, which applies the same width rule for a
+        // language change that no size change follows.
         HeaderArt.Visibility = _isRepair && e.NewSize.Width >= 1000
             ? Visibility.Visible : Visibility.Collapsed;
         ToolsArt.Visibility = !_isRepair && e.NewSize.Width >= 1000
@@ -87,8 +87,8 @@ public sealed partial class ToolsPage : Page
         // everything the other shape uses has to be hidden here.
         RepairPanel.Visibility = repair ? Visibility.Visible : Visibility.Collapsed;
         Sections.Visibility = repair ? Visibility.Collapsed : Visibility.Visible;
-        HeaderArt.Visibility = repair ? Visibility.Visible : Visibility.Collapsed;
-        ToolsArt.Visibility = repair ? Visibility.Collapsed : Visibility.Visible;
+        HeaderArt.Visibility = repair && ToolsContent.ActualWidth >= 1000 ? Visibility.Visible : Visibility.Collapsed;
+        ToolsArt.Visibility = !repair && ToolsContent.ActualWidth >= 1000 ? Visibility.Visible : Visibility.Collapsed;
 
         if (repair)
         {
