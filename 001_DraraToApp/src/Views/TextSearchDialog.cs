@@ -120,11 +120,20 @@ public static class TextSearchDialog
             // Copied to a local so a new search that replaces target while this read runs does not
             // change which drive is opened.
             var t = target;
-            var text = await Task.Run(() =>
+            string text;
+            try
             {
-                using var device = t.Open();
-                return RawTextSearch.Extract(device, hit, maxBytes: 64 * 1024);
-            });
+                text = await Task.Run(() =>
+                {
+                    using var device = t.Open();
+                    return RawTextSearch.Extract(device, hit, maxBytes: 64 * 1024);
+                });
+            }
+            catch (Exception ex)
+            {
+                status.Text = "Preview failed: " + ex.Message;
+                return;
+            }
             // Only the first 20,000 characters are shown, with an ellipsis line appended, so a 64
             // KB extract doesn't slow the read-only box.
             preview.Text = text.Length > 20_000 ? text[..20_000] + "\n…" : text;
@@ -220,9 +229,10 @@ public static class TextSearchDialog
             if (target == null) return;
 
             // Maps each selected line back to its hit by position, which relies on list and hits
-            // being in the same order.
-            var chosen = results.SelectedItems
-                .Select(i => hits[results.Items.IndexOf(i)]).ToList();
+            // being in the same order. The positions come from the selected ranges: the items are
+            // preview strings, and looking one up would find the first of two equal previews.
+            var chosen = results.SelectedRanges
+                .SelectMany(r => Enumerable.Range(r.FirstIndex, (int)r.Length)).Select(i => hits[i]).ToList();
 
             // Checked after the user has chosen lines but before a folder is asked for, so
             // searching and preview work without a licence.
@@ -243,11 +253,20 @@ public static class TextSearchDialog
             catch (InvalidOperationException ex) { status.Text = ex.Message; return; }
 
             var t = target;
-            var paths = await Task.Run(() =>
+            IReadOnlyList<string> paths;
+            try
             {
-                using var device = t.Open();
-                return RawTextSearch.SaveAll(device, chosen, folder);
-            });
+                paths = await Task.Run(() =>
+                {
+                    using var device = t.Open();
+                    return RawTextSearch.SaveAll(device, chosen, folder);
+                });
+            }
+            catch (Exception ex)
+            {
+                status.Text = "Saving failed: " + ex.Message;
+                return;
+            }
 
             // Records the total size of the files written, read back from disk.
             license.RecordRecovery(paths.Sum(p => new System.IO.FileInfo(p).Length));
