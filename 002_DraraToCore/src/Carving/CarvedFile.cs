@@ -145,8 +145,9 @@ namespace DraraTo.Core.Carving
                 bool lastChunk = got < want || position + got >= end;
                 // The last Overlap bytes are left for the next chunk, which starts at position +
                 // usable and rereads them, so a header that straddles the edge is matched whole
-                // there.
-                int usable = lastChunk ? got : got - Overlap;
+                // there. Overlap is only a multiple of 512, so usable is rounded down to Granularity
+                // to keep the next chunk's start, and every offset it tests, aligned.
+                int usable = lastChunk ? got : (got - Overlap) / Granularity * Granularity;
 
                 int i = 0;
                 bool jumped = false;

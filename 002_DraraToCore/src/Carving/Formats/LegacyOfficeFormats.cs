@@ -22,9 +22,10 @@ internal static class LegacyOfficeFormats
         byte[] h = r.Read(start, 8);
         if (h.Length < 8) return null;
         ushort dataType = BitConverter.ToUInt16(h, 6);
-        // The word at offset 6 of the first BOF record must be one of the four stream types
-        // checked here, otherwise this is not a workbook.
-        if (dataType is not (0x0010 or 0x0020 or 0x0040 or 0x0100)) return null;
+        // The word at offset 6 of the first BOF record must be one of the five stream types
+        // checked here (0x0005 is the workbook globals of Excel 5 to 2003), otherwise this is not
+        // a workbook.
+        if (dataType is not (0x0005 or 0x0010 or 0x0020 or 0x0040 or 0x0100)) return null;
 
         long pos = start;
         int depth = 0, records = 0;

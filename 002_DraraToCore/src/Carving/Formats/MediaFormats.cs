@@ -33,7 +33,7 @@ internal static class MediaFormats
 
         // The RIFF size is a u32 plus 8, so it is at most 4 GiB + 7 and cannot overflow a long.
         // Example: a declared 1000 gives 1008.
-        long declared = BitConverter.ToUInt32(h, 4) + 8;
+        long declared = BitConverter.ToUInt32(h, 4) + 8L;
         // 12 bytes or fewer means the form type is the only content.
         if (declared <= 12) return null;
         bool exact = ext != "avi" || declared < (1L << 30);

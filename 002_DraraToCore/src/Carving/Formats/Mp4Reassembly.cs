@@ -227,7 +227,8 @@ internal static class Mp4Reassembly
             var runs = new List<(int FirstChunk, int PerChunk)>();
             for (int i = 0, n = (int)Be32(moov, stsc.Start + 4); i < n && stsc.Start + 8 + i * 12 + 12 <= stsc.End; i++)
                 runs.Add(((int)Be32(moov, stsc.Start + 8 + i * 12), (int)Be32(moov, stsc.Start + 12 + i * 12)));
-            if (runs.Count == 0)
+            // The first run must begin at chunk 1, or the chunks before it have no run to follow.
+            if (runs.Count == 0 || runs[0].FirstChunk > 1)
                 continue;
 
             // Capacity is capped for fixed-size samples, because the stated sample count is not
