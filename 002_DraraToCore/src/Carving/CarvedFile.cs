@@ -290,7 +290,7 @@ namespace DraraTo.Core.Carving
                         return new CarvedFile(sig, absoluteStart, length,
                                               measured.Exact && length == measured.Length,
                                               measured.Extension ?? sig.Extension, measured.Notes)
-                        { FinalLength = measured.FinalLength };
+                        { FinalLength = measured.FinalLength && length == measured.Length };
                     }
                 }
             }

@@ -135,6 +135,9 @@ public static class ContentTypeDetector
         int total = 0, read;
         while (total < buffer.Length && (read = stream.Read(buffer, total, buffer.Length - total)) > 0)
             total += read;
-        return total == buffer.Length ? buffer : buffer.AsSpan(0, total).ToArray();
+        // A stream that ends early fails the read, so Apply keeps the name instead of judging a
+        // truncated buffer.
+        if (total < buffer.Length) throw new EndOfStreamException("The file's data ends before its length.");
+        return buffer;
     }
 }

@@ -431,8 +431,9 @@ internal static class CatalogFormats
                 // the section length.
                 if ((h[i] & 0x80) == 0) { i++; break; }
             }
-            // A shift past 35 means more than five size bytes were read.
-            if (size == 0 || size > GB || shift > 35) break;
+            // A last size byte whose high bit is still set means the LEB128 did not end within five
+            // bytes.
+            if (size == 0 || size > GB || (h[i - 1] & 0x80) != 0) break;
             // Each section is its id byte, its LEB128 size bytes, then size bytes of content.
             at += i + size;
             sections++;

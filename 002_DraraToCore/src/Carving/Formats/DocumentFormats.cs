@@ -101,7 +101,8 @@ internal static class DocumentFormats
         {
             var buf = r.Read(p, 256 * 1024);
             if (buf.Length == 0) break;
-            for (int i = 0; i < buf.Length; i++)
+            int i;
+            for (i = 0; i < buf.Length; i++)
             {
                 byte b = buf[i];
                 // A backslash escapes the next byte, so an escaped brace never changes the nesting
@@ -113,7 +114,9 @@ internal static class DocumentFormats
                 // stops just before it.
                 if (b == 0 && depth > 0) return new MeasureResult(p + i - start, false, null, "Document ends abruptly.");
             }
-            p += buf.Length;
+            // A backslash that is a chunk's last byte leaves i one past the chunk, so the next
+            // chunk starts after the byte it escapes.
+            p += i;
         }
         // Scanning stops at 64 MiB, which is reported as an unconfirmed length.
         return new MeasureResult(Math.Min(64L * 1024 * 1024, p - start), false, null, "Closing brace not found.");

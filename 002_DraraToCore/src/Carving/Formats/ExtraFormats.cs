@@ -70,10 +70,10 @@ internal static class ExtraFormats
         }
         // Fewer than 16 chained frames is too weak a signal to call the span an MP3 stream.
         if (frames < 16) { return null; }
-        var tag = r.Read(position, 3);
-        // Only the "TAG" prefix is checked; the full 128-byte ID3v1 trailer is then added, so the
-        // result can extend past the end of the image.
-        if (tag.Length == 3 && tag[0] == 'T' && tag[1] == 'A' && tag[2] == 'G') { position += 128; }
+        var tag = r.Read(position, 128);
+        // The "TAG" prefix is checked and the ID3v1 trailer added only when all 128 bytes are there,
+        // so the result never extends past the end of the image.
+        if (tag.Length == 128 && tag[0] == 'T' && tag[1] == 'A' && tag[2] == 'G') { position += 128; }
         return new MeasureResult(position - start, true, "mp3");
     }
 
