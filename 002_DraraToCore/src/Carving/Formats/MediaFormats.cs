@@ -212,9 +212,10 @@ internal static class MediaFormats
         // flagged.
         if (frames < 4) return new MeasureResult(64L << 20, false, "mp3",
             "Audio frames could not be walked.");
-        byte[] id3 = r.Read(start + pos, 3);
-        // An ID3v1 tag is always 128 bytes starting with "TAG".
-        if (id3.Length == 3 && id3[0] == 'T' && id3[1] == 'A' && id3[2] == 'G') pos += 128;
+        byte[] id3 = r.Read(start + pos, 128);
+        // An ID3v1 tag is always 128 bytes starting with "TAG", so it is added only when all of them
+        // are there.
+        if (id3.Length == 128 && id3[0] == 'T' && id3[1] == 'A' && id3[2] == 'G') pos += 128;
         return new MeasureResult(pos, true, "mp3");
     }
 
