@@ -58,6 +58,29 @@ public class RecoveryTests
     }
 
     [Fact]
+    public void ASalvagedSpreadsheetKeepsItsRepeatedRows()
+    {
+        // Two identical rows and two blank ones, each pair written once with number-rows-repeated;
+        // the package's central directory is cut off, so it needs salvage.
+        const string cell = "<table:table-cell><text:p>{0}</text:p></table:table-cell>";
+        var content = "<table:table table:name=\"S\">"
+            + $"<table:table-row table:number-rows-repeated=\"2\">{string.Format(cell, "same")}</table:table-row>"
+            + "<table:table-row table:number-rows-repeated=\"2\"><table:table-cell/></table:table-row>"
+            + $"<table:table-row>{string.Format(cell, "last")}</table:table-row></table:table>";
+        var zip = new MemoryStream();
+        using (var archive = new System.IO.Compression.ZipArchive(zip, System.IO.Compression.ZipArchiveMode.Create, true))
+        using (var entry = archive.CreateEntry("content.xml").Open())
+            entry.Write(Encoding.UTF8.GetBytes(content));
+        var bytes = zip.ToArray();
+        var path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "sheet.ods");
+        File.WriteAllBytes(path, bytes[..bytes.AsSpan().IndexOf("PK\x01\x02"u8)]);
+
+        var csv = File.ReadAllText(Assert.Single(DocumentSalvage.TrySalvage(path)!.ContentPaths));
+
+        Assert.Equal("same\nsame\n\n\nlast\n", csv.ReplaceLineEndings("\n"));
+    }
+
+    [Fact]
     public void APreviewOfAFoundTextFileShowsItsText()
     {
         var text = "Minutes of the meeting, 3 March.\r\nEveryone agreed.";

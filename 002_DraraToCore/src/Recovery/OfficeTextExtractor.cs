@@ -166,6 +166,15 @@ internal static partial class OfficeTextExtractor {
                     // value right.
                     column += Math.Min(repeated, 16384);
                 }
+                // A row the writer compressed with number-rows-repeated stands for that many
+                // identical rows, so its cells are copied into each and later rows keep their place.
+                var rowRepeat = RowsRepeated().Match(rowMatch.Groups["attrs"].Value);
+                for (var i = rowRepeat.Success ? int.Parse(rowRepeat.Groups[1].Value) : 1; i > 1; i--) {
+                    if (rows.TryGetValue(row, out var same)) {
+                        rows[row + 1] = same;
+                    }
+                    row++;
+                }
             }
             yield return ToCsv(rows);
         }
@@ -226,10 +235,11 @@ internal static partial class OfficeTextExtractor {
     /// its last table.
     /// </summary>
     [GeneratedRegex("<table:table\\b[^>]*>(.*?)(?:</table:table>|$)", RegexOptions.Singleline)] private static partial Regex OdsTable();
-    [GeneratedRegex("<table:table-row\\b[^>]*>(.*?)</table:table-row>", RegexOptions.Singleline)] private static partial Regex OdsRow();
+    [GeneratedRegex("<table:table-row\\b(?<attrs>[^>]*)>(.*?)</table:table-row>", RegexOptions.Singleline)] private static partial Regex OdsRow();
     [GeneratedRegex("<table:(?:covered-)?table-cell(?<attrs>[^>]*?)(?:/>|>(?<body>.*?)</table:(?:covered-)?table-cell>)", RegexOptions.Singleline)]
     private static partial Regex OdsCell();
     [GeneratedRegex("number-columns-repeated=\"(\\d+)\"")] private static partial Regex Repeated();
+    [GeneratedRegex("number-rows-repeated=\"(\\d+)\"")] private static partial Regex RowsRepeated();
     /// <summary>
     /// The body runs to the end of the input without needing a closing tag; when absent, the whole
     /// document is used.
