@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.NetworkInformation;
 using System.Text;
 using DraraTo.Core.Disk;
 
@@ -143,13 +145,18 @@ public static class SourceDriveGuard
     }
 
     /// <summary>
-    /// Only these three spellings count as local. Any other alias of this machine is treated as
-    /// off-machine.
+    /// This machine by any of its spellings: localhost, its bare, DNS and fully qualified names,
+    /// and any loopback or own LAN address, since each reaches the same local disks.
     /// </summary>
     private static bool IsLocalHost(string? host) =>
         host is not null && (host.Equals("localhost", StringComparison.OrdinalIgnoreCase)
             || host.Equals("127.0.0.1", StringComparison.OrdinalIgnoreCase)
-            || host.Equals(Environment.MachineName, StringComparison.OrdinalIgnoreCase));
+            || host.Equals(Environment.MachineName, StringComparison.OrdinalIgnoreCase)
+            || (IPGlobalProperties.GetIPGlobalProperties() is var me
+                && (host.Equals(me.HostName, StringComparison.OrdinalIgnoreCase)
+                    || host.TrimEnd('.').Equals($"{me.HostName}.{me.DomainName}", StringComparison.OrdinalIgnoreCase)))
+            || (IPAddress.TryParse(host, out var address) && (IPAddress.IsLoopback(address)
+                || NetworkInterface.GetAllNetworkInterfaces().Any(n => n.GetIPProperties().UnicastAddresses.Any(u => u.Address.Equals(address))))));
 
     /// <summary>A UNC path to this computer's own administrative share ("\\thispc\C$")
     /// is the local volume being written to, so it must hit the drive-letter check
