@@ -46,13 +46,15 @@ public class RepairTests
         Assert.StartsWith("This file is a JPEG photo.", result.Message);
     }
 
-    [Fact]
-    public void APhotoWithADamagedHeaderIsRebuiltWithTheReferencesHeader()
+    [Theory]
+    [InlineData(0, 200)]   // the opening bytes overwritten, start marker included
+    [InlineData(2, 20)]    // the start marker kept, the segment after it wiped
+    public void APhotoWithADamagedHeaderIsRebuiltWithTheReferencesHeader(int from, int to)
     {
         // Both photos come from one encoder setting, so they share every table in the header.
         var original = File.ReadAllBytes(TestImages.Extract("photo.jpg"));
         var damaged = Path.Combine(Path.GetTempPath(), $"drarato-{Guid.NewGuid():N}-damaged.jpg");
-        File.WriteAllBytes(damaged, [.. new byte[200], .. original[200..]]);
+        File.WriteAllBytes(damaged, [.. original[..from], .. new byte[to - from], .. original[to..]]);
 
         var first = PhotoRepair.Repair(damaged);
         Assert.False(first.Success);
@@ -62,6 +64,23 @@ public class RepairTests
 
         Assert.True(result.Success, result.Message);
         Assert.Equal(original, File.ReadAllBytes(result.OutputPath!));
+    }
+
+    [Fact]
+    public void APhotoOfSeveralScansIsKeptToItsLastScan()
+    {
+        // photo.jpg's tables end at 0x1FD, its scan header runs 0x210-0x21E; a second scan after
+        // the first, behind a table and a scan header, is laid out as a progressive photo's.
+        var photo = File.ReadAllBytes(TestImages.Extract("photo.jpg"));
+        byte[] scan = photo[0x21E..^2], twoScans = [.. photo[..0x21E], .. scan, .. photo[0x59..0x1FD], .. photo[0x210..0x21E], .. scan, 0xFF, 0xD9];
+        var path = Path.Combine(Path.GetTempPath(), $"drarato-{Guid.NewGuid():N}-scans.jpg");
+        File.WriteAllBytes(path, twoScans);
+        Assert.StartsWith("This JPEG is structurally complete.", PhotoRepair.Repair(path).Message);
+
+        File.WriteAllBytes(path, twoScans[..^40]);
+        var cut = PhotoRepair.Repair(path);
+        Assert.True(cut.Success, cut.Message);
+        Assert.Equal([.. twoScans[..^40], 0xFF, 0xD9], File.ReadAllBytes(cut.OutputPath!));
     }
 
     // The video track's sample table box of this type (the first track in both clips).

@@ -80,7 +80,11 @@ public static class PhotoRepair
                     "The reference is not a working JPEG photo.");
 
             header = reference.AsSpan(0, ScanDataStart(reference, refSos)).ToArray();
-            // start after the surviving scan header, or after leading zero bytes
+            // start after the surviving scan header, or after leading zero bytes; when the file
+            // keeps its start marker but the walk broke on a damaged segment, the scan header is
+            // looked for in the opening bytes instead
+            if (sos < 0 && data.Length >= 4 && data[0] == Marker && data[1] == Soi)
+                sos = FindSosSegment(data, walk: false);
             scanStart = sos > 0 ? ScanDataStart(data, sos) : SkipLeadingZeros(data);
             source = "the header of the reference photo";
         }
@@ -117,10 +121,10 @@ public static class PhotoRepair
         return new PhotoRepairResult(true, output, detail);
     }
 
-    private static int FindSosSegment(byte[] d)
+    private static int FindSosSegment(byte[] d, bool walk = true)
     {
         // normal path: walk the segments from the start of the file
-        if (d.Length >= 4 && d[0] == Marker && d[1] == Soi)
+        if (walk && d.Length >= 4 && d[0] == Marker && d[1] == Soi)
         {
             var i = 2;
             // Segments are walked by their big-endian length; the walk stops at any byte that is
@@ -168,7 +172,7 @@ public static class PhotoRepair
         return i;
     }
 
-    /// <summary>Image data end: the first marker not legal inside entropy data.</summary>
+    /// <summary>Image data end: the first marker not legal inside entropy data or between scans.</summary>
     private static int ScanDataEnd(byte[] d, int start, out bool hadEnd)
     {
         for (var i = start; i + 1 < d.Length; i++)
@@ -180,6 +184,16 @@ public static class PhotoRepair
             if (m == 0x00) continue;                 // stuffed 0xFF
             if (m >= 0xD0 && m <= 0xD7) continue;    // restart marker
             if (m == Marker) continue;               // fill byte
+            // Between the scans of a progressive or multi-scan photo come table, restart,
+            // comment and scan-header segments; each is stepped over by its length so the later
+            // scans are kept. One cut off partway ends the data before it.
+            if (m is 0xC4 or 0xCC or (>= 0xDA and <= 0xDD) or (>= 0xE0 and <= 0xEF) or 0xFE)
+            {
+                var len = i + 4 <= d.Length ? (d[i + 2] << 8) | d[i + 3] : 0;
+                if (len >= 2 && i + 2 + len <= d.Length) { i += 1 + len; continue; }
+                hadEnd = false;
+                return i;
+            }
             hadEnd = m == Eoi;
             return i;
         }
