@@ -71,15 +71,15 @@ public sealed class FileSearchQuery
             if (field == "size")
             {
                 var size = ParseSize(t);
-                // A size value that cannot be parsed becomes a free-text term over the raw token
-                // instead of being dropped.
-                if (size == null) { field = ""; t = raw; }
+                // A size value that cannot be parsed becomes a free-text term over the raw token,
+                // less a negating minus, instead of being dropped.
+                if (size == null) { field = ""; t = raw[(exclude ? 1 : 0)..]; }
                 else test = f => size(f.SizeBytes);
             }
             else if (field == "dm")
             {
                 var date = ParseDate(t, now);
-                if (date == null) { field = ""; t = raw; }
+                if (date == null) { field = ""; t = raw[(exclude ? 1 : 0)..]; }
                 else test = f => date(f.LastModified);
             }
             else if (field == "regex")
