@@ -253,10 +253,11 @@ public static partial class VideoRepair
             int got = stream.Read(header, 0, 16);
             if (got < 8) break;
             long size = BinaryPrimitives.ReadUInt32BigEndian(header);
-            var type = System.Text.Encoding.ASCII.GetString(header, 4, 4);
+            // Latin-1 keeps the copyright byte 0xA9 as '\u00a9', which ASCII would turn into '?'.
+            var type = System.Text.Encoding.Latin1.GetString(header, 4, 4);
             // A type of non-printable bytes means the walk has left valid box structure, so it
             // stops instead of recording junk.
-            if (type.Any(c => !(char.IsLetterOrDigit(c) || c == ' ' || c == '\u00a9'))) break;
+            if (type.Any(c => !(char.IsAsciiLetterOrDigit(c) || c == ' ' || c == '\u00a9'))) break;
             int headerSize = 8;
             // Size 1 means the real size is a 64-bit value after the type; it needs the full 16
             // bytes to be read.
