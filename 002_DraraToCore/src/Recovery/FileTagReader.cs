@@ -155,9 +155,10 @@ public static partial class FileTagReader
     {
         var e = zip.GetEntry(name);
         // The size limit is checked against the uncompressed entry length.
-        return e == null || e.Length >= 1024 * 1024
-            ? null
-            : new StreamReader(e.Open()).ReadToEnd();
+        if (e == null || e.Length >= 1024 * 1024) return null;
+        // Disposing the reader closes the entry's inflate stream and frees its native state.
+        using var reader = new StreamReader(e.Open());
+        return reader.ReadToEnd();
     }
 
     // ============== PDF Info: /Author /Producer ==============
