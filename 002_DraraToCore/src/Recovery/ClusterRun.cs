@@ -128,8 +128,8 @@ public sealed class CompressedUnitReader
     private void EnsureUnit(int unitIndex)
     {
         if (unitIndex == _cachedUnit) return;
-        // The index is recorded before reading, so a failure partway through still leaves the
-        // cache pointing at this unit.
+        // The index is recorded before reading; while the pieces are read and inflated it is
+        // withdrawn (below), so a read that throws partway leaves the unit to be loaded again.
         _cachedUnit = unitIndex;
 
         // Cleared first so sparse holes and a short decompression output read as zeros, not stale
@@ -142,6 +142,7 @@ public sealed class CompressedUnitReader
         // The unit's data pieces are read back to back; a compressed unit is then inflated
         // with LZNT1, any other unit is copied as it is.
         int rawLen = 0;
+        _cachedUnit = -1;
         foreach (var p in unit.Pieces)
         {
             int bytes = p.Count * _clusterSize;
@@ -160,5 +161,6 @@ public sealed class CompressedUnitReader
         {
             _rawBuffer.AsSpan(0, rawLen).CopyTo(_unitBuffer);
         }
+        _cachedUnit = unitIndex;
     }
 }
