@@ -220,7 +220,7 @@ internal static partial class OfficeTextExtractor {
     private static string Quote(string value) => value.IndexOfAny(new[] { ',', '"', '\n', '\r' }) >= 0
         ? "\"" + value.Replace("\"", "\"\"") + "\"" : value;
 
-    [GeneratedRegex("<w:t(?:\\s[^>]*)?>(?<text>[^<]*)</w:t>|</w:p>|<w:br\\b[^>]*/>|<w:tab\\b[^>]*/>")]
+    [GeneratedRegex("<w:t(?:\\s[^>]*)?>(?<text>[^<]*)</w:t>|</w:p>|<w:br\\b[^>]*/>|<w:tab\\s*/>")]
     private static partial Regex WordToken();
     [GeneratedRegex("<a:t>(?<text>[^<]*)</a:t>|</a:p>")]
     private static partial Regex DrawingToken();
