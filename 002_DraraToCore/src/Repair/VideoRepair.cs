@@ -159,6 +159,18 @@ public static partial class VideoRepair
                         BinaryPrimitives.WriteUInt32BigEndian(sz,
                             (uint)Math.Min((long)uint.MaxValue, dataEnd - mdat.Offset));
                         outStream.Write(sz);
+                        // Past 4 GB the size needs the 64-bit form, whose 16-byte header takes the
+                        // 8-byte 'free' or 'wide' box that writers reserve before 'mdat' for this.
+                        if (dataEnd - mdat.Offset > uint.MaxValue
+                            && boxes.Any(b => b.Size == 8 && b.Offset + 8 == mdat.Offset && b.Type is "free" or "wide"))
+                        {
+                            outStream.Position = mdat.Offset - 8;
+                            Span<byte> large = stackalloc byte[16];
+                            BinaryPrimitives.WriteUInt32BigEndian(large, 1);
+                            "mdat"u8.CopyTo(large[4..]);
+                            BinaryPrimitives.WriteInt64BigEndian(large[8..], dataEnd - mdat.Offset + 8);
+                            outStream.Write(large);
+                        }
                     }
                     // Truncating at dataEnd drops whatever followed the picture data, so the new
                     // index starts exactly where the media ends.
@@ -241,10 +253,11 @@ public static partial class VideoRepair
             int got = stream.Read(header, 0, 16);
             if (got < 8) break;
             long size = BinaryPrimitives.ReadUInt32BigEndian(header);
-            var type = System.Text.Encoding.ASCII.GetString(header, 4, 4);
+            // Latin-1 keeps the copyright byte 0xA9 as '\u00a9', which ASCII would turn into '?'.
+            var type = System.Text.Encoding.Latin1.GetString(header, 4, 4);
             // A type of non-printable bytes means the walk has left valid box structure, so it
             // stops instead of recording junk.
-            if (type.Any(c => !(char.IsLetterOrDigit(c) || c == ' ' || c == '\u00a9'))) break;
+            if (type.Any(c => !(char.IsAsciiLetterOrDigit(c) || c == ' ' || c == '\u00a9'))) break;
             int headerSize = 8;
             // Size 1 means the real size is a 64-bit value after the type; it needs the full 16
             // bytes to be read.
