@@ -159,18 +159,6 @@ public static partial class VideoRepair
                         BinaryPrimitives.WriteUInt32BigEndian(sz,
                             (uint)Math.Min((long)uint.MaxValue, dataEnd - mdat.Offset));
                         outStream.Write(sz);
-                        // Past 4 GB the size needs the 64-bit form, whose 16-byte header takes the
-                        // 8-byte 'free' or 'wide' box that writers reserve before 'mdat' for this.
-                        if (dataEnd - mdat.Offset > uint.MaxValue
-                            && boxes.Any(b => b.Size == 8 && b.Offset + 8 == mdat.Offset && b.Type is "free" or "wide"))
-                        {
-                            outStream.Position = mdat.Offset - 8;
-                            Span<byte> large = stackalloc byte[16];
-                            BinaryPrimitives.WriteUInt32BigEndian(large, 1);
-                            "mdat"u8.CopyTo(large[4..]);
-                            BinaryPrimitives.WriteInt64BigEndian(large[8..], dataEnd - mdat.Offset + 8);
-                            outStream.Write(large);
-                        }
                     }
                     // Truncating at dataEnd drops whatever followed the picture data, so the new
                     // index starts exactly where the media ends.
