@@ -174,15 +174,18 @@ public static class VolumeEnumerator
         try
         {
             using var partitions = new ManagementObjectSearcher(
-                $"SELECT StartingOffset FROM Win32_DiskPartition WHERE DiskIndex={diskIndex}");
-            foreach (ManagementObject part in partitions.Get())
+                $"SELECT DeviceID, StartingOffset FROM Win32_DiskPartition WHERE DiskIndex={diskIndex}");
+            using var partitionList = partitions.Get();
+            foreach (ManagementObject part in partitionList)
             {
+                using var partition = part;
                 var deviceId = part["DeviceID"];
                 using var logical = new ManagementObjectSearcher(
                     $"ASSOCIATORS OF {{Win32_DiskPartition.DeviceID='{deviceId}'}} WHERE AssocClass = Win32_LogicalDiskToPartition");
+                using var volumes = logical.Get();
                 // StartingOffset arrives as a UInt64; any other type leaves that partition out of
                 // the mounted set.
-                if (logical.Get().Count > 0 && part["StartingOffset"] is ulong offset)
+                if (volumes.Count > 0 && part["StartingOffset"] is ulong offset)
                     mounted.Add((long)offset);
             }
         }
@@ -207,8 +210,10 @@ public static class VolumeEnumerator
         {
             using var diskSearcher = new ManagementObjectSearcher(
                 "SELECT DeviceID, Index, Model, Size, InterfaceType, MediaType FROM Win32_DiskDrive");
-            foreach (ManagementObject d in diskSearcher.Get())
+            using var diskList = diskSearcher.Get();
+            foreach (ManagementObject d in diskList)
             {
+                using var diskObject = d;
                 disks.Add(new DiskInfo(
                     Index: Convert.ToInt32(d["Index"]),
                     Model: d["Model"] as string ?? "",
@@ -223,7 +228,8 @@ public static class VolumeEnumerator
 
             using var associations = new ManagementObjectSearcher(
                 "SELECT Antecedent, Dependent FROM Win32_LogicalDiskToPartition");
-            foreach (ManagementObject assoc in associations.Get())
+            using var associationList = associations.Get();
+            foreach (ManagementObject assoc in associationList)
             {
                 using var association = assoc;
                 var antecedent = assoc["Antecedent"] as string ?? "";  // ...DiskPartition DeviceID="Disk #N, Partition #M"
