@@ -50,7 +50,8 @@ public static class DriveHealthReader
                 "SELECT ObjectId, DeviceId, FriendlyName, SerialNumber, FirmwareVersion, " +
                 "BusType, MediaType, Size, HealthStatus FROM MSFT_PhysicalDisk");
 
-            foreach (ManagementObject disk in q.Get())
+            using var disks = q.Get();
+            foreach (ManagementObject disk in disks)
             using (disk)
             {
                 // DeviceId arrives as a string; a missing or non-numeric one becomes -1, which

@@ -18,7 +18,8 @@ public static class PortableDeviceDetector
             using var searcher = new System.Management.ManagementObjectSearcher(
                 "SELECT Name, PNPClass, Status, PNPDeviceID FROM Win32_PnPEntity " +
                 "WHERE PNPClass = 'WPD' OR PNPClass = 'Image'");
-            foreach (System.Management.ManagementObject device in searcher.Get())
+            using var devices = searcher.Get();
+            foreach (System.Management.ManagementObject device in devices)
             {
                 // Each ManagementObject holds a COM reference; it is disposed per item, including
                 // skipped ones.
