@@ -20,10 +20,10 @@ public sealed class OffsetBlockDevice : IBlockDevice
         _inner = inner;
         _start = startOffset;
         _ownsInner = ownsInner;
-        // An inner length of 0 means unknown, so nothing is known to remain.
-        var innerRemaining = inner.Length > 0 ? Math.Max(0, inner.Length - startOffset) : 0;
+        // An inner length of 0 means unknown (-1 here); a start at or past a known end leaves 0.
+        var innerRemaining = inner.Length > 0 ? Math.Max(0, inner.Length - startOffset) : -1;
         // Never expose bytes past the real end of the inner device.
-        Length = length > 0 ? (innerRemaining > 0 ? Math.Min(length, innerRemaining) : length) : innerRemaining;
+        Length = length > 0 ? (innerRemaining >= 0 ? Math.Min(length, innerRemaining) : length) : Math.Max(0, innerRemaining);
     }
 
     public int Read(long byteOffset, Span<byte> buffer)
