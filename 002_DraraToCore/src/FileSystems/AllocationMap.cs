@@ -21,8 +21,9 @@ public interface IAllocationMap
     public bool IsAllocatedAtOffset(long byteOffset)
     {
         // Example: ClusterBaseOffset 0x1000 and ClusterSize 4096 put offset 0x3000 in cluster 2.
-        // Offsets below the base give a negative cluster or round toward zero in integer division.
-        long cluster = (byteOffset - ClusterBaseOffset) / ClusterSize;
+        // Offsets below the base count as cluster -1, since integer division would round those
+        // less than a cluster below it up to cluster 0.
+        long cluster = byteOffset < ClusterBaseOffset ? -1 : (byteOffset - ClusterBaseOffset) / ClusterSize;
         return cluster >= 0 && cluster < TotalClusters && AllocationOf(cluster) == ClusterAllocation.Allocated;
     }
 
@@ -33,7 +34,7 @@ public interface IAllocationMap
     /// </summary>
     public long NextFreeOffset(long byteOffset, long limit)
     {
-        long cluster = (byteOffset - ClusterBaseOffset) / ClusterSize;
+        long cluster = byteOffset < ClusterBaseOffset ? -1 : (byteOffset - ClusterBaseOffset) / ClusterSize;
         if (cluster < 0 || AllocationOf(cluster) != ClusterAllocation.Free) return byteOffset;
         // Rounds the limit up to whole clusters so a partial last cluster is still scanned; the
         // result is clamped back to the limit.
