@@ -69,7 +69,7 @@ public sealed class NtfsBootSector
         long mftMirrCluster = BitConverter.ToInt64(sector.Slice(56, 8));
         // The MFT must start inside the volume; cluster 0 holds the boot sector, so it is rejected
         // too.
-        if (totalSectors <= 0 || mftCluster <= 0 || mftCluster >= totalSectors)
+        if (totalSectors <= 0 || mftCluster <= 0 || mftCluster >= totalSectors / spc)
             throw new InvalidDataException("NTFS boot sector geometry is out of range. The boot sector is damaged.");
 
         // Signed byte: positive = clusters per record, negative = 2^|value| bytes per record.
