@@ -341,7 +341,7 @@ public sealed class ExtVolume
                     deleted.Add(hidden);
                     // After a hit, the scan jumps past that entry's name; the loop's own +4
                     // completes the step.
-                    q += ((8 + hidden.Name.Length + 3) & ~3) - 4;
+                    q += ((8 + block[q + 6] + 3) & ~3) - 4;
                 }
             }
             pos += recLen;
