@@ -1,4 +1,7 @@
 using DraraTo.Core.Disk;
+using DraraTo.Core.FileSystems.Ext;
+using DraraTo.Core.FileSystems.Fat;
+using DraraTo.Core.FileSystems.Hfs;
 using DraraTo.Core.Recovery;
 
 namespace DraraTo.Tests;
@@ -86,6 +89,58 @@ public class QuickScanTests
             File.Delete(path);
             if (Directory.Exists(output)) Directory.Delete(output, true);
         }
+    }
+
+    [Fact]
+    public void AnExtScannerUsedASecondTimeReadsEveryFolderAgain()
+    {
+        var image = TestImages.Read("ext4.img");
+        var scanner = new ExtScanner();
+        scanner.Scan(new MemoryBlockDevice((byte[])image.Clone()), null, default).ToList();
+        // The second volume is the same but for the folder's name in the root folder (block 35).
+        "lettres"u8.CopyTo(image.AsSpan(35 * 1024 + 0x34));
+
+        var file = Assert.Single(scanner.Scan(new MemoryBlockDevice(image), null, default), f => f.Name == "Letter to the council.txt");
+        Assert.Equal(@"\lettres", file.FolderPath);
+    }
+
+    [Fact]
+    public void AnExFatEntrySetRunningIntoAnUnreadablePieceIsNotParsed()
+    {
+        // A file entry in the last slot of the first 512-byte piece, after entries the parser
+        // passes over; the second piece could not be read and holds what look like its stream and
+        // name entries.
+        var buffer = new byte[1024];
+        buffer.AsSpan(0, 480).Fill(0x20);
+        buffer[480] = ExFatDirectoryParser.FileEntry; buffer[481] = 2;
+        buffer[512] = ExFatDirectoryParser.StreamEntry; buffer[515] = 1;
+        buffer[544] = ExFatDirectoryParser.NameEntry; buffer[546] = (byte)'x';
+
+        Assert.Empty(ExFatDirectoryParser.Parse(buffer, out _, 512, [true, false]));
+    }
+
+    [Fact]
+    public void ALiveContiguousExFatFileIsReadWholeThoughItHasNoFatChain()
+    {
+        // The deleted itinerary brought back to life: exFAT stored it contiguously, without FAT entries.
+        var image = TestImages.Read("exfat.img");
+        foreach (int entry in new[] { 0x204060, 0x204080, 0x2040A0, 0x2040C0, 0x2040E0 }) image[entry] |= 0x80;
+        var device = new MemoryBlockDevice(image);
+
+        var file = Assert.Single(new FatScanner { IncludeExistingUnder = @"\Travel plans" }.Scan(device, null, default),
+                                 f => f.Name == "Itinerary for the summer trip.txt");
+        Assert.Equal(string.Concat(Enumerable.Range(1, 2500).Select(i => $"{i}\n")), new StreamReader(new RecoveredFileStream(file, device)).ReadToEnd());
+    }
+
+    [Fact]
+    public void AnHfsLeafNodeWithADamagedRecordCountStillGivesItsRecords()
+    {
+        // The live catalog leaf (node 1, at block 4) claims 3000 records, more than half its size.
+        var image = TestImages.Read("hfsplus.img");
+        image[4 * 4096 + 10] = 3000 >> 8; image[4 * 4096 + 11] = 3000 & 0xFF;
+
+        var file = Assert.Single(new HfsScanner().Scan(new MemoryBlockDevice(image), null, default));
+        Assert.Equal((@"\Projects", "Draft of the proposal.txt"), (file.FolderPath, file.Name));
     }
 
     private static async Task<List<RecoveredFile>> ScanAsync(ScanTarget target, bool deepScan)

@@ -37,6 +37,8 @@ public sealed class ExtScanner : IFileSystemScanner
         var linked = new HashSet<(long Directory, string Name, long Inode)>();
         var names = new Dictionary<(long Inode, bool IsDirectory), Name>();
         // Inode 2 is the root folder; it is its own parent, and FolderOf stops the walk there.
+        // The table starts empty on each scan, so a rescan reads every folder again.
+        _directories.Clear();
         _directories[2] = ("", 2);
         var pending = new Queue<long>();
         pending.Enqueue(2);

@@ -137,7 +137,9 @@ public static class ExFatDirectoryParser
     private static bool RangeReadable(int from, int to, int unit, ReadOnlySpan<bool> unitOk)
     {
         if (unit <= 0 || unitOk.IsEmpty) return true;
-        for (int o = from; o < to; o += unit)
+        // Steps from the start of the piece holding from, so a set starting mid-piece still
+        // reaches every piece it touches.
+        for (int o = from - from % unit; o < to; o += unit)
             if (!UnitReadable(o, unit, unitOk)) return false;
         return true;
     }

@@ -193,8 +193,11 @@ public sealed class FatScanner : IFileSystemScanner
         List<ClusterRun> runs;
         if (live)
         {
-            // A live file's chain is still intact in the FAT, so it is followed as stored.
-            runs = ToRuns(fat.FollowChain(entry.FirstCluster, needed));
+            // A live file's chain is still intact in the FAT, so it is followed as stored; a
+            // contiguous exFAT file has no chain and is one run from its first cluster.
+            runs = boot.Kind == FatKind.ExFat && entry.IsContiguous
+                ? new List<ClusterRun> { new(entry.FirstCluster, needed, false) }
+                : ToRuns(fat.FollowChain(entry.FirstCluster, needed));
             confidence = RecoveryConfidence.Good;
             notes.Add("Still in this folder. It was not deleted; saving it copies the original and does not change the disk.");
             return new RecoveredFile

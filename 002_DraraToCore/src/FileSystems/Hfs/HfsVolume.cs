@@ -152,7 +152,9 @@ public sealed class HfsVolume
             byte[] node = ReadNode(n);
             if (node.Length < NodeSize || (sbyte)node[8] != -1)   // -1 = leaf
                 yield break;
-            int count = Be16(node, 10);
+            // A damaged count is held to the offsets that fit between the 14-byte node descriptor
+            // and the end of the node.
+            int count = Math.Min(Be16(node, 10), (NodeSize - 14) / 2);
             for (int i = 0; i < count; i++)
             {
                 int o = Be16(node, NodeSize - 2 * (i + 1));
