@@ -34,7 +34,9 @@ public sealed class HfsScanner : IFileSystemScanner
         _allocation = volume.BuildAllocationMap();
         progress?.Report(new ScanProgress(ScanPhase.FileSystem, 0, 0, "Reading the HFS+ catalog", 0));
 
-        // The live catalog: folder names for paths, and the files that are not deleted.
+        // The live catalog: folder names for paths, and the files that are not deleted. The
+        // folder table starts empty on each scan, so a rescan keeps no stale names.
+        _folders.Clear();
         var liveFiles = new HashSet<uint>();
         foreach (var record in volume.LiveRecords())
         {

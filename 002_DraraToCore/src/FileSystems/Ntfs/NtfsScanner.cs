@@ -54,6 +54,11 @@ public sealed class NtfsScanner : IFileSystemScanner
         var bootBytes = device.ReadExact(0, 512);
         var boot = NtfsBootSector.Parse(bootBytes);
         BootSector = boot;
+        // The folder, path and Recycle-Bin tables start empty on each scan, so a rescan or
+        // another volume resolves no path or name from the last one.
+        _directories.Clear();
+        _pathCache.Clear();
+        _binEntries.Clear();
         var clusterSize = boot.BytesPerCluster;
         var recordSize = boot.BytesPerFileRecord;
 
