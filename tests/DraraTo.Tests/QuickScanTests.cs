@@ -94,7 +94,7 @@ public class QuickScanTests
     [Fact]
     public void AnExtScannerUsedASecondTimeReadsEveryFolderAgain()
     {
-        var image = TestImages.Read("ext4.img");
+        var image = File.ReadAllBytes(TestImages.Extract("ext4.img"));
         var scanner = new ExtScanner();
         scanner.Scan(new MemoryBlockDevice((byte[])image.Clone()), null, default).ToList();
         // The second volume is the same but for the folder's name in the root folder (block 35).
@@ -123,7 +123,7 @@ public class QuickScanTests
     public void ALiveContiguousExFatFileIsReadWholeThoughItHasNoFatChain()
     {
         // The deleted itinerary brought back to life: exFAT stored it contiguously, without FAT entries.
-        var image = TestImages.Read("exfat.img");
+        var image = File.ReadAllBytes(TestImages.Extract("exfat.img"));
         foreach (int entry in new[] { 0x204060, 0x204080, 0x2040A0, 0x2040C0, 0x2040E0 }) image[entry] |= 0x80;
         var device = new MemoryBlockDevice(image);
 
@@ -136,7 +136,7 @@ public class QuickScanTests
     public void AnHfsLeafNodeWithADamagedRecordCountStillGivesItsRecords()
     {
         // The live catalog leaf (node 1, at block 4) claims 3000 records, more than half its size.
-        var image = TestImages.Read("hfsplus.img");
+        var image = File.ReadAllBytes(TestImages.Extract("hfsplus.img"));
         image[4 * 4096 + 10] = 3000 >> 8; image[4 * 4096 + 11] = 3000 & 0xFF;
 
         var file = Assert.Single(new HfsScanner().Scan(new MemoryBlockDevice(image), null, default));

@@ -14,14 +14,4 @@ internal static class TestImages
         source.CopyTo(target);
         return path;
     }
-
-    /// <summary>The unpacked bytes, for a test that patches them in memory.</summary>
-    public static byte[] Read(string name)
-    {
-        using var source = new GZipStream(File.OpenRead(Path.Combine(AppContext.BaseDirectory, "Data", name + ".gz")),
-                                          CompressionMode.Decompress);
-        using var bytes = new MemoryStream();
-        source.CopyTo(bytes);
-        return bytes.ToArray();
-    }
 }
