@@ -229,7 +229,7 @@ public sealed partial class MainWindow : Window
     // Opens the scan page and starts the scan on it.
     public void StartScan(ScanRequest request)
     {
-        ((NavigationViewItem)ResultsNavItem).IsEnabled = true;   // results are about to exist
+        ResultsNavItem.IsEnabled = true;   // results are about to exist
         // Incremented before navigating so the SelectionChanged raised by Navigate and by setting
         // SelectedItem below sees a launch in progress and neither navigates again nor moves the
         // selection away from Results.
@@ -318,7 +318,7 @@ public sealed partial class MainWindow : Window
             return;
         }
 
-        ((NavigationViewItem)ResultsNavItem).IsEnabled = true;
+        ResultsNavItem.IsEnabled = true;
         // Selecting "scan" navigates through NavigateFor when no scan page is shown; the check
         // below covers the case where selection did not navigate.
         SelectNavItem("scan");

@@ -29,7 +29,7 @@ public sealed partial class HomePage : Page
         OpenImageText.Text = _s["home.openimage"];
         DropTitle.Text = _s["home.drop.title"];
         DropOr.Text = _s["home.drop.or"];
-        ((TextBlock)(object)DropBrowse.Content).Text = _s["home.drop.browse"];
+        ((TextBlock)DropBrowse.Content).Text = _s["home.drop.browse"];
         DropSplit.Text = _s["home.drop.split"];
         DropNote.Text = _s["home.drop.note"];
         TargetLabel.Text = _s["home.target"];
