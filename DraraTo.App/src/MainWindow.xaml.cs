@@ -849,10 +849,10 @@ public sealed partial class MainWindow : Window
             ApplyTaskbarIcon(Handle, icon);
         }
 
-        string icon128 = Path.Combine(AppContext.BaseDirectory, "Assets", "icon-512.png");
-        if (File.Exists(icon128))
+        string titleIcon = Path.Combine(AppContext.BaseDirectory, "Assets", "icon-512.png");
+        if (File.Exists(titleIcon))
         {
-            TitleBarIcon.Source = new Microsoft.UI.Xaml.Media.Imaging.BitmapImage(new Uri(icon128));
+            TitleBarIcon.Source = new Microsoft.UI.Xaml.Media.Imaging.BitmapImage(new Uri(titleIcon));
         }
 
         if (_appWindow.Presenter is OverlappedPresenter presenter)
