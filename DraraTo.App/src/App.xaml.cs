@@ -74,7 +74,7 @@ namespace DraraTo.App
             if (arg != null && arg.EndsWith(".tpscan", global::System.StringComparison.OrdinalIgnoreCase))
                 _ = w.OpenSessionAsync(arg);
             else if (arg != null)
-                w.OpenImageOnScanPage(arg);
+                w.OpenImage(arg);
         }
 
         private void OnUnhandledException(object sender, global::Microsoft.UI.Xaml.UnhandledExceptionEventArgs e)

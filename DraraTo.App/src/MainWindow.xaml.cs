@@ -294,7 +294,7 @@ public sealed partial class MainWindow : Window
         });
     }
 
-    public void OpenImageOnScanPage(string imagePath)
+    public void OpenImage(string imagePath)
     {
         SelectNavItem("images");
         if (ContentFrame.Content is HomePage home)
