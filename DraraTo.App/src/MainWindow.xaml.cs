@@ -303,7 +303,7 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    // Called by the Home page's "Saved Scans" list.
+    // Called by the Home page's "Recent scans" cards and for a .tpscan file given on the command line.
     public async System.Threading.Tasks.Task OpenSessionAsync(string path)
     {
         ScanSession loaded;

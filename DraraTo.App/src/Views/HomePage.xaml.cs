@@ -17,13 +17,13 @@ public sealed partial class HomePage : Page
     private ScanTarget? _lastSelected;
     private readonly List<GridView> _groupGrids = [];
     private string _partitionStatus = "";
-    /// The drive currently listed in the location panel; null lists every drive.
+    /// The folder below the drive root the scan is narrowed to (see FolderScope); null scans the whole drive.
     private string? _folderFilter;
 
-    /// The section name the location panel shows for _folderFilter.
+    /// The name the selection line shows for _folderFilter, such as "Desktop".
     private string? _folderFilterLabel;
 
-    /// Which drive section the location panel is filling.
+    /// The Key of the highlighted quick-location card; null when none is.
     private string? _activeLocationKey;
 
     private readonly TargetCatalog _catalog = App.Services.Catalog;
