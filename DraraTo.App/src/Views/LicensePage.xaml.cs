@@ -52,7 +52,7 @@ public sealed partial class LicensePage : Page
         _stacked = stacked;
 
         var from = stacked ? (Panel)TierGrid : TierStack;
-        var to = stacked ? (Panel)TierStack : (Panel)TierGrid;
+        var to = stacked ? (Panel)TierStack : TierGrid;
 
         // Snapshot and clear first. A XAML element can have only one parent, so adding it to the
         // target while it is still in the source would throw.
