@@ -108,10 +108,10 @@ public sealed partial class ScanPage : Page
         }
 
         var overwrittenCount = files.Count(f => f.Confidence == RecoveryConfidence.Poor);
-        var namedCount = files.Count(f => f.Source == RecoverySource.SignatureCarving);
+        var unnamedCount = files.Count(f => f.Source == RecoverySource.SignatureCarving);
         var intactOnly = new CheckBox { IsChecked = false, Content = $"Only files likely to be intact (skips {overwrittenCount:N0} probably overwritten)" };
-        var namedOnly = new CheckBox { IsChecked = false, Content = $"Skip unnamed deep-scan files ({namedCount:N0} files like TXT_000123.txt)" };
-        if (overwrittenCount > 0 || namedCount > 0) panel.Children.Add(new TextBlock
+        var namedOnly = new CheckBox { IsChecked = false, Content = $"Skip unnamed deep-scan files ({unnamedCount:N0} files like TXT_000123.txt)" };
+        if (overwrittenCount > 0 || unnamedCount > 0) panel.Children.Add(new TextBlock
         {
             Text = "Filters",
             Margin = new Thickness(0, 10, 0, 0),
@@ -119,8 +119,8 @@ public sealed partial class ScanPage : Page
         });
         if (overwrittenCount > 0) panel.Children.Add(intactOnly);
         // The named-only filter is shown only when some files are named and some are not. If it
-        // were checked while every file was named, the selection would be empty.
-        if (namedCount > 0 && namedCount < files.Count) panel.Children.Add(namedOnly);
+        // were checked while every file was unnamed, the selection would be empty.
+        if (unnamedCount > 0 && unnamedCount < files.Count) panel.Children.Add(namedOnly);
 
         var summary = new TextBlock { Margin = new Thickness(0, 10, 0, 0), TextWrapping = TextWrapping.Wrap, Opacity = 0.8 };
         panel.Children.Add(summary);
