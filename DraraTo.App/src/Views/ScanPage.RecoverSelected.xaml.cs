@@ -21,7 +21,7 @@ public sealed partial class ScanPage : Page
         // The handler needs both checked files and a scan target. Without either, it does nothing.
         if (selected.Count == 0 || _currentTarget == null) return;
 
-        // Step 1: which file types to recover (broad rescue instead of name-by-name).
+        // Which file types to recover (broad rescue instead of name-by-name).
         var refined = await ChooseWhatToRecoverAsync(selected);
         if (refined is null || refined.Count == 0) return;          // cancelled, or nothing chosen
         selected = refined;
