@@ -153,7 +153,7 @@ public sealed partial class ScanPage : Page
             }
             var all = volumes.ToList();
             // Keep anything opened manually that the enumerator did not report this time.
-            foreach (ScanTarget extra in ((IEnumerable<object?>)DriveComboBox.Items).OfType<ScanTarget>())
+            foreach (ScanTarget extra in DriveComboBox.Items.OfType<ScanTarget>())
             {
                 // Targets are matched by device path and start offset together, because several
                 // partitions on one disk share a device path and differ only by offset.
@@ -208,7 +208,7 @@ public sealed partial class ScanPage : Page
             var target = ScanTarget.FromImageFile(path);
             // Any earlier image is dropped, so at most one image sits in the list, while drives
             // and partitions are kept.
-            var list = ((IEnumerable<object?>)DriveComboBox.Items).OfType<ScanTarget>().Where(t => !t.IsImage).ToList();
+            var list = DriveComboBox.Items.OfType<ScanTarget>().Where(t => !t.IsImage).ToList();
             list.Add(target);
             DriveComboBox.ItemsSource = list;
             DriveComboBox.SelectedItem = target;
