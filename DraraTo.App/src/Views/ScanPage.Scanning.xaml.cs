@@ -197,9 +197,8 @@ public sealed partial class ScanPage : Page
                 };
                 // A null result from SaveAsync counts as a failed save; the completion dialog then
                 // warns the user to recover files before leaving.
-                var saved = !AppServices.DiagnosticSkip("session") &&
-                            await App.Services.Sessions.SaveAsync(session) is not null;
-                _sessionSaved = saved;
+                _sessionSaved = !AppServices.DiagnosticSkip("session") &&
+                                await App.Services.Sessions.SaveAsync(session) is not null;
 
                 // Where did the results go, at a glance? A dialog, not just a line
                 // in the footer: the window may have been in the background, and
