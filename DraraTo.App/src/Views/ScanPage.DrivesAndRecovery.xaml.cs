@@ -287,11 +287,11 @@ public sealed partial class ScanPage : Page
 
         // Progress reports run on the UI thread that created this object, so the handler can touch
         // the dialog controls directly.
-        var progress = new Progress<RecoveryProgress>(progress =>
+        var progress = new Progress<RecoveryProgress>(report =>
         {
             // With zero files in total the bar shows empty instead of dividing by zero.
-            progressBar.Value = progress.FilesTotal == 0 ? 0 : (double)progress.FilesDone / progress.FilesTotal;
-            statusText.Text = $"{progress.FilesDone:N0} of {progress.FilesTotal:N0} files · {AppServices.FormatBytes(progress.BytesDone)} of {AppServices.FormatBytes(progress.BytesTotal)}\n{FolderPath.ShortFromMiddle(progress.CurrentFile, 110)}";
+            progressBar.Value = report.FilesTotal == 0 ? 0 : (double)report.FilesDone / report.FilesTotal;
+            statusText.Text = $"{report.FilesDone:N0} of {report.FilesTotal:N0} files · {AppServices.FormatBytes(report.BytesDone)} of {AppServices.FormatBytes(report.BytesTotal)}\n{FolderPath.ShortFromMiddle(report.CurrentFile, 110)}";
         });
 
         IReadOnlyList<FileRecoveryOutcome>? outcomes = null;
