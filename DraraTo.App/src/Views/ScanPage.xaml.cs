@@ -19,7 +19,7 @@ public sealed partial class ScanPage : Page
     /// Category and root nodes accept every item in the view. Folder nodes accept only items within
     /// their folder scope.
     /// </summary>
-    private bool IsDirectChild(ResultTreeNode node, RecoveredFileViewModel vm)
+    private bool IsUnderNode(ResultTreeNode node, RecoveredFileViewModel vm)
     {
         if (node.Category.HasValue)
         {
@@ -65,7 +65,7 @@ public sealed partial class ScanPage : Page
 
         _content.SyncTo(filtered
             ? _view.Cast<object>()
-            : folders.Concat(_view.Where(vm => IsDirectChild(node, vm))));
+            : folders.Concat(_view.Where(vm => IsUnderNode(node, vm))));
         ApplyViewMode();
     }
 
