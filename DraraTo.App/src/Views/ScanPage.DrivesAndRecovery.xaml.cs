@@ -153,7 +153,7 @@ public sealed partial class ScanPage : Page
             }
             var all = volumes.ToList();
             // Keep anything opened manually that the enumerator did not report this time.
-            foreach (ScanTarget extra in ((IEnumerable<object?>)DriveComboBox.Items).OfType<ScanTarget>())
+            foreach (ScanTarget extra in DriveComboBox.Items.OfType<ScanTarget>())
             {
                 // Targets are matched by device path and start offset together, because several
                 // partitions on one disk share a device path and differ only by offset.
@@ -208,7 +208,7 @@ public sealed partial class ScanPage : Page
             var target = ScanTarget.FromImageFile(path);
             // Any earlier image is dropped, so at most one image sits in the list, while drives
             // and partitions are kept.
-            var list = ((IEnumerable<object?>)DriveComboBox.Items).OfType<ScanTarget>().Where(t => !t.IsImage).ToList();
+            var list = DriveComboBox.Items.OfType<ScanTarget>().Where(t => !t.IsImage).ToList();
             list.Add(target);
             DriveComboBox.ItemsSource = list;
             DriveComboBox.SelectedItem = target;
@@ -287,11 +287,11 @@ public sealed partial class ScanPage : Page
 
         // Progress reports run on the UI thread that created this object, so the handler can touch
         // the dialog controls directly.
-        var progress = new Progress<RecoveryProgress>(progress =>
+        var progress = new Progress<RecoveryProgress>(report =>
         {
             // With zero files in total the bar shows empty instead of dividing by zero.
-            progressBar.Value = progress.FilesTotal == 0 ? 0 : (double)progress.FilesDone / progress.FilesTotal;
-            statusText.Text = $"{progress.FilesDone:N0} of {progress.FilesTotal:N0} files · {AppServices.FormatBytes(progress.BytesDone)} of {AppServices.FormatBytes(progress.BytesTotal)}\n{FolderPath.ShortFromMiddle(progress.CurrentFile, 110)}";
+            progressBar.Value = report.FilesTotal == 0 ? 0 : (double)report.FilesDone / report.FilesTotal;
+            statusText.Text = $"{report.FilesDone:N0} of {report.FilesTotal:N0} files · {AppServices.FormatBytes(report.BytesDone)} of {AppServices.FormatBytes(report.BytesTotal)}\n{FolderPath.ShortFromMiddle(report.CurrentFile, 110)}";
         });
 
         IReadOnlyList<FileRecoveryOutcome>? outcomes = null;
