@@ -181,13 +181,11 @@ public sealed unsafe class RawDiskReader : IBlockDevice
     /// <summary>Reads the sector size from <c>IOCTL_DISK_GET_DRIVE_GEOMETRY</c> (null if unavailable).</summary>
     private int? QuerySectorSize()
     {
-        const uint IoctlDiskGetDriveGeometry = 0x0007_0000;
-
         // DISK_GEOMETRY: Cylinders (8), MediaType (4), TracksPerCylinder (4), SectorsPerTrack (4), BytesPerSector (4).
         byte* geometry = stackalloc byte[24];
         var succeeded = NativeMethods.DeviceIoControl(
             _handle,
-            IoctlDiskGetDriveGeometry,
+            NativeMethods.IOCTL_DISK_GET_DRIVE_GEOMETRY,
             null,
             0,
             geometry,
