@@ -165,7 +165,7 @@ public static class PartitionTable
 
         long tableBytes = (long)entryCount * entrySize;
         // Keeps the cast to int for ReadBytes in range.
-        if (tableBytes <= 0 || tableBytes > 2147483647) return result;
+        if (tableBytes <= 0 || tableBytes > int.MaxValue) return result;
         byte[] entries = disk.ReadBytes((long)entriesLba * sector, (int)tableBytes);
         // Both checks must hold before this layout is trusted over another: the header CRC
         // (§5.3.2) and the array CRC.
