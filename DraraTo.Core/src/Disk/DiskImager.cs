@@ -30,8 +30,8 @@ public sealed class DiskImager
         long length = source.Length;
         if (length <= 0) throw new IOException("The drive did not report its size, so it can't be imaged.");
         // Scraping reads one sector at a time, so a block must be a whole number of sectors.
-        int device = Math.Max(512, source.SectorSize);
-        if (BlockSize <= 0 || BlockSize % device != 0)
+        int sectorSize = Math.Max(512, source.SectorSize);
+        if (BlockSize <= 0 || BlockSize % sectorSize != 0)
             throw new ArgumentException("Block size must be a positive multiple of the sector size.");
         if (MaxSkipBlocks <= 0) throw new ArgumentOutOfRangeException(nameof(MaxSkipBlocks));
 
@@ -112,7 +112,7 @@ public sealed class DiskImager
             // Phase 3 - failed blocks are scraped one sector at a time: only the bytes actually
             // read count as rescued, the rest is zero-filled in the image and recorded as bad.
             phase = ImagingPhase.ScrapingBadAreas;
-            byte[] tiny = new byte[device];
+            byte[] sectorBuffer = new byte[sectorSize];
             for (long block = 0; block < map.Blocks.Length; block++)
             {
                 if (map.Blocks[block] != BlockFailed) continue;
@@ -120,23 +120,23 @@ public sealed class DiskImager
                 long blockEnd = Math.Min(blockStart + BlockSize, length);
                 long good = 0;
                 var failed = new List<(long Offset, long Length)>();
-                for (long o = blockStart; o < blockEnd; o += device)
+                for (long o = blockStart; o < blockEnd; o += sectorSize)
                 {
                     ct.ThrowIfCancellationRequested();
-                    int span = (int)Math.Min(device, blockEnd - o);
-                    tiny.AsSpan().Clear();   // a failed read must not leave the old volume's bytes in the image
+                    int span = (int)Math.Min(sectorSize, blockEnd - o);
+                    sectorBuffer.AsSpan().Clear();   // a failed read must not leave the old volume's bytes in the image
                     // A reported count is clamped to the span, so a device claiming more or
                     // negative bytes cannot push the offsets out of the block.
-                    int got = source.TryReadOnce(o, tiny.AsSpan(0, span), out int read) ? Math.Clamp(read, 0, span) : 0;
+                    int got = source.TryReadOnce(o, sectorBuffer.AsSpan(0, span), out int read) ? Math.Clamp(read, 0, span) : 0;
                     if (got < span)
                     {
-                        tiny.AsSpan(got, span - got).Clear();   // the unrescued tail is zeros, not stale bytes
+                        sectorBuffer.AsSpan(got, span - got).Clear();   // the unrescued tail is zeros, not stale bytes
                         // Only the unread tail of a sector is recorded as bad; a sector read in
                         // full adds nothing.
                         failed.Add((o + got, span - got));
                     }
                     image.Position = o;
-                    image.Write(tiny, 0, span);
+                    image.Write(sectorBuffer, 0, span);
                     good += got;
                     report(o);
                 }
