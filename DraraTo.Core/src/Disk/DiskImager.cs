@@ -261,11 +261,11 @@ public sealed class DiskImager
                 var fields = File.ReadAllLines(path)
                     .Where(l => l.Contains('='))
                     .ToDictionary(l => l[..l.IndexOf('=')], l => l[(l.IndexOf('=') + 1)..]);
-                if (!long.TryParse(fields.GetValueOrDefault("length"), out long firstLength)
-                    || !int.TryParse(fields.GetValueOrDefault("block"), out int firstBlock)
+                if (!long.TryParse(fields.GetValueOrDefault("length"), out long savedLength)
+                    || !int.TryParse(fields.GetValueOrDefault("block"), out int savedBlockSize)
                     || !long.TryParse(fields.GetValueOrDefault("rescued"), out long rescued)
                     // A map is only good for the image it describes, not merely the file name it describes it under.
-                    || firstLength != length || firstBlock != blockSize) return null;
+                    || savedLength != length || savedBlockSize != blockSize) return null;
                 // Built only after validation: a mismatched map is refused, not reused.
                 var map = new ImageMap(length, blockSize, new byte[(length - 1) / blockSize + 1]);
                 map.RescuedBytes = rescued;
@@ -285,8 +285,8 @@ public sealed class DiskImager
                 if (at != map.Blocks.Length) return null;
                 foreach (string part in fields.GetValueOrDefault("bad", "").Split(';', StringSplitOptions.RemoveEmptyEntries))
                 {
-                    string[] fields2 = part.Split('+');
-                    map.BadRanges.Add((long.Parse(fields2[0]), long.Parse(fields2[1])));
+                    string[] range = part.Split('+');
+                    map.BadRanges.Add((long.Parse(range[0]), long.Parse(range[1])));
                 }
                 return map;
             }
