@@ -15,7 +15,7 @@ public static class VolumeEnumerator
     {
         // The out list holds every disk WMI reported, so the physical-disk pass below sees the
         // same set as the letter map; both are empty off Windows or when WMI fails.
-        var driveInfo = MapDriveLettersToDisks(out var disks);
+        var letterToDisk = MapDriveLettersToDisks(out var disks);
         var targets = new List<ScanTarget>();
 
         foreach (var drive in DriveInfo.GetDrives())
@@ -29,7 +29,7 @@ public static class VolumeEnumerator
             var ready = drive.IsReady;
             // A missing entry leaves disk null, which ResolveKind treats as non-USB and which
             // yields DiskIndex -1.
-            driveInfo.TryGetValue(letter, out var disk);
+            letterToDisk.TryGetValue(letter, out var disk);
 
             var kind = ResolveKind(drive.DriveType, disk);
             var label = ready && drive.VolumeLabel.Length > 0 ? drive.VolumeLabel : "Local Disk";
@@ -75,7 +75,7 @@ public static class VolumeEnumerator
         }
 
         // Physical disks come after all lettered volumes, so the picker lists drive letters first.
-        targets.AddRange(EnumeratePhysicalDisks(disks, driveInfo));
+        targets.AddRange(EnumeratePhysicalDisks(disks, letterToDisk));
         return targets;
     }
 
