@@ -1,5 +1,6 @@
 namespace DraraTo.Core.Preview;
 
+/// <summary>What a file preview shows in the GUI.</summary>
 public enum PreviewKind
 {
     /// <summary>

@@ -3,8 +3,6 @@ using DraraTo.Core.Recovery;
 
 namespace DraraTo.Core.Preview;
 
-/// <summary>What a file preview shows in the GUI.</summary>
-
 /// <summary>A decoded preview; the GUI maps this onto pixels and a text box.</summary>
 public sealed record PreviewResult(PreviewKind Kind, byte[] Bytes, string? Text)
 {
