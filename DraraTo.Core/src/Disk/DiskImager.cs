@@ -30,8 +30,8 @@ public sealed class DiskImager
         long length = source.Length;
         if (length <= 0) throw new IOException("The drive did not report its size, so it can't be imaged.");
         // Scraping reads one sector at a time, so a block must be a whole number of sectors.
-        int device = Math.Max(512, source.SectorSize);
-        if (BlockSize <= 0 || BlockSize % device != 0)
+        int sectorSize = Math.Max(512, source.SectorSize);
+        if (BlockSize <= 0 || BlockSize % sectorSize != 0)
             throw new ArgumentException("Block size must be a positive multiple of the sector size.");
         if (MaxSkipBlocks <= 0) throw new ArgumentOutOfRangeException(nameof(MaxSkipBlocks));
 
@@ -112,7 +112,7 @@ public sealed class DiskImager
             // Phase 3 - failed blocks are scraped one sector at a time: only the bytes actually
             // read count as rescued, the rest is zero-filled in the image and recorded as bad.
             phase = ImagingPhase.ScrapingBadAreas;
-            byte[] tiny = new byte[device];
+            byte[] sectorBuffer = new byte[sectorSize];
             for (long block = 0; block < map.Blocks.Length; block++)
             {
                 if (map.Blocks[block] != BlockFailed) continue;
@@ -120,23 +120,23 @@ public sealed class DiskImager
                 long blockEnd = Math.Min(blockStart + BlockSize, length);
                 long good = 0;
                 var failed = new List<(long Offset, long Length)>();
-                for (long o = blockStart; o < blockEnd; o += device)
+                for (long o = blockStart; o < blockEnd; o += sectorSize)
                 {
                     ct.ThrowIfCancellationRequested();
-                    int span = (int)Math.Min(device, blockEnd - o);
-                    tiny.AsSpan().Clear();   // a failed read must not leave the old volume's bytes in the image
+                    int span = (int)Math.Min(sectorSize, blockEnd - o);
+                    sectorBuffer.AsSpan().Clear();   // a failed read must not leave the old volume's bytes in the image
                     // A reported count is clamped to the span, so a device claiming more or
                     // negative bytes cannot push the offsets out of the block.
-                    int got = source.TryReadOnce(o, tiny.AsSpan(0, span), out int read) ? Math.Clamp(read, 0, span) : 0;
+                    int got = source.TryReadOnce(o, sectorBuffer.AsSpan(0, span), out int read) ? Math.Clamp(read, 0, span) : 0;
                     if (got < span)
                     {
-                        tiny.AsSpan(got, span - got).Clear();   // the unrescued tail is zeros, not stale bytes
+                        sectorBuffer.AsSpan(got, span - got).Clear();   // the unrescued tail is zeros, not stale bytes
                         // Only the unread tail of a sector is recorded as bad; a sector read in
                         // full adds nothing.
                         failed.Add((o + got, span - got));
                     }
                     image.Position = o;
-                    image.Write(tiny, 0, span);
+                    image.Write(sectorBuffer, 0, span);
                     good += got;
                     report(o);
                 }
@@ -261,11 +261,11 @@ public sealed class DiskImager
                 var fields = File.ReadAllLines(path)
                     .Where(l => l.Contains('='))
                     .ToDictionary(l => l[..l.IndexOf('=')], l => l[(l.IndexOf('=') + 1)..]);
-                if (!long.TryParse(fields.GetValueOrDefault("length"), out long firstLength)
-                    || !int.TryParse(fields.GetValueOrDefault("block"), out int firstBlock)
+                if (!long.TryParse(fields.GetValueOrDefault("length"), out long savedLength)
+                    || !int.TryParse(fields.GetValueOrDefault("block"), out int savedBlockSize)
                     || !long.TryParse(fields.GetValueOrDefault("rescued"), out long rescued)
                     // A map is only good for the image it describes, not merely the file name it describes it under.
-                    || firstLength != length || firstBlock != blockSize) return null;
+                    || savedLength != length || savedBlockSize != blockSize) return null;
                 // Built only after validation: a mismatched map is refused, not reused.
                 var map = new ImageMap(length, blockSize, new byte[(length - 1) / blockSize + 1]);
                 map.RescuedBytes = rescued;
@@ -285,8 +285,8 @@ public sealed class DiskImager
                 if (at != map.Blocks.Length) return null;
                 foreach (string part in fields.GetValueOrDefault("bad", "").Split(';', StringSplitOptions.RemoveEmptyEntries))
                 {
-                    string[] fields2 = part.Split('+');
-                    map.BadRanges.Add((long.Parse(fields2[0]), long.Parse(fields2[1])));
+                    string[] range = part.Split('+');
+                    map.BadRanges.Add((long.Parse(range[0]), long.Parse(range[1])));
                 }
                 return map;
             }
@@ -295,54 +295,6 @@ public sealed class DiskImager
                 // An unreadable or damaged map counts as no map.
                 return null;
             }
-        }
-    }
-}
-
-/// <summary>
-/// Health snapshot of one physical disk: its identity, the status Windows reports for it,
-/// and the reliability counters (temperature, wear, power-on hours, error counts) where the
-/// drive provides them.
-/// </summary>
-public sealed record DriveHealth(
-    int DiskNumber,
-    string Model,
-    string Serial,
-    string Firmware,
-    string Bus,
-    string Media,
-    long SizeBytes,
-    string WindowsStatus,
-    bool CountersAvailable,
-    int? TemperatureC,
-    int? TemperatureMaxC,
-    int? WearPercent,
-    long? PowerOnHours,
-    long? StartStopCycles,
-    long? ReadErrorsTotal,
-    long? ReadErrorsUncorrected,
-    long? WriteErrorsTotal,
-    long? WriteErrorsUncorrected)
-{
-    /// <summary>
-    /// Provider-provided life-remaining only: when the drive gives no wear counter,
-    /// this stays null rather than being guessed from power-on hours or error counts.
-    /// </summary>
-    public int? HealthPercent => WearPercent is { } wear ? Math.Clamp(100 - wear, 0, 100) : null;
-
-    public HealthLevel Level
-    {
-        get
-        {
-            // Uncorrected read or write errors mark the drive bad whatever Windows reports for it.
-            if (WindowsStatus == "Unhealthy"
-                || ReadErrorsUncorrected > 0 || WriteErrorsUncorrected > 0)
-                return HealthLevel.Bad;
-            if (WindowsStatus == "Warning"
-                || HealthPercent is <= 10 || TemperatureC is >= 70)
-                return HealthLevel.Caution;
-            // A status string other than the three checked yields Unknown rather than Good.
-            return WindowsStatus == "Healthy" ? HealthLevel.Good : HealthLevel.Unknown;
         }
     }
 }
