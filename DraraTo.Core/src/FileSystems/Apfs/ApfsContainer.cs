@@ -67,7 +67,7 @@ internal sealed class ApfsContainer
                 var copy = ReadBlock(descBase + i);
                 // The descriptor area also holds non-superblock objects, so the type, checksum and
                 // magic must all match before a copy can win on XID.
-                if (ApfsNode.TypeOf(copy) == ApfsNode.ObjectTypeNxSuperblock && ApfsNode.ChecksumOk(copy)
+                if (ApfsNode.TypeOf(copy) == ApfsType.ContainerSuperblock && ApfsNode.ChecksumOk(copy)
                     && copy.AsSpan(32, 4).SequenceEqual(Nxsb) && XidOf(copy) > bestXid)
                 {
                     best = copy;
@@ -125,7 +125,7 @@ internal sealed class ApfsContainer
                 Name: name.Length == 0 ? $"Volume {i + 1}" : name,
                 OmapAddress: BinaryPrimitives.ReadUInt64LittleEndian(vsb.AsSpan(128)),
                 RootTreeOid: BinaryPrimitives.ReadUInt64LittleEndian(vsb.AsSpan(136)),
-                RootIsPhysical: (rootTreeType & 0x4000_0000) != 0,
+                RootIsPhysical: (rootTreeType & ApfsType.PhysicalFlag) != 0,
                 Encrypted: (BinaryPrimitives.ReadUInt64LittleEndian(vsb.AsSpan(264)) & 0x1) == 0,
                 FileCount: (long)BinaryPrimitives.ReadUInt64LittleEndian(vsb.AsSpan(184)));
         }
@@ -138,7 +138,7 @@ internal sealed class ApfsContainer
     public ulong? Lookup(ulong omapAddress, ulong oid, ulong maxXid)
     {
         var omap = ReadBlock((long)omapAddress);
-        if (!ApfsNode.ChecksumOk(omap) || ApfsNode.TypeOf(omap) != ApfsNode.ObjectTypeOmap) return null;
+        if (!ApfsNode.ChecksumOk(omap) || ApfsNode.TypeOf(omap) != ApfsType.ObjectMap) return null;
         // The object map block points to its B-tree root; the entries are keyed by OID first and
         // then by XID.
         ulong tree = BinaryPrimitives.ReadUInt64LittleEndian(omap.AsSpan(48));
@@ -205,7 +205,7 @@ internal sealed class ApfsContainer
             visit?.Invoke((long)addr);
 
             var node = ApfsNode.Parse(ReadBlock((long)addr));
-            if (node == null || node.Subtype != 0x0E) continue; // only file-tree B-tree
+            if (node == null || node.Subtype != ApfsType.FsTree) continue; // only file-tree B-tree
 
             if (node.IsLeaf)
             {

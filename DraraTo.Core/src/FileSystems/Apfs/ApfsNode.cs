@@ -11,9 +11,6 @@ namespace DraraTo.Core.FileSystems.Apfs;
 /// </summary>
 internal sealed class ApfsNode
 {
-    public const uint ObjectTypeOmap = 11; // object map
-    public const uint ObjectTypeNxSuperblock = 1; // NXSB
-
     public required byte[] Block { get; init; }
     public ulong Oid { get; init; }
     public ulong Xid { get; init; }
@@ -63,7 +60,7 @@ internal sealed class ApfsNode
     /// Only the low 16 bits are the type; the high bits carry storage flags such as physical or
     /// virtual.
     /// </summary>
-    public static uint TypeOf(ReadOnlySpan<byte> block) => BinaryPrimitives.ReadUInt32LittleEndian(block[24..]) & 0x0000ffff;
+    public static uint TypeOf(ReadOnlySpan<byte> block) => BinaryPrimitives.ReadUInt32LittleEndian(block[24..]) & ApfsType.TypeMask;
 
     // ------------------------------------------------------------------
     // B-tree node
@@ -80,7 +77,7 @@ internal sealed class ApfsNode
         // The 512-byte minimum keeps every fixed header offset read below inside the block.
         if (block.Length < 512 || !ChecksumOk(block)) return null;
         uint type = TypeOf(block);
-        if (type is not (2 or 3)) return null; // btree / btree_node
+        if (type is not (ApfsType.BTreeRoot or ApfsType.BTreeNode)) return null; // btree / btree_node
 
         var n = new ApfsNode
         {

@@ -101,10 +101,10 @@ public sealed class ApfsScanner : IFileSystemScanner
                 if (liveNodes.Contains(here) || _allocation.IsAllocated(here)) continue;
                 var span = buffer.AsSpan(i * bs, bs);
                 uint type = ApfsNode.TypeOf(span);
-                if (type is not (2u or 3u)) continue;   // b-tree root or b-tree node
+                if (type is not (ApfsType.BTreeRoot or ApfsType.BTreeNode)) continue;   // b-tree root or b-tree node
                 // Offset 28 is compared with 14; only nodes carrying that value are parsed, and
                 // all other b-trees in free space are ignored.
-                if (BitConverter.ToUInt32(span[28..]) != 14u) continue;   // file-system tree
+                if (BitConverter.ToUInt32(span[28..]) != ApfsType.FsTree) continue;   // file-system tree
                 var node = ApfsNode.Parse(span.ToArray());
                 if (node is not { IsLeaf: true }) continue;
                 nodes++;
