@@ -45,8 +45,8 @@ public sealed class ApfsScanner : IFileSystemScanner
             foreach (var (key, value) in container.WalkTree(volume, a => { liveNodes.Add(a); used.Add((a, 1)); }, ct))
                 catalog.Add(key, value, container.Xid);
             foreach (var span in catalog.Extents.Values.SelectMany(e => e.Values))
-                if (span.Item1.Physical != 0)
-                    used.Add(((long)span.Item1.Physical, ((long)span.Item1.Length + bs - 1) / bs));
+                if (span.Extent.Physical != 0)
+                    used.Add(((long)span.Extent.Physical, ((long)span.Extent.Length + bs - 1) / bs));
             live[volume] = catalog;
         }
         // Built after every readable volume is walked, so a block used by any volume counts as
@@ -159,7 +159,7 @@ public sealed class ApfsScanner : IFileSystemScanner
             logical = Math.Max(logical, e.Logical + e.Length);
         }
 
-        long size = inode.Size > 0 ? (long)inode.Size : (long)logical;
+        long size = inode.Size > 0 ? inode.Size : (long)logical;
         var notes = new List<string>();
         var confidence = RecoveryConfidence.Good;
         if (liveFile)
