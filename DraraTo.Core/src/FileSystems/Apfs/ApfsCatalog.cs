@@ -6,11 +6,6 @@ using System.Text;
 
 namespace DraraTo.Core.FileSystems.Apfs;
 
-internal sealed record ApfsInode(ulong Id, ulong Parent, ulong DataStreamId, string Name, bool IsFolder,
-    long Size, bool Compressed, DateTime? Modified, ulong Xid);
-
-internal readonly record struct ApfsExtent(ulong Logical, ulong Length, ulong Physical);
-
 internal sealed class ApfsCatalog
 {
     public Dictionary<ulong, ApfsInode> Inodes { get; } = new();

@@ -1,0 +1,3 @@
+namespace DraraTo.Core.FileSystems.Apfs;
+
+internal readonly record struct ApfsExtent(ulong Logical, ulong Length, ulong Physical);
