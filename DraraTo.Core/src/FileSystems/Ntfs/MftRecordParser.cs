@@ -78,7 +78,7 @@ public static class MftRecordParser
 
             bool nonResident = record[offset + 8] != 0;
             byte nameLen = record[offset + 9];
-            var flags2 = (MftAttributeFlags)BitConverter.ToUInt16(record, offset + 12);
+            var attributeFlags = (MftAttributeFlags)BitConverter.ToUInt16(record, offset + 12);
 
             switch ((MftAttributeType)type)
             {
@@ -134,8 +134,8 @@ public static class MftRecordParser
                     if (nameLen != 0 || sawData)
                         break;
                     sawData = true;
-                    isCompressed = (flags2 & MftAttributeFlags.Compressed) != 0;
-                    isEncrypted = (flags2 & MftAttributeFlags.Encrypted) != 0;
+                    isCompressed = (attributeFlags & MftAttributeFlags.Compressed) != 0;
+                    isEncrypted = (attributeFlags & MftAttributeFlags.Encrypted) != 0;
                     if (!nonResident)
                     {
                         uint valLen    = BitConverter.ToUInt32(record, offset + 0x10);
@@ -222,7 +222,7 @@ public static class MftRecordParser
         ushort usaCount  = BitConverter.ToUInt16(record, 6);
         // USA entry 0 is the sequence number itself, so at least one sector entry needs a count of
         // 2 or more.
-        if (usaOffset < 8 || usaCount < 2 || (long)(usaOffset + usaCount * 2L) > record.Length)
+        if (usaOffset < 8 || usaCount < 2 || usaOffset + usaCount * 2L > record.Length)
             return false;
 
         bool consistent = true;

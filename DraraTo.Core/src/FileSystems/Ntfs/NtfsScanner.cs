@@ -148,8 +148,8 @@ public sealed class NtfsScanner : IFileSystemScanner
                             if (!record.InUse)
                             {
                                 _deletedSeen++;
-                                var live = ToRecoveredFile(record, boot, device.Length);
-                                if (live is not null) { filesFound++; yield return live; }
+                                var file = ToRecoveredFile(record, boot, device.Length);
+                                if (file is not null) { filesFound++; yield return file; }
                             }
                         }
                     }
@@ -299,8 +299,8 @@ public sealed class NtfsScanner : IFileSystemScanner
             for (long offset = 0; offset < runLengthBytes; offset += MftChunkBytes)
             {
                 ct.ThrowIfCancellationRequested();
-                int want2 = (int)Math.Min(MftChunkBytes, runLengthBytes - offset);
-                int got = device.Read(runStartByte + offset, chunk.AsSpan(0, want2));
+                int wantBytes = (int)Math.Min(MftChunkBytes, runLengthBytes - offset);
+                int got = device.Read(runStartByte + offset, chunk.AsSpan(0, wantBytes));
                 uint recordNumber = (uint)(recordsBeforeRun + offset / recordSize);
 
                 for (int p = 0; p + recordSize <= got; p += recordSize, recordNumber++)
@@ -320,7 +320,7 @@ public sealed class NtfsScanner : IFileSystemScanner
 
                 // This mirrors Scan: a read that comes back short means the partition is
                 // exhausted.
-                if (got < want2) break; // see the note in Scan's read loop
+                if (got < wantBytes) break; // see the note in Scan's read loop
             }
             recordsBeforeRun += recordsInRun;
         }
@@ -441,11 +441,11 @@ public sealed class NtfsScanner : IFileSystemScanner
         // A note names its culprit ("104,000 of 1,302,035 clusters have been reused"), so
         // counting them verbatim would surface the same problem once per record. Fold to the
         // stable prefix: the count per category is what explains how a review scored.
-        foreach (var id in notes)
+        foreach (var note in notes)
         {
             // The category is the text before the first digit. A note that starts with a number,
             // such as the reuse count, folds to an empty category.
-            var category = new string(id.TakeWhile(c => !char.IsDigit(c)).ToArray()).Trim();
+            var category = new string(note.TakeWhile(c => !char.IsDigit(c)).ToArray()).Trim();
             _noteCounts[category] = _noteCounts.GetValueOrDefault(category) + 1;
         }
 
