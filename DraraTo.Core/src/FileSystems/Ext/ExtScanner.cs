@@ -156,8 +156,7 @@ public sealed class ExtScanner : IFileSystemScanner
                         if ((runs = volume.MapBlocks(candidate))?.Count > 0) { original = candidate; fromJournal = true; break; }
 
                 if (original is null || runs is null || runs.Count == 0) continue;
-                var file = ToFile(volume, number, original, runs, names.GetValueOrDefault((number, false)), fromJournal);
-                yield return file;
+                yield return ToFile(volume, number, original, runs, names.GetValueOrDefault((number, false)), fromJournal);
                 found++;
                 if (fromJournal) rebuilt++;
             }

@@ -49,12 +49,12 @@ public sealed class FatScanner : IFileSystemScanner
         // The root is read before the loop because on exFAT it holds the location of the
         // allocation bitmap. Every later check for deleted folders and reused clusters depends on
         // that bitmap.
-        var total = ReadRootDirectory(device, _boot, _fat, out var bitmapLocation);
+        var root = ReadRootDirectory(device, _boot, _fat, out var bitmapLocation);
         if (bitmapLocation is not null)
             LoadExFatBitmap(device, _boot, _fat, bitmapLocation);
         // The queue gives breadth-first order, and the total in each progress report grows as
         // folders are found.
-        work.Enqueue((total, "\\", 0, false));
+        work.Enqueue((root, "\\", 0, false));
 
         var sw = Stopwatch.StartNew();
         long directoriesScanned = 0;

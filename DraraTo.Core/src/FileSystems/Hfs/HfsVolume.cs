@@ -206,25 +206,25 @@ public sealed class HfsVolume
         // no name and have no place in the user view).
         if (parentCnid == 0 || type is < 1 or > 2) return false;
 
-        var nameChars_ = new char[nameChars];
+        var name = new char[nameChars];
         for (int i = 0; i < nameChars; i++)
         {
             char c = (char)Be16(data, at + 8 + i * 2);
             // A NUL character is still allowed through here.
             if (char.IsControl(c) && c != '\0') return false;   // control characters don't occur in real names
             // The colon becomes a slash, so names show the separator the user saw.
-            nameChars_[i] = c == ':' ? '/' : c;   // NextStep path separators
+            name[i] = c == ':' ? '/' : c;   // NextStep path separators
         }
 
         uint cnid = Be32(data, body + 8);
-        uint bsd = Be32(data, body + 16);   // contentModDate, seconds since 1904 (UTC)
-        DateTime? modified = bsd > 0 ? new DateTime(1904, 1, 1, 0, 0, 0, DateTimeKind.Utc)
-            .AddSeconds(bsd).ToLocalTime() : null;
+        uint contentModDate = Be32(data, body + 16);   // seconds since 1904 (UTC)
+        DateTime? modified = contentModDate > 0 ? new DateTime(1904, 1, 1, 0, 0, 0, DateTimeKind.Utc)
+            .AddSeconds(contentModDate).ToLocalTime() : null;
         if (type == 1)
         {
             // Folder CNIDs below 2 are rejected; CNID 1 is the root's parent.
             if (cnid < 2) return false;   // CNID 1 is the root's parent
-            rec = new HfsRecord(true, cnid, parentCnid, new string(nameChars_), 0, 0, Array.Empty<(uint, uint)>(), modified);
+            rec = new HfsRecord(true, cnid, parentCnid, new string(name), 0, 0, Array.Empty<(uint, uint)>(), modified);
             return true;
         }
 
@@ -235,7 +235,7 @@ public sealed class HfsVolume
         // A record is kept if either fork validates. A file with only a resource fork gets an
         // empty data extent list and size 0.
         if (!hasData && !hasResource) return false;
-        rec = new HfsRecord(false, cnid, parentCnid, new string(nameChars_),
+        rec = new HfsRecord(false, cnid, parentCnid, new string(name),
             hasData ? size : 0, hasData ? totalBlocks : 0,
             hasData ? (IReadOnlyList<(uint, uint)>)extents : Array.Empty<(uint, uint)>(), modified,
             hasResource ? resourceSize : 0, hasResource ? resourceBlocks : 0,
