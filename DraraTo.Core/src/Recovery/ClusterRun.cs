@@ -9,7 +9,7 @@ namespace DraraTo.Core.Recovery;
 /// </summary>
 public readonly record struct ClusterRun(long StartCluster, long ClusterCount, bool IsSparse = false)
 {
-    /// <signature>Creates a sparse ClusterRun that has no on-disk cluster backing (reads back as zeros).</signature>
+    /// <summary>Creates a sparse ClusterRun that has no on-disk cluster backing (reads back as zeros).</summary>
     public static ClusterRun Sparse(long clusterCount) => new(0, clusterCount, true);
 }
 
@@ -32,7 +32,7 @@ public sealed class CompressedUnitReader
     private readonly byte[] _unitBuffer;   // decompressed unit (logical contents)
     private readonly byte[] _rawBuffer;    // raw, pre-inflate read target (sized for the largest unit)
 
-    /// <signature>Returns the uncompressed unit size in bytes: the configured unit cluster count multiplied by the cluster size.</signature>
+    /// <summary>Returns the uncompressed unit size in bytes: the configured unit cluster count multiplied by the cluster size.</summary>
     public int UnitBytes => _unitClusters * _clusterSize;
 
     private sealed class Unit
@@ -52,7 +52,7 @@ public sealed class CompressedUnitReader
         public bool IsZero => AllocatedClusters == 0;
     }
 
-    /// <signature>Constructs a CompressedUnitReader from an ordered list of ClusterRun values, regrouping them into fixed-size NTFS compression units and allocating the decompression buffers.</signature>
+    /// <summary>Constructs a CompressedUnitReader from an ordered list of ClusterRun values, regrouping them into fixed-size NTFS compression units and allocating the decompression buffers.</summary>
     public CompressedUnitReader(Disk.IBlockDevice device, IReadOnlyList<ClusterRun> runs,
         int clusterSize, long clusterBase, int unitClusters)
     {
@@ -105,7 +105,7 @@ public sealed class CompressedUnitReader
     /// </summary>
     private int _cachedUnit = -1;
 
-    /// <signature>Reads bytes from the uncompressed logical stream at the given byte position and fills the destination span, inflating NTFS compression units on demand and returning the number of bytes read.</signature>
+    /// <summary>Reads bytes from the uncompressed logical stream at the given byte position and fills the destination span, inflating NTFS compression units on demand and returning the number of bytes read.</summary>
     public int Read(long position, Span<byte> destination)
     {
         int total = 0;
@@ -124,7 +124,7 @@ public sealed class CompressedUnitReader
         return total;
     }
 
-    /// <signature>Ensures the decompressed buffer contents correspond to the requested unit index, reading raw pieces from the device and inflating them with LZNT1 unless the unit is sparse.</signature>
+    /// <summary>Ensures the decompressed buffer contents correspond to the requested unit index, reading raw pieces from the device and inflating them with LZNT1 unless the unit is sparse.</summary>
     private void EnsureUnit(int unitIndex)
     {
         if (unitIndex == _cachedUnit) return;

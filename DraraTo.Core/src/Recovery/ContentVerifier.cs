@@ -25,7 +25,6 @@ public static class ContentVerifier
     ///
     /// Marking beats hiding: the files stay in the list, with the reason in their notes.
     /// </summary>
-    /// <signature>Reads the first cluster of every verifiable file and downgrades anything that is now all-zero to Poor confidence.</signature>
     public static int Verify(Disk.IBlockDevice device, IReadOnlyList<RecoveredFile> files,
         IProgress<ScanProgress>? progress = null, CancellationToken ct = default)
     {
@@ -83,7 +82,7 @@ public static class ContentVerifier
         return marked;
     }
 
-    /// <signature>Reads the start of a cluster run (at most 4096 bytes, one cluster or the file size) from the device and returns true if the bytes read are all zero; returns false on IO errors, on an empty read or if any non-zero byte is seen.</signature>
+    /// <summary>Reads the start of a cluster run (at most 4096 bytes, one cluster or the file size) from the device and returns true if the bytes read are all zero; returns false on IO errors, on an empty read or if any non-zero byte is seen.</summary>
     private static bool IsZero(Disk.IBlockDevice device, RecoveredFile file, ClusterRun run, byte[] block)
     {
         // The start of the run is enough to decide whether its content is gone.

@@ -20,7 +20,7 @@ public static partial class VideoRepair
     /// <summary>moov is rebuilt, never streamed - it has to sit on disk and stay in memory.</summary>
     private const long MaxMoov = 64L * 1024 * 1024;   // 64 MB
 
-    /// <signature>Repairs the recovered file at <paramref name="damagedPath"/> by rebuilding its index (<c>moov</c> box) from the recording itself.</signature>
+    /// <summary>Repairs the recovered file at <paramref name="damagedPath"/> by rebuilding its index (<c>moov</c> box) from the recording itself.</summary>
     public static VideoRepairResult Repair(string damagedPath, string? referencePath = null,
         string? outputPath = null, CancellationToken ct = default)
     {
@@ -180,7 +180,6 @@ public static partial class VideoRepair
     /// Display order for each frame, derived from the stream's own sequence parameter set.
     /// null when it cannot be read.
     /// </summary>
-    /// <signature>Derives each frame's display order from the stream's own sequence parameter set.</signature>
     private static int[]? DisplayOrder(string path, byte[] template, List<VideoFrame> frames)
     {
         var order = H264Order.FromAvcC(Mp4Tables.AvcC(template));
@@ -202,7 +201,7 @@ public static partial class VideoRepair
         return order.CompositionOffsets(facts);
     }
 
-    /// <signature>Derives each frame's display order for H.265 (HEVC) streams from the stream's own parameter sets.</signature>
+    /// <summary>Derives each frame's display order for H.265 (HEVC) streams from the stream's own parameter sets.</summary>
     private static int[]? HevcDisplayOrder(string path, byte[] template, List<VideoFrame> frames)
     {
         var order = HevcOrder.FromHvcC(Mp4Tables.HvcC(template));
@@ -227,7 +226,7 @@ public static partial class VideoRepair
     /// <summary>Every top-level box as (type, offset, size). Pure box walk; no video semantics.</summary>
     internal readonly record struct Box(string Type, long Offset, long Size, int HeaderSize);
 
-    /// <signature>Walks the file's top-level boxes, reading 16 header bytes per box, and returns a Box list.</signature>
+    /// <summary>Walks the file's top-level boxes, reading 16 header bytes per box, and returns a Box list.</summary>
     internal static List<Box> TopLevelBoxes(string path)
     {
         var boxes = new List<Box>();
@@ -263,7 +262,6 @@ public static partial class VideoRepair
     /// True when the file already HAS a complete 'mdat' ending at or before end-of-file - the
     /// recording was closed, so an existing index is meant to be read and must not be replaced.
     /// </summary>
-    /// <signature>Returns true when the file already has a complete mdat and a valid index that must not be replaced.</signature>
     private static bool MediaClosed(List<Box> boxes, long fileLength)
     {
         var mdat = boxes.FirstOrDefault(b => b.Type == "mdat");
@@ -272,7 +270,7 @@ public static partial class VideoRepair
         return mdat.Size > mdat.HeaderSize && mdat.Offset + mdat.Size <= fileLength;
     }
 
-    /// <signature>returns true only when the box was fully read within the file's bounds</signature>
+    /// <summary>Returns true only when the box was fully read within the file's bounds.</summary>
     private static bool TryReadBox(string path, Box box, out byte[] data)
     {
         data = Array.Empty<byte>();
