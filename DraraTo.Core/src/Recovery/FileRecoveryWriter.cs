@@ -17,7 +17,7 @@ namespace DraraTo.Core.Recovery;
 /// physical disk — a recovery written onto the same drive it is recovering from would
 /// destroy exactly the blocks still waiting to be recovered
 /// (<see cref="SourceDriveGuard"/>). Progress is reported per file and every 16 MB so
-/// a multi-gigabyte file does not look like a frozen program (#34).</para></summary>
+/// a multi-gigabyte file does not look like a frozen program.</para></summary>
 public static class FileRecoveryWriter
 {
     /// <summary>
@@ -30,7 +30,7 @@ public static class FileRecoveryWriter
     /// <paramref name="destinationRoot"/>. One file failing never stops the rest — each
     /// outcome is reported on its own. Cancellation throws a
     /// <see cref="RecoveryCanceledException"/> carrying the outcomes that already finished.
-    /// BUG-126/#34: a write or read fault is reported on that file; it carries on with the
+    /// A write or read fault is reported on that file; it carries on with the
     /// next one too.</summary>
     public static async Task<IReadOnlyList<FileRecoveryOutcome>> RecoverAsync(
         IReadOnlyList<RecoveredFile> files,
@@ -166,7 +166,7 @@ public static class FileRecoveryWriter
                 // From here the file is fully written; cancellation no longer deletes it.
                 complete = true;
 
-                // AD-033 independent pass: re-read what was written and compare against
+                // Independent pass: re-read what was written and compare against
                 // the incremental hash of what was copied. NTFS uses no file-level checksum.
                 string? sha256 = null;
                 if (hash != null)
@@ -250,12 +250,12 @@ public static class FileRecoveryWriter
                 return new FileRecoveryOutcome(file, destination, written, null) { IsPartial = true, Warning = ex.Message + " The bytes already saved were kept." };
             // With nothing written the empty file is removed and the error is reported with no
             // bytes.
-            if (destinationCreated) TryDelete(destination); // never leave a 0-byte placeholder (BUG-126)
+            if (destinationCreated) TryDelete(destination); // never leave a 0-byte placeholder
             return new FileRecoveryOutcome(file, destination, 0, ex.Message);
         }
     }
 
-    /// <summary>AD-107: rebuild a damaged Office document so the user gets a working file,
+    /// <summary>Rebuild a damaged Office document so the user gets a working file,
     /// never just an error. Failures are swallowed — the plain file the user already
     /// has stands on its own. A note on the rebuild is appended to the file's notes.</summary>
     private static IReadOnlyList<string> Salvage(string destination, RecoveredFile file)
@@ -328,7 +328,7 @@ public static class FileRecoveryWriter
         return Path.Combine(parts);
     }
 
-    /// <summary>True containment check (F-026), separator-aware — a sibling such as
+    /// <summary>True containment check, separator-aware — a sibling such as
     /// <c>RecoveredFiles2</c> must not pass a naive prefix test.</summary>
     private static string Contain(string root, string destination)
     {

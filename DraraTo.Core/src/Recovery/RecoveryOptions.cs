@@ -34,9 +34,9 @@ public sealed record FileRecoveryOutcome(
         : Error != null ? RecoveryOutcomeKind.Failed
         : IsPartial ? RecoveryOutcomeKind.Partial
         : RecoveryOutcomeKind.Complete;
-    /// <summary>AD-107: the usable leftovers beside a damaged Office file's rebuilt
-    /// copy — embedded pictures, the thumbnail — as full paths. Empty for everything
-    /// that is not an OOXML document, or when none could be pulled out.</summary>
+    /// <summary>The files made beside a damaged Office or OpenDocument file — its rebuilt
+    /// copy and the text pulled out of it — as full paths. Empty for everything
+    /// that is not such a document, or when none could be made.</summary>
     public IReadOnlyList<string> SalvagedPaths { get; init; } = Array.Empty<string>();
 
     /// <summary>Uppercase hex SHA-256 of the exact bytes written to
@@ -52,7 +52,7 @@ public sealed record FileRecoveryOutcome(
 
     /// <summary>True when only part of the file could be recovered (some of its
     /// clusters were unreadable or had been overwritten) — the bytes that did survive
-    /// are kept. AD-149 token is <c>[PARTIAL]</c>, not <c>[PARTIAL RECOVERY]</c>.</summary>
+    /// are kept.</summary>
     public bool IsPartial { get; init; }
 
     /// <summary>A human-readable caveat associated with the outcome (partial recovery detail,
