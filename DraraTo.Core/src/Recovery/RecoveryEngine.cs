@@ -166,22 +166,19 @@ public sealed class RecoveryEngine
                 progress?.Report(new ScanProgress(ScanPhase.ResolvingPaths, foundFiles.Count, foundFiles.Count, "Organizing found files", foundFiles.Count));
                 // This is the engine's own list, not a copy. Subscribers adopt it, so it must not
                 // be changed after this call.
-                var resolved = foundFiles;
-                PathsResolved?.Invoke(resolved);
+                PathsResolved?.Invoke(foundFiles);
                 LastDiagnostics = nf.Summary;
             }
             else if (scanner is ExtScanner || scanner is HfsScanner || scanner is ApfsScanner || scanner is FatScanner)
             {
                 // FatScanner gives no summary here, so for FAT and exFAT this yields null.
-                var fsSummary = (scanner as ExtScanner)?.Summary ?? (scanner as HfsScanner)?.Summary ?? (scanner as ApfsScanner)?.Summary;
-                LastDiagnostics = fsSummary;
+                LastDiagnostics = (scanner as ExtScanner)?.Summary ?? (scanner as HfsScanner)?.Summary ?? (scanner as ApfsScanner)?.Summary;
             }
             if (options.VerifyContent && foundFiles.Count > 0)
             {
                 // Pass the concrete PausingBlockDevice (not the IBlockDevice interface) so
                 // the verifier's own scan of the device can honour pause/cancel.
-                int erased = ContentVerifier.Verify(device, foundFiles, progress, ct);
-                LastErasedCount = erased;
+                LastErasedCount = ContentVerifier.Verify(device, foundFiles, progress, ct);
             }
         }
         else if (!options.DeepScan)

@@ -180,9 +180,7 @@ public static class SourceDriveGuard
         // path.
         if (share.Length == 2 && share[1] == '$' && char.IsLetter(share[0]))
         {
-            var letter2 = char.ToUpperInvariant(share[0]);
-
-            letter = $"{letter2}:";
+            letter = $"{char.ToUpperInvariant(share[0])}:";
             return true;
         }
         return false;

@@ -128,7 +128,7 @@ internal static class Mp4Tables
         if (Find(moov) is not { } v)
             return null;
         int entry = v.Stsd.Start + 8;
-        long entryEnd = Math.Min(v.Stsd.End, entry + (long)BinaryPrimitives.ReadUInt32BigEndian(moov.AsSpan(entry)));
+        long entryEnd = Math.Min(v.Stsd.End, entry + BinaryPrimitives.ReadUInt32BigEndian(moov.AsSpan(entry)));
         var box = Mp4Reassembly.Children(moov, entry + 8 + 78, (int)entryEnd, type).FirstOrDefault();
         return box.End == 0 ? null : moov[box.Start..box.End];
     }

@@ -157,7 +157,7 @@ public static partial class VideoRepair
                         outStream.Position = mdat.Offset;
                         Span<byte> sz = stackalloc byte[4];
                         BinaryPrimitives.WriteUInt32BigEndian(sz,
-                            (uint)Math.Min((long)uint.MaxValue, dataEnd - mdat.Offset));
+                            (uint)Math.Min(uint.MaxValue, dataEnd - mdat.Offset));
                         outStream.Write(sz);
                     }
                     // Truncating at dataEnd drops whatever followed the picture data, so the new
