@@ -86,10 +86,10 @@ public static partial class DocumentSalvage
         }
 
         var contents = new List<string>();
-        foreach (var (extension2, text) in OfficeTextExtractor.Extract(extension.TrimStart('.'), parts))
+        foreach (var (contentExtension, text) in OfficeTextExtractor.Extract(extension.TrimStart('.'), parts))
         {
             if (string.IsNullOrWhiteSpace(text)) continue;
-            var contentPath = Unique(Path.Combine(directory, stem + ".content" + extension2));
+            var contentPath = Unique(Path.Combine(directory, stem + ".content" + contentExtension));
             // Text is written as UTF-8 with a byte-order mark.
             File.WriteAllText(contentPath, text, new System.Text.UTF8Encoding(encoderShouldEmitUTF8Identifier: true));
             contents.Add(contentPath);

@@ -306,8 +306,8 @@ public static class FileRecoveryWriter
         // the stem keeps 196 characters.
         if (extension.Length == 0 || extension.Length > 16)
             return cleaned[..200].TrimEnd('.', ' ');
-        var stem2 = cleaned[..(200 - extension.Length)].TrimEnd('.', ' ');
-        return (stem2.Length == 0 ? "recovered" : stem2) + extension;
+        var cutStem = cleaned[..(200 - extension.Length)].TrimEnd('.', ' ');
+        return (cutStem.Length == 0 ? "recovered" : cutStem) + extension;
     }
 
     /// <summary>Disk-supplied folder text is not a path authority. Split it into

@@ -90,7 +90,7 @@ public static partial class VideoRepair
         var mdat = boxes.FirstOrDefault(b => b.Type == "mdat");
         long fileLength = new FileInfo(damagedPath).Length;
 
-        const long mp4Signature = 32;   // where a headerless file's frames begin
+        const long signatureLength = 32;   // where a headerless file's frames begin
 
         long pictureStart, dataEnd;
         // Offset > 0 with Size 0 is an 'mdat' that runs to end of file; both zero means no 'mdat'
@@ -107,7 +107,7 @@ public static partial class VideoRepair
         {
             // No 'mdat' box at all. The frames start right after the file signature and the
             // scan reads through to the end of the file.
-            pictureStart = Math.Min(fileLength, mp4Signature);
+            pictureStart = Math.Min(fileLength, signatureLength);
             // For example, a 10,000,000-byte file with no 'mdat' is scanned from byte 32 to byte
             // 10,000,000.
             dataEnd = fileLength;
