@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Concurrent;
 
 namespace DraraTo.Core.Recovery;
 
