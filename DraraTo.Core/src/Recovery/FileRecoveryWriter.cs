@@ -260,7 +260,7 @@ public static class FileRecoveryWriter
     /// has stands on its own. A note on the rebuild is appended to the file's notes.</summary>
     private static IReadOnlyList<string> Salvage(string destination, RecoveredFile file)
     {
-        // Extensions Handles rejects skip salvage entirely and leave the notes untouched.
+        // Files whose extension Handles rejects skip salvage entirely and leave the notes untouched.
         if (!DocumentSalvage.Handles(destination)) return Array.Empty<string>();
         try
         {
