@@ -17,7 +17,7 @@ namespace DraraTo.Core.Recovery;
 /// physical disk — a recovery written onto the same drive it is recovering from would
 /// destroy exactly the blocks still waiting to be recovered
 /// (<see cref="SourceDriveGuard"/>). Progress is reported per file and every 16 MB so
-/// a multi-gigabyte file does not look like a frozen program (#34).</para></summary>
+/// a multi-gigabyte file does not look like a frozen program.</para></summary>
 public static class FileRecoveryWriter
 {
     /// <summary>
@@ -30,7 +30,7 @@ public static class FileRecoveryWriter
     /// <paramref name="destinationRoot"/>. One file failing never stops the rest — each
     /// outcome is reported on its own. Cancellation throws a
     /// <see cref="RecoveryCanceledException"/> carrying the outcomes that already finished.
-    /// BUG-126/#34: a write or read fault is reported on that file; it carries on with the
+    /// A write or read fault is reported on that file; it carries on with the
     /// next one too.</summary>
     public static async Task<IReadOnlyList<FileRecoveryOutcome>> RecoverAsync(
         IReadOnlyList<RecoveredFile> files,
@@ -166,7 +166,7 @@ public static class FileRecoveryWriter
                 // From here the file is fully written; cancellation no longer deletes it.
                 complete = true;
 
-                // AD-033 independent pass: re-read what was written and compare against
+                // Independent pass: re-read what was written and compare against
                 // the incremental hash of what was copied. NTFS uses no file-level checksum.
                 string? sha256 = null;
                 if (hash != null)
@@ -250,17 +250,17 @@ public static class FileRecoveryWriter
                 return new FileRecoveryOutcome(file, destination, written, null) { IsPartial = true, Warning = ex.Message + " The bytes already saved were kept." };
             // With nothing written the empty file is removed and the error is reported with no
             // bytes.
-            if (destinationCreated) TryDelete(destination); // never leave a 0-byte placeholder (BUG-126)
+            if (destinationCreated) TryDelete(destination); // never leave a 0-byte placeholder
             return new FileRecoveryOutcome(file, destination, 0, ex.Message);
         }
     }
 
-    /// <summary>AD-107: rebuild a damaged Office document so the user gets a working file,
+    /// <summary>Rebuild a damaged Office document so the user gets a working file,
     /// never just an error. Failures are swallowed — the plain file the user already
     /// has stands on its own. A note on the rebuild is appended to the file's notes.</summary>
     private static IReadOnlyList<string> Salvage(string destination, RecoveredFile file)
     {
-        // Extensions Handles rejects skip salvage entirely and leave the notes untouched.
+        // Files whose extension Handles rejects skip salvage entirely and leave the notes untouched.
         if (!DocumentSalvage.Handles(destination)) return Array.Empty<string>();
         try
         {
@@ -306,8 +306,8 @@ public static class FileRecoveryWriter
         // the stem keeps 196 characters.
         if (extension.Length == 0 || extension.Length > 16)
             return cleaned[..200].TrimEnd('.', ' ');
-        var stem2 = cleaned[..(200 - extension.Length)].TrimEnd('.', ' ');
-        return (stem2.Length == 0 ? "recovered" : stem2) + extension;
+        var cutStem = cleaned[..(200 - extension.Length)].TrimEnd('.', ' ');
+        return (cutStem.Length == 0 ? "recovered" : cutStem) + extension;
     }
 
     /// <summary>Disk-supplied folder text is not a path authority. Split it into
@@ -328,7 +328,7 @@ public static class FileRecoveryWriter
         return Path.Combine(parts);
     }
 
-    /// <summary>True containment check (F-026), separator-aware — a sibling such as
+    /// <summary>True containment check, separator-aware — a sibling such as
     /// <c>RecoveredFiles2</c> must not pass a naive prefix test.</summary>
     private static string Contain(string root, string destination)
     {
