@@ -47,24 +47,24 @@ internal static class ExtraFormats
     // ---------------- MP3 / AAC / MP4 ----------------
 
     /// <summary>An unsynchronised MP3 elementary stream has no length headers at all, so frame sync is the only
-    /// structure to follow. A run of 16+ chained frames with one consistent bitrate is the reconstructible span;
+    /// structure to follow. A run of 16+ chained frames with one consistent sample rate is the reconstructible span;
     /// the ID3v1 tag that terminates these files is absorbed only when it is the exact 128-byte trailer.</summary>
     public static MeasureResult? Mp3Frames(CarveReader r, long start)
     {
         var window = new Window(r);
         long position = start;
-        int frames = 0, bitrate = -1;
+        int frames = 0, streamFormat = -1;
         while (position - start < 512L * MB)
         {
             byte[] header = window.At(position, 4);
             if (header.Length < 4) { break; }
             int length = MediaFormats.MpegFrameLength(header);
-            // Combines version and layer bits with the bitrate field, so a change of layer or
-            // bitrate between frames ends the run.
-            int bitrateIndex = ((header[1] & 0x1E) << 8) | ((header[2] >> 2) & 3);
+            // Combines version and layer bits with the sample-rate field, so a change of layer or
+            // sample rate between frames ends the run.
+            int frameFormat = ((header[1] & 0x1E) << 8) | ((header[2] >> 2) & 3);
             // A zero or negative frame length means the four bytes are not a valid frame header.
-            if (length <= 0 || (bitrate >= 0 && bitrateIndex != bitrate)) { break; }
-            bitrate = bitrateIndex;
+            if (length <= 0 || (streamFormat >= 0 && frameFormat != streamFormat)) { break; }
+            streamFormat = frameFormat;
             position += length;
             frames++;
         }
@@ -83,7 +83,7 @@ internal static class ExtraFormats
     {
         var window = new Window(r);
         long position = start;
-        int frames = 0, adtsIndex = -1;
+        int frames = 0, streamFields = -1;
         while (position - start < 512L * MB)
         {
             byte[] header = window.At(position, 7);
@@ -91,16 +91,16 @@ internal static class ExtraFormats
             int sampleRateIndex = header[2] >> 2 & 0xF;
             // The low bit of byte 2 is the top bit of this three-bit value; zero here ends the
             // run.
-            int bufferFullness = ((header[2] & 1) << 2) | header[3] >> 6;
+            int channels = ((header[2] & 1) << 2) | header[3] >> 6;
             // Thirteen-bit frame length spanning bytes 3 to 5, which includes the header itself.
             int frameLength = ((header[3] & 3) << 11) | (header[4] << 3) | (header[5] >> 5);
-            // Packs the protection-absent bit, the sample-rate index and the three buffer bits so
+            // Packs the MPEG version bit, the sample-rate index and the three channel bits so
             // every frame must match the first one's signature.
-            int adtsSection = ((header[1] & 8) << 8) | (header[2] >> 2 << 3) | bufferFullness;
+            int fixedFields = ((header[1] & 8) << 8) | (header[2] >> 2 << 3) | channels;
             // Sample-rate index 13 and above is reserved; 12 is the highest valid AAC rate (7350 Hz).
-            if (sampleRateIndex >= 13 || bufferFullness == 0 || frameLength < ((header[1] & 1) == 0 ? 9 : 7)
-                || (adtsIndex >= 0 && adtsSection != adtsIndex)) { break; }
-            adtsIndex = adtsSection;
+            if (sampleRateIndex >= 13 || channels == 0 || frameLength < ((header[1] & 1) == 0 ? 9 : 7)
+                || (streamFields >= 0 && fixedFields != streamFields)) { break; }
+            streamFields = fixedFields;
             position += frameLength;
             frames++;
         }
