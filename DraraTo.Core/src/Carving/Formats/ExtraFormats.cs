@@ -403,7 +403,7 @@ internal static class ExtraFormats
             for (int i = 0; i < shnum; i++)
             {
                 int o = i * shdr;
-                uint sectionType = (uint)Le32(table, o + 4);
+                uint sectionType = Le32(table, o + 4);
                 // Types 0 and 8 are skipped: an unused entry or one that takes no file space.
                 if (sectionType is 0 or 8) { continue; }
                 // Section end is offset plus size; 64-bit fields at 24 and 32, 32-bit ones at 16
@@ -500,12 +500,12 @@ internal static class ExtraFormats
         // Version bits must be 01, the reserved bits clear, and the block-size code between 4 and
         // 7.
         if (flg >> 6 != 1 || (flg & 2) != 0 || (bd & 0x8F) != 0 || ((bd >> 4) & 7) < 4) { return null; }
-        bool blockChecksum = (flg & 0x10) != 0, size = (flg & 8) != 0, checksum = (flg & 4) != 0, dictionary = (flg & 1) != 0;
+        bool blockChecksum = (flg & 0x10) != 0, contentSize = (flg & 8) != 0, checksum = (flg & 4) != 0, dictionary = (flg & 1) != 0;
         // Example: code 4 gives 2^(8+8) = 64 KiB, code 7 gives 4 MiB.
         long maxBlock = 1L << (8 + 2 * ((bd >> 4) & 7));
         // Magic, FLG and BD, the optional 8-byte content size and 4-byte dictionary ID, then the
         // one header-checksum byte.
-        long at = start + 4 + 2 + (size ? 8 : 0) + (dictionary ? 4 : 0) + 1;
+        long at = start + 4 + 2 + (contentSize ? 8 : 0) + (dictionary ? 4 : 0) + 1;
         for (int blocks = 0; blocks < 20_000_000; blocks++)
         {
             byte[] block = r.Read(at, 4);
@@ -534,11 +534,11 @@ internal static class ExtraFormats
         bool single = (desc >> 5 & 1) != 0, checksum = (desc & 4) != 0;
         // The frame-content-size field width: 0, 1, 2, 4 or 8 bytes, where code 0 gives 1 byte
         // only for a single-segment frame.
-        int window = desc >> 6 == 0 ? (single ? 1 : 0) : (desc >> 6 == 1 ? 2 : (desc >> 6 == 2 ? 4 : 8));
-        int did = (desc & 3) == 0 ? 0 : (desc & 3) == 1 ? 1 : (desc & 3) == 2 ? 2 : 4;
+        int contentSizeBytes = desc >> 6 == 0 ? (single ? 1 : 0) : (desc >> 6 == 1 ? 2 : (desc >> 6 == 2 ? 4 : 8));
+        int dictionaryIdBytes = (desc & 3) == 0 ? 0 : (desc & 3) == 1 ? 1 : (desc & 3) == 2 ? 2 : 4;
         // Magic and descriptor, then a window byte unless single-segment, the dictionary ID, and
         // the content size.
-        long at = start + 5 + (single ? 0 : 1) + did + window;
+        long at = start + 5 + (single ? 0 : 1) + dictionaryIdBytes + contentSizeBytes;
         for (int blocks = 0; blocks < 20_000_000; blocks++)
         {
             byte[] b = r.Read(at, 3);
