@@ -23,7 +23,7 @@ internal static class CatalogFormats
                 : null;
         };
 
-    // ---- catalog sweep -------------------------------------------------------
+    // ---- 3D models and GIS ---------------------------------------------------
     /// <summary>GLB: length from the header.</summary>
     public static MeasureResult? Glb(CarveReader r, long start)
     {
@@ -77,16 +77,16 @@ internal static class CatalogFormats
         // count times record length.
         if ((h[104] & 0x80) != 0) return new MeasureResult(4 * GB, false, "laz", "Compressed point cloud; length unknown.");
         ulong count = ExtraFormats.Le32(h, 107);
-        var eight = h[25] >= 4 && h.Length >= 375;
+        var version14 = h[25] >= 4 && h.Length >= 375;
         // A zero 32-bit count on a version 1.4 header means the 64-bit legacy-free count at offset
         // 247 carries the number of points.
-        if (count == 0 && eight) count = ExtraFormats.Le64(h, 247);
+        if (count == 0 && version14) count = ExtraFormats.Le64(h, 247);
         if (count == 0 || count > 20_000_000_000UL) return null;
         // Example: points at offset 375, 1000 records of 34 bytes each, give 375 + 34000 = 34375.
         var total = offset + (long)count * record;
         // A nonzero count at offset 243 means extended records may follow the points, so the
         // length is not reported as measured.
-        var hasEvl = eight && ExtraFormats.Le32(h, 243) != 0;
+        var hasEvl = version14 && ExtraFormats.Le32(h, 243) != 0;
         return new MeasureResult(total, !hasEvl, "las", hasEvl ? "Extended records after the points were not measured." : null);
     }
 
@@ -389,7 +389,7 @@ internal static class CatalogFormats
     public static MeasureResult? Qoi(CarveReader r, long start)
     {
         const int qoiHeader = 14;
-        const int chunkWindow = 8;
+        const int endMarkerLength = 8;
 
         var h = r.Read(start, 14);
         if (h.Length < 14 || ExtraFormats.Be32(h, 4) == 0 || ExtraFormats.Be32(h, 8) == 0) return null;
@@ -402,7 +402,7 @@ internal static class CatalogFormats
         var remaining = maxLen - qoiHeader;
         var end = r.IndexOf(start + qoiHeader, remaining, new byte[] { 0, 0, 0, 0, 0, 0, 0, 1 });
         // The length runs to the end of the eight-byte marker.
-        return end >= 0 ? new MeasureResult(end + chunkWindow - start, true, "qoi") : null;
+        return end >= 0 ? new MeasureResult(end + endMarkerLength - start, true, "qoi") : null;
     }
 
     /// <summary>
@@ -450,10 +450,10 @@ internal static class CatalogFormats
         // With a 0x82 length the content length is two big-endian bytes, and four header bytes are
         // added; example: 0x03 0x20 gives 804.
         long total = 4 + ((h[2] << 8) | h[3]);
-        var inner = h[4] == 0x02 && h[5] == 0x01 && h[6] == 3 && h[7] == 0x30;
-        var pfx = h[4] == 0x30 && h[5] == 0x82 && h[8] == 0xA0 && h[9] == 3 && h[10] == 2 && h[11] == 1 && h[12] == 2;
-        // The inner pattern maps to pfx and the other to cer.
-        return (inner || pfx) && total >= 0x40 ? new MeasureResult(total, true, inner ? "pfx" : "cer") : null;
+        var pkcs12 = h[4] == 0x02 && h[5] == 0x01 && h[6] == 3 && h[7] == 0x30;
+        var certificate = h[4] == 0x30 && h[5] == 0x82 && h[8] == 0xA0 && h[9] == 3 && h[10] == 2 && h[11] == 1 && h[12] == 2;
+        // A PKCS#12 store is saved as pfx and a certificate as cer.
+        return (pkcs12 || certificate) && total >= 0x40 ? new MeasureResult(total, true, pkcs12 ? "pfx" : "cer") : null;
     }
 
     /// <summary>
