@@ -391,13 +391,13 @@ internal static class CatalogFormats
         const int qoiHeader = 14;
         const int endMarkerLength = 8;
 
-        var h = r.Read(start, 14);
-        if (h.Length < 14 || ExtraFormats.Be32(h, 4) == 0 || ExtraFormats.Be32(h, 8) == 0) return null;
+        var h = r.Read(start, qoiHeader);
+        if (h.Length < qoiHeader || ExtraFormats.Be32(h, 4) == 0 || ExtraFormats.Be32(h, 8) == 0) return null;
         int channels = h[12];
         if (channels is not (3 or 4) || h[13] > 1) return null;
         // The largest possible size is every pixel coded at channels plus one bytes, plus header
         // and eight-byte end marker.
-        var maxLen = qoiHeader + (long)ExtraFormats.Be32(h, 4) * ExtraFormats.Be32(h, 8) * (channels + 1) + 8;
+        var maxLen = qoiHeader + (long)ExtraFormats.Be32(h, 4) * ExtraFormats.Be32(h, 8) * (channels + 1) + endMarkerLength;
         if (maxLen > 2 * GB) return null;
         var remaining = maxLen - qoiHeader;
         var end = r.IndexOf(start + qoiHeader, remaining, new byte[] { 0, 0, 0, 0, 0, 0, 0, 1 });
@@ -467,7 +467,7 @@ internal static class CatalogFormats
         var h = r.Read(start, 16);
         if (h.Length < 16) return null;
         var headerLen = ExtraFormats.Le64(h, 0);
-        if (headerLen < 16 || headerLen > (ulong)(100 * MB) || h[8] != 0x7B) return null;
+        if (headerLen < 16 || headerLen > (ulong)(100 * MB) || h[jsonPrefix] != 0x7B) return null;
         var json = System.Text.Encoding.UTF8.GetString(r.Read(start + jsonPrefix, (int)headerLen));
         // A decoded string much shorter than the header length, or one without a closing brace or
         // a dtype key, is not taken as a header.
@@ -486,8 +486,8 @@ internal static class CatalogFormats
         const int prgSize = 16384;
         const int chrSize = 8192;
 
-        var h = r.Read(start, 16);
-        if (h.Length < 16 || h[4] == 0 || (h[7] & 0x0C) != 0 || h[11] != 0 || h[12] != 0 || h[13] != 0 || h[14] != 0 || h[15] != 0) return null;
+        var h = r.Read(start, romHeader);
+        if (h.Length < romHeader || h[4] == 0 || (h[7] & 0x0C) != 0 || h[11] != 0 || h[12] != 0 || h[13] != 0 || h[14] != 0 || h[15] != 0) return null;
         // Bit 2 of byte 6 adds a 512-byte trainer; example: 2 PRG and 1 CHR banks give 16 + 32768
         // + 8192 = 40976.
         var len = romHeader + ((h[6] & 4) != 0 ? 512 : 0) + h[4] * (long)prgSize + h[5] * (long)chrSize;
