@@ -68,14 +68,13 @@ internal static class Mp4Reassembly
             // after the head.
             if (preLength <= start || last.Offset + last.Size > mediaEnd)
                 continue;
-            long? found = FindSplit(r, start, preLength, track);
-            if (found is not { } boundary)
+            if (FindSplit(r, start, preLength, track) is not { } boundary)
                 continue;
             // The whole file ends where the 'moov' box ends, so the tail extent runs up to
             // mediaEnd plus the box size.
-            long trunks = mediaEnd + size;
+            long fileEnd = mediaEnd + size;
             return new[] { new CarvedExtent(start, boundary),
-                           new CarvedExtent(preLength + boundary, trunks - boundary) };
+                           new CarvedExtent(preLength + boundary, fileEnd - boundary) };
         }
         return null;
     }
@@ -126,10 +125,10 @@ internal static class Mp4Reassembly
         long hi = samples[after].Offset;
         // Rounds the first tail frame's absolute position down to a 512-byte sector; e.g. start
         // 1000 and hi 5000 give 5632 - 1000 = 4632.
-        long divided = (start + hi) / Alignment * Alignment - start;
+        long roundedDown = (start + hi) / Alignment * Alignment - start;
         // If rounding down lands inside the last head frame's start, the next sector boundary
         // above lo is tried instead.
-        long boundary = divided >= lo ? divided : (start + lo + Alignment - 1) / Alignment * Alignment - start;
+        long boundary = roundedDown >= lo ? roundedDown : (start + lo + Alignment - 1) / Alignment * Alignment - start;
         // The boundary must still lie between the two frames, and the tail must begin after the
         // head.
         if (boundary < lo || boundary > hi || preLength + boundary <= start + boundary)
