@@ -20,9 +20,9 @@ internal static class Ole2Format
             return null;
 
         // Offset 26 is the major version, checked against its sector shift at offset 30.
-        int divisor = BitConverter.ToUInt16(header, 26); // v0x0003 / v0x0004.
+        int majorVersion = BitConverter.ToUInt16(header, 26); // v0x0003 / v0x0004.
         int shift = BitConverter.ToUInt16(header, 30);
-        bool supported = (divisor == 3 && shift == 9) || (divisor == 4 && shift == 12);
+        bool supported = (majorVersion == 3 && shift == 9) || (majorVersion == 4 && shift == 12);
         if (BitConverter.ToUInt16(header, 28) != 0xFFFE || !supported) // Little-endian & 512-byte or 4096-byte sectors.
             return null;
 
