@@ -202,10 +202,9 @@ internal static class TextFormats
             {
                 int c = buf[i] | (buf[i + 1] << 8);
                 if (c == 0) { ended = true; stopped = true; pos += i; break; }   // a NUL ends line text
-                // The variable texty is true for bytes that end the run: control characters and
-                // the noncharacters U+FFFE and U+FFFF.
-                bool texty = c is < 9 or (> 13 and < 0x20) or 0xFFFE or 0xFFFF;
-                if (texty) { stopped = true; pos += i; break; }
+                // Control characters and the noncharacters U+FFFE and U+FFFF end the run.
+                bool endsRun = c is < 9 or (> 13 and < 0x20) or 0xFFFE or 0xFFFF;
+                if (endsRun) { stopped = true; pos += i; break; }
                 chars++;
                 // Blanks include the tab, line feed, space, ideographic space and comma, and CJK
                 // punctuation, so CJK text also passes.
