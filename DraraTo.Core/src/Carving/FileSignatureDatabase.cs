@@ -160,7 +160,7 @@ public static class FileSignatureDatabase
             new FileSignature(FileCategory.Other, "hiv", A("regf"), 0, 2 * GB, ExtraFormats.RegistryHive) { Description = "Windows registry hive" },
             new FileSignature(FileCategory.Other, "pcap", new byte[] { 0xD4, 0xC3, 0xB2, 0xA1 }, 0, 4 * GB, ExtraFormats.Pcap) { Description = "Network capture (Wireshark)" },
             new FileSignature(FileCategory.Other, "pcap", new byte[] { 0xA1, 0xB2, 0xC3, 0xD4 }, 0, 4 * GB, ExtraFormats.Pcap) { Description = "Network capture (Wireshark, big-endian)" },
-            new FileSignature(FileCategory.Other, "pem", A("-----BEGIN "), 0, 1024 * 1024, ExtraFormats.Pem) { Description = "Certificate or key (PEM)" },
+            new FileSignature(FileCategory.Other, "pem", A("-----BEGIN "), 0, MB, ExtraFormats.Pem) { Description = "Certificate or key (PEM)" },
             new FileSignature(FileCategory.Other, "ttf", new byte[] { 0x00, 0x01, 0x00, 0x00 }, 0, 256 * MB, ExtraFormats.Sfnt) { Description = "TrueType font" },
             new FileSignature(FileCategory.Other, "otf", A("OTTO"), 0, 256 * MB, ExtraFormats.Sfnt) { Description = "OpenType font" },
             new FileSignature(FileCategory.Other, "ttc", A("ttcf"), 0, 512 * MB, ExtraFormats.Sfnt) { Description = "TrueType font collection" },

@@ -3,8 +3,8 @@ namespace DraraTo.Core.Carving.Formats;
 internal static class ImageFormats
 {
     private const long MB = 1024 * 1024;
-    private const long JpegCap = 96L * 1024 * 1024;
-    private const long PngCap = 128L * 1024 * 1024;
+    private const long JpegCap = 96 * MB;
+    private const long PngCap = 128 * MB;
 
     // ---------------- JPEG ----------------
 

@@ -111,7 +111,7 @@ internal static class TextFormats
     public static Func<CarveReader, long, MeasureResult?> Block(string endMarker, string extension) =>
         (r, start) =>
         {
-            var (length, ended) = Run(r, start, 8 * 1024 * 1024);
+            var (length, ended) = Run(r, start, 8 * MiB);
             if (length < MinimumLength) return null;
             // The cap of 8 MiB keeps the int cast and the string copy bounded.
             var text = Encoding.Latin1.GetString(r.Read(start, (int)length));
@@ -159,7 +159,7 @@ internal static class TextFormats
                      .Count(h => headers.Contains(h, StringComparison.OrdinalIgnoreCase));
         if (fields < 2) return null;
         // Mailboxes may run up to 4 GiB, far beyond the 32 MiB cap for ordinary text.
-        var (length, ended) = Run(r, start, 4L * 1024 * 1024 * 1024);
+        var (length, ended) = Run(r, start, 4 * 1024 * MiB);
         return length < 64 ? null
             : new MeasureResult(length, ended, "mbox", ended ? null : "Mailbox ends where binary data begins.");
     }
@@ -173,8 +173,8 @@ internal static class TextFormats
         // end.
         var (length, ended) = Run(r, start + 3, Cap);
         // Only the first 4 KiB is checked as UTF-8.
-        if (length < 24 || !IsValidUtf8(r.Read(start + 3, (int)Math.Min(length, 4096)))) return null;
-        string head = Head(r, start + 3, 4 * 1024).TrimStart();
+        if (length < MinimumLength || !IsValidUtf8(r.Read(start + 3, (int)Math.Min(length, 4096)))) return null;
+        string head = Head(r, start + 3, HeadWindow).TrimStart();
         string ext = head.StartsWith("<?xml", StringComparison.OrdinalIgnoreCase) ? GuessXml(head)
                    : head.StartsWith("<!DOCTYPE html", StringComparison.OrdinalIgnoreCase)
                      || head.StartsWith("<html", StringComparison.OrdinalIgnoreCase) ? "html"
