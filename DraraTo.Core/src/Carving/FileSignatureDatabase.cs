@@ -145,7 +145,7 @@ public static class FileSignatureDatabase
             new FileSignature(FileCategory.Archives, "tar", A("ustar"), 257, 64 * GB, MoreFormats.Tar) { Description = "tar archive" },
             new FileSignature(FileCategory.Archives, "iso", A("CD001"), 0x8001, 64 * GB, MoreFormats.Iso) { Description = "ISO 9660 disc image" },
 
-            // ---- catalogue additions: archives, programs, system files, fonts ----
+            // ---------------------------------------------------------------- more archives, programs, system files, fonts
             new FileSignature(FileCategory.Archives, "lz4", new byte[] { 0x04, 0x22, 0x4D, 0x18 }, 0, 64 * GB, ExtraFormats.Lz4) { Description = "LZ4 archive" },
             new FileSignature(FileCategory.Archives, "zst", new byte[] { 0x28, 0xB5, 0x2F, 0xFD }, 0, 64 * GB, ExtraFormats.Zstd) { Description = "Zstandard archive" },
             new FileSignature(FileCategory.Archives, "deb", A("!<arch>\n"), 0, 8 * GB, ExtraFormats.Ar) { Description = "Debian package / ar archive" },
@@ -167,7 +167,7 @@ public static class FileSignatureDatabase
             new FileSignature(FileCategory.Other, "woff", A("wOFF"), 0, 64 * MB, ExtraFormats.Woff) { Description = "Web font (WOFF)" },
             new FileSignature(FileCategory.Other, "woff2", A("wOF2"), 0, 64 * MB, ExtraFormats.Woff) { Description = "Web font (WOFF2)" },
 
-            // ---------------------------------------------------------------- catalogue additions
+            // ---------------------------------------------------------------- 3D, GIS, scientific and other specialist formats
             new FileSignature(FileCategory.Other, "glb", A("glTF"), 0, 2 * GB, CatalogFormats.Glb) { Description = "glTF 3D model (binary)" },
             new FileSignature(FileCategory.Other, "3ds", new byte[] { 0x4D, 0x4D }, 0, GB, CatalogFormats.Studio3ds) { Description = "3D Studio model" },
             new FileSignature(FileCategory.Other, "shp", new byte[] { 0x00, 0x00, 0x27, 0x0A }, 0, 4 * GB, CatalogFormats.Shapefile) { Description = "GIS shapefile" },

@@ -3,7 +3,7 @@ using System.Text;
 namespace DraraTo.Core.Carving.Formats;
 
 /// <summary>
-/// Second batch of signatures. A length is exact only when the header or
+/// Further video, audio, program and archive formats. A length is exact only when the header or
 /// a walk bears it out; otherwise the answer is flagged and capped.
 /// </summary>
 internal static class MoreFormats
