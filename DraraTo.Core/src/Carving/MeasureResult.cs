@@ -1,8 +1,3 @@
-using System.IO.Compression;
-using System.Text.Json;
-using DraraTo.Core.Disk;
-using DraraTo.Core.Recovery;
-
 namespace DraraTo.Core.Carving;
 
 /// <summary>
