@@ -23,7 +23,7 @@ internal static class CatalogFormats
                 : null;
         };
 
-    // ---- catalog sweep -------------------------------------------------------
+    // ---- 3D models and GIS ---------------------------------------------------
     /// <summary>GLB: length from the header.</summary>
     public static MeasureResult? Glb(CarveReader r, long start)
     {
@@ -77,16 +77,16 @@ internal static class CatalogFormats
         // count times record length.
         if ((h[104] & 0x80) != 0) return new MeasureResult(4 * GB, false, "laz", "Compressed point cloud; length unknown.");
         ulong count = ExtraFormats.Le32(h, 107);
-        var eight = h[25] >= 4 && h.Length >= 375;
+        var version14 = h[25] >= 4 && h.Length >= 375;
         // A zero 32-bit count on a version 1.4 header means the 64-bit legacy-free count at offset
         // 247 carries the number of points.
-        if (count == 0 && eight) count = ExtraFormats.Le64(h, 247);
+        if (count == 0 && version14) count = ExtraFormats.Le64(h, 247);
         if (count == 0 || count > 20_000_000_000UL) return null;
         // Example: points at offset 375, 1000 records of 34 bytes each, give 375 + 34000 = 34375.
         var total = offset + (long)count * record;
         // A nonzero count at offset 243 means extended records may follow the points, so the
         // length is not reported as measured.
-        var hasEvl = eight && ExtraFormats.Le32(h, 243) != 0;
+        var hasEvl = version14 && ExtraFormats.Le32(h, 243) != 0;
         return new MeasureResult(total, !hasEvl, "las", hasEvl ? "Extended records after the points were not measured." : null);
     }
 
@@ -389,20 +389,20 @@ internal static class CatalogFormats
     public static MeasureResult? Qoi(CarveReader r, long start)
     {
         const int qoiHeader = 14;
-        const int chunkWindow = 8;
+        const int endMarkerLength = 8;
 
-        var h = r.Read(start, 14);
-        if (h.Length < 14 || ExtraFormats.Be32(h, 4) == 0 || ExtraFormats.Be32(h, 8) == 0) return null;
+        var h = r.Read(start, qoiHeader);
+        if (h.Length < qoiHeader || ExtraFormats.Be32(h, 4) == 0 || ExtraFormats.Be32(h, 8) == 0) return null;
         int channels = h[12];
         if (channels is not (3 or 4) || h[13] > 1) return null;
         // The largest possible size is every pixel coded at channels plus one bytes, plus header
         // and eight-byte end marker.
-        var maxLen = qoiHeader + (long)ExtraFormats.Be32(h, 4) * ExtraFormats.Be32(h, 8) * (channels + 1) + 8;
+        var maxLen = qoiHeader + (long)ExtraFormats.Be32(h, 4) * ExtraFormats.Be32(h, 8) * (channels + 1) + endMarkerLength;
         if (maxLen > 2 * GB) return null;
         var remaining = maxLen - qoiHeader;
         var end = r.IndexOf(start + qoiHeader, remaining, new byte[] { 0, 0, 0, 0, 0, 0, 0, 1 });
         // The length runs to the end of the eight-byte marker.
-        return end >= 0 ? new MeasureResult(end + chunkWindow - start, true, "qoi") : null;
+        return end >= 0 ? new MeasureResult(end + endMarkerLength - start, true, "qoi") : null;
     }
 
     /// <summary>
@@ -450,10 +450,10 @@ internal static class CatalogFormats
         // With a 0x82 length the content length is two big-endian bytes, and four header bytes are
         // added; example: 0x03 0x20 gives 804.
         long total = 4 + ((h[2] << 8) | h[3]);
-        var inner = h[4] == 0x02 && h[5] == 0x01 && h[6] == 3 && h[7] == 0x30;
-        var pfx = h[4] == 0x30 && h[5] == 0x82 && h[8] == 0xA0 && h[9] == 3 && h[10] == 2 && h[11] == 1 && h[12] == 2;
-        // The inner pattern maps to pfx and the other to cer.
-        return (inner || pfx) && total >= 0x40 ? new MeasureResult(total, true, inner ? "pfx" : "cer") : null;
+        var pkcs12 = h[4] == 0x02 && h[5] == 0x01 && h[6] == 3 && h[7] == 0x30;
+        var certificate = h[4] == 0x30 && h[5] == 0x82 && h[8] == 0xA0 && h[9] == 3 && h[10] == 2 && h[11] == 1 && h[12] == 2;
+        // A PKCS#12 store is saved as pfx and a certificate as cer.
+        return (pkcs12 || certificate) && total >= 0x40 ? new MeasureResult(total, true, pkcs12 ? "pfx" : "cer") : null;
     }
 
     /// <summary>
@@ -467,7 +467,7 @@ internal static class CatalogFormats
         var h = r.Read(start, 16);
         if (h.Length < 16) return null;
         var headerLen = ExtraFormats.Le64(h, 0);
-        if (headerLen < 16 || headerLen > (ulong)(100 * MB) || h[8] != 0x7B) return null;
+        if (headerLen < 16 || headerLen > (ulong)(100 * MB) || h[jsonPrefix] != 0x7B) return null;
         var json = System.Text.Encoding.UTF8.GetString(r.Read(start + jsonPrefix, (int)headerLen));
         // A decoded string much shorter than the header length, or one without a closing brace or
         // a dtype key, is not taken as a header.
@@ -486,8 +486,8 @@ internal static class CatalogFormats
         const int prgSize = 16384;
         const int chrSize = 8192;
 
-        var h = r.Read(start, 16);
-        if (h.Length < 16 || h[4] == 0 || (h[7] & 0x0C) != 0 || h[11] != 0 || h[12] != 0 || h[13] != 0 || h[14] != 0 || h[15] != 0) return null;
+        var h = r.Read(start, romHeader);
+        if (h.Length < romHeader || h[4] == 0 || (h[7] & 0x0C) != 0 || h[11] != 0 || h[12] != 0 || h[13] != 0 || h[14] != 0 || h[15] != 0) return null;
         // Bit 2 of byte 6 adds a 512-byte trainer; example: 2 PRG and 1 CHR banks give 16 + 32768
         // + 8192 = 40976.
         var len = romHeader + ((h[6] & 4) != 0 ? 512 : 0) + h[4] * (long)prgSize + h[5] * (long)chrSize;
