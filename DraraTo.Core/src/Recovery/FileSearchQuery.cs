@@ -3,9 +3,9 @@ using System.Text.RegularExpressions;
 namespace DraraTo.Core.Recovery;
 
 /// <summary>
-/// Krótka składnia filtrów dla pola szukania wyników. Tokeny są łączone
-/// spójnikiem AND; rozpoznawane pola to ext:, name:, path:/in:, type:, size:,
-/// date:/modified:/dm:, status:, regex:; minus na początku tokenu go neguje.
+/// A short filter syntax for the results search box. Tokens are joined with AND; the
+/// recognised fields are ext:, name:, path:/in:, type:, size:, date:/modified:/dm:, status:,
+/// regex:; a leading minus negates a token.
 /// </summary>
 public sealed class FileSearchQuery
 {
@@ -29,7 +29,7 @@ public sealed class FileSearchQuery
         bool Exclude,
         Func<RecoveredFile, bool>? Test = null);
 
-    /// <param name="clock">Źródło „teraz” — przestawialne w testach.</param>
+    /// <param name="clock">The source of "now"; tests set their own.</param>
     public static FileSearchQuery Parse(string? text, Func<DateTime>? clock = null)
     {
         var query = new FileSearchQuery();
@@ -61,7 +61,7 @@ public sealed class FileSearchQuery
             }
             else field = "";
 
-            // Aliasy: in = ścieżka (jak w Explorerze), modified = date.
+            // Aliases: in = path (as in Explorer), modified = date.
             if (field == "in") field = "path";
             if (field is "modified" or "date") field = "dm";
             // A known field with no value, e.g. "ext:", adds no term at all.
@@ -85,7 +85,7 @@ public sealed class FileSearchQuery
             else if (field == "regex")
             {
                 // Wzorzec dopasowywany do nazwy z limitem czasu.
-                // Nieprawidłowy wzorzec → zwykłe dopasowanie do nazwy.
+                // An invalid pattern falls back to a plain name match.
                 try
                 {
                     // The 200 ms limit applies to each IsMatch call. A timed-out match counts as
@@ -125,8 +125,8 @@ public sealed class FileSearchQuery
         return query;
     }
 
-    /// <summary>Plik pasuje, gdy spełnia wszystkie tokeny (a tokenów
-    /// zanegowanych nie spełnia).</summary>
+    /// <summary>A file matches when it meets every token (and none of the negated
+    /// ones).</summary>
     public bool Matches(RecoveredFile file)
     {
         foreach (var term in _terms)
@@ -158,7 +158,7 @@ public sealed class FileSearchQuery
 
     private static bool MatchAny(string value, string pattern)
     {
-        // "jpg|png|pdf" — wystarczy dopasowanie jednego wariantu.
+        // "jpg|png|pdf": matching one alternative is enough.
         if (!pattern.Contains('|'))
         {
             return Match(value, pattern);
@@ -233,7 +233,7 @@ public sealed class FileSearchQuery
             ">=" => size => size >= n,
             "<" => size => size < n,
             "<=" => size => size <= n,
-            _ => size => size >= n && size < n + m, // goły size:17mb = zakres całej jednostki
+            _ => size => size >= n && size < n + m, // a bare size:17mb covers the whole unit
         };
     }
 
@@ -241,8 +241,8 @@ public sealed class FileSearchQuery
     {
         var today = now.Date;
 
-        // Stałe nazwy, „lastN<unit>”, pełna data („dm:2024-03-15” = cały dzień)
-        // albo sam rok/miesiąc.
+        // Fixed names, "lastN<unit>", a full date ("dm:2024-03-15" = the whole day)
+        // or just a year or month.
         switch (v.ToLowerInvariant())
         {
             case "today": return (today, today.AddDays(1));
@@ -299,7 +299,7 @@ public sealed class FileSearchQuery
 
         var day = DayValue.Match(v);
         if (!day.Success) return null;
-        // Rozsądny zakres lat.
+        // A sensible range of years.
         int year = int.Parse(day.Groups[1].Value);
         // Years outside 1980..2200 are rejected. An impossible month or day makes the DateTime
         // constructor throw, and the catch below turns that into null.
@@ -335,7 +335,7 @@ public sealed class FileSearchQuery
         // "2024-01..2024-03" includes all of March.
         if (range > 0)
         {
-            // „dm:2024-01-01..2024-03-31”.
+            // "dm:2024-01-01..2024-03-31".
             var first = Period(value[..range], now);
             var last = Period(value[(range + 2)..], now);
             return first == null || last == null
@@ -349,8 +349,8 @@ public sealed class FileSearchQuery
         if (target == null) return null;
         var (from, to) = target.Value;
 
-        // Okres to przedział [od, do): dm:2024 = od 1 stycznia
-        // do 1 stycznia następnego roku.
+        // A period is the range [from, to): dm:2024 runs from 1 January
+        // to 1 January of the next year.
         return op switch
         {
             ">" => d => d != null && d >= to,

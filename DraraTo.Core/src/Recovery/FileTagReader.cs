@@ -6,17 +6,17 @@ using System.Text.RegularExpressions;
 namespace DraraTo.Core.Recovery;
 
 /// <summary>
-/// Etykieta „kto zrobił plik” — producent aparatu (EXIF Make), autor dokumentu
-/// (OOXML core.xml/app.xml) albo autor/producent PDF (Info Author/Producer).
-/// Czyta tylko początek pliku (do 256 KB), a dla OOXML wpisy docProps.
-/// Niczego nie zapisuje.
+/// A "who made this file" tag: the camera maker (EXIF Make), the document author
+/// (OOXML core.xml/app.xml) or the PDF author/producer (Info Author/Producer).
+/// Reads only the start of the file (up to 256 KB), and for OOXML the docProps entries.
+/// Writes nothing.
 /// </summary>
 public static partial class FileTagReader
 {
     private const int HeadBytes = 262144;
 
-    /// <summary>Zwraca tag (najwyżej 40 znaków) albo null, jeśli go nie ma
-    /// lub plik jest uszkodzony.</summary>
+    /// <summary>Returns the tag (at most 40 characters), or null when there is none
+    /// or the file is damaged.</summary>
     public static string? Read(Stream content, string extension)
     {
         try

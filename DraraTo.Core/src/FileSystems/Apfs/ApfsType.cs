@@ -16,9 +16,6 @@ internal static class ApfsType
     public const uint BTreeNode = 0x03;
     public const uint ObjectMap = 0x0B;
     public const uint VolumeSuperblock = 0x0D;
-    /// <summary>
-    /// PhysicalFlag lies outside TypeMask, so it never alters the type comparison.
-    /// </summary>
     public const uint FsTree = 0x0E;
 
     /// <summary>
@@ -29,6 +26,7 @@ internal static class ApfsType
 
     /// <summary>
     /// Storage flag APFS sets on objects stored physically on the container.
+    /// PhysicalFlag lies outside TypeMask, so it never alters the type comparison.
     /// </summary>
     public const uint PhysicalFlag = 0x4000_0000;
 }
